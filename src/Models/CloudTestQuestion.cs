@@ -1,0 +1,34 @@
+using System.Text.Json.Serialization;
+
+namespace AFOQTTBASPrep.Models;
+
+/// <summary>
+/// Same id/data wrapper as lesson collections. Here, though, Data defaults to an empty question
+/// rather than null.
+/// </summary>
+public sealed class CloudTestQuestionCollection
+{
+    [JsonPropertyName("documents")]
+    public List<CloudTestQuestionDocument> Documents
+    {
+        get;
+        set;
+    } = new();
+}
+
+public sealed class CloudTestQuestionDocument
+{
+    [JsonPropertyName("id")]
+    public string Id
+    {
+        get;
+        set;
+    } = string.Empty;
+
+    [JsonPropertyName("data")]
+    public CloudTestQuestion Data
+    {
+        get;
+        set;
+    } = new();
+}

@@ -1,0 +1,13 @@
+namespace AFOQTTBASPrep.Models;
+
+/// <summary>
+/// The underlying values follow declaration order from 0.
+/// </summary>
+public enum PartialTestScoresSubCategory
+{
+    MathSkills,
+    ReadingComprehension,
+    PhysicalScience,
+    Aviation,
+    BlockCounting
+}

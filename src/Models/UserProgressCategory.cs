@@ -1,0 +1,11 @@
+namespace AFOQTTBASPrep.Models;
+
+/// <summary>
+/// The underlying values follow declaration order from 0.
+/// </summary>
+public enum UserProgressCategory
+{
+    Syllabus,
+    PartialTestScores,
+    SimulatorTestScores
+}
