@@ -159,9 +159,7 @@ namespace AFOQTTBASPrep
         {
             try
             {
-                var hWnd = WindowNative.GetWindowHandle(this);
-                var windowId = Win32Interop.GetWindowIdFromWindow(hWnd);
-                var appWindow = AppWindow.GetFromWindowId(windowId);
+                var appWindow = this.AppWindow;
                 
                 if (appWindow != null)
                 {
@@ -306,14 +304,14 @@ namespace AFOQTTBASPrep
             {
                 // Dismissal follows the state's lock flag; a locked state hides the dismiss
                 // affordance.
-                GlobalModalHostControl.ShowOnboarding(modalContent, allowDismiss: !state.IsDismissLocked);
+                GlobalModalHostControl.ShowOnboarding(modalContent, isDismissEnabled: !state.IsDismissLocked);
             }
             else
             {
                 GlobalModalHostControl.ShowModal(
                     modalContent,
                     GetModalTitleForRoute(route),
-                    allowDismiss: !state.IsDismissLocked);
+                    isDismissEnabled: !state.IsDismissLocked);
             }
 
             GlobalModalHostControl.Visibility = Visibility.Visible;
@@ -1634,9 +1632,7 @@ namespace AFOQTTBASPrep
         /// </summary>
         private void CustomizeTitleBar()
         {
-            var hWnd = WindowNative.GetWindowHandle(this);
-            var windowId = Win32Interop.GetWindowIdFromWindow(hWnd);
-            var appWindow = AppWindow.GetFromWindowId(windowId);
+            var appWindow = this.AppWindow;
 
             // Title bar colors are set only when the app window and its title bar are available.
             if (appWindow?.TitleBar != null)

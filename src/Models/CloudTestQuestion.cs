@@ -3,19 +3,9 @@ using System.Text.Json.Serialization;
 namespace AFOQTTBASPrep.Models;
 
 /// <summary>
-/// Same id/data wrapper as lesson collections. Here, though, Data defaults to an empty question
-/// rather than null.
+/// Same id/data wrapper as lesson collections (the collection root is in CloudTestQuestion.2.cs).
+/// Here, though, Data defaults to an empty question rather than null.
 /// </summary>
-public sealed class CloudTestQuestionCollection
-{
-    [JsonPropertyName("documents")]
-    public List<CloudTestQuestionDocument> Documents
-    {
-        get;
-        set;
-    } = new();
-}
-
 public sealed class CloudTestQuestionDocument
 {
     [JsonPropertyName("id")]

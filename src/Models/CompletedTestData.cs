@@ -194,6 +194,10 @@ namespace AFOQTTBASPrep.Models
         /// </summary>
         public string SharedUUID { get; set; } = string.Empty;
         /// <summary>
+        /// The full AFOQT/TBAS run this result belongs to; null or blank for a standalone test.
+        /// </summary>
+        public string? FullRunId { get; set; }
+        /// <summary>
         /// Starts as an empty list rather than null, so callers can add results or enumerate
         /// without a null check.
         /// </summary>

@@ -7,5 +7,7 @@ public enum SimulatorTestScoresSubCategory
 {
     MTSScores,
     UAVScores,
-    CockpitScores
+    CockpitScores,
+    // No simulator picked yet; outside the three sub-tabs.
+    NONE
 }

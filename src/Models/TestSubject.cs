@@ -22,4 +22,11 @@ public enum TestSubject
     RCS,           // Remote Control Simulator
     // Common Skills
     TableReading,
+    // Full-length TBAS run (picker cell and report subject)
+    FullTBASTest,
+    // Subjects the card's single-difficulty rule names; no test in this app produces them
+    MSC,
+    GMC,
+    READ,
+    RBLC,
 }

@@ -7,5 +7,9 @@ public enum UserProgressCategory
 {
     Syllabus,
     PartialTestScores,
-    SimulatorTestScores
+    SimulatorTestScores,
+    FullTests,
+    // The Syllabus tab (Tag 0) is the view's "no test category" state, under both spellings.
+    None = Syllabus,
+    NONE = Syllabus
 }

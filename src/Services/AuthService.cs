@@ -8,12 +8,19 @@ namespace AFOQTTBASPrep.Services;
 
 public sealed class AuthService
 {
-    private const string IdentitySignUpUrl = "https://identitytoolkit.googleapis.com/v1/accounts:signUp";
-    private const string IdentitySignInUrl = "https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword";
-    private const string IdentityLookupUrl = "https://identitytoolkit.googleapis.com/v1/accounts:lookup";
-    private const string IdentityUpdateUrl = "https://identitytoolkit.googleapis.com/v1/accounts:update";
-    private const string IdentityOobCodeUrl = "https://identitytoolkit.googleapis.com/v1/accounts:sendOobCode";
-    private const string IdentityRefreshTokenUrl = "https://securetoken.googleapis.com/v1/token";
+    private static string IdentitySignUpUrl => AuthUrl("https://identitytoolkit.googleapis.com/v1/accounts:signUp");
+    private static string IdentitySignInUrl => AuthUrl("https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword");
+    private static string IdentityLookupUrl => AuthUrl("https://identitytoolkit.googleapis.com/v1/accounts:lookup");
+    private static string IdentityUpdateUrl => AuthUrl("https://identitytoolkit.googleapis.com/v1/accounts:update");
+    private static string IdentityOobCodeUrl => AuthUrl("https://identitytoolkit.googleapis.com/v1/accounts:sendOobCode");
+    private static string IdentityRefreshTokenUrl => AuthUrl("https://securetoken.googleapis.com/v1/token");
+
+    /// <summary>
+    /// With FirebaseInitializer.AuthBaseUrl set (a loopback sign-in stand-in), the host part of a
+    /// sign-in URL is replaced by that origin: ".../v1/accounts:signUp" or ".../v1/token".
+    /// </summary>
+    private static string AuthUrl(string url)
+        => FirebaseInitializer.AuthBaseUrl is { } origin ? origin + new Uri(url).AbsolutePath : url;
 
     private const string KeyIdToken = "firebaseIdToken";
     private const string KeyRefreshToken = "firebaseRefreshToken";
@@ -414,7 +421,7 @@ public sealed class AuthService
         var response = await WindowsFunctionsGatewayService.Instance.PostAsync(
             "sendPasswordResetEmail",
             payload,
-            requiresAuthentication: false).ConfigureAwait(false);
+            includeAuthToken: false).ConfigureAwait(false);
         if (response.IsSuccess)
         {
             // Same wording whether or not the email has an account.
@@ -434,7 +441,7 @@ public sealed class AuthService
         var response = await WindowsFunctionsGatewayService.Instance.PostAsync(
             "sendAccountVerificationEmail",
             null,
-            requiresAuthentication: true).ConfigureAwait(false);
+            includeAuthToken: true).ConfigureAwait(false);
         if (response.IsSuccess)
         {
             return AuthActionResult.Success("Check your inbox and spam folder for the verification link.");
@@ -560,7 +567,7 @@ public sealed class AuthService
         var response = await WindowsFunctionsGatewayService.Instance.PostAsync(
             "deleteUserAccount",
             payload,
-            requiresAuthentication: true).ConfigureAwait(false);
+            includeAuthToken: true).ConfigureAwait(false);
         if (!response.IsSuccess)
         {
             return AuthActionResult.Fail(response.ErrorMessage ?? "Unable to delete account. Try again later.", response.ErrorCode);
@@ -1160,8 +1167,8 @@ public sealed class AuthService
         // and the settings file unreadable. That state reads back as no session.
         byte[] entropy = Encoding.UTF8.GetBytes(UnpackagedEntropyTag);
         return new(values,
-            bytes => ProtectedData.Protect(bytes, entropy, DataProtectionScope.CurrentUser),
-            bytes => ProtectedData.Unprotect(bytes, entropy, DataProtectionScope.CurrentUser));
+            bytes => UserDataProtection.Protect(bytes, entropy),
+            bytes => UserDataProtection.Unprotect(bytes, entropy));
     }
 
     /// <summary>
@@ -1417,7 +1424,7 @@ public sealed class AuthService
 
             byte[] encrypted = File.ReadAllBytes(path);
             byte[] entropy = Encoding.UTF8.GetBytes(UnpackagedEntropyTag);
-            byte[] raw = ProtectedData.Unprotect(encrypted, entropy, DataProtectionScope.CurrentUser);
+            byte[] raw = UserDataProtection.Unprotect(encrypted, entropy);
             string json = Encoding.UTF8.GetString(raw);
 
             return JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? new Dictionary<string, string>();
@@ -1450,7 +1457,7 @@ public sealed class AuthService
             string json = JsonSerializer.Serialize(dict);
             byte[] plaintext = Encoding.UTF8.GetBytes(json);
             byte[] entropy = Encoding.UTF8.GetBytes(UnpackagedEntropyTag);
-            byte[] encrypted = ProtectedData.Protect(plaintext, entropy, DataProtectionScope.CurrentUser);
+            byte[] encrypted = UserDataProtection.Protect(plaintext, entropy);
 
             File.WriteAllBytes(path, encrypted);
         }

@@ -20,8 +20,8 @@ public sealed class BlockCountingQuestionService
 
     /// <summary>
     /// Returns up to count distinct questions in random order. Each entry appears at most once per
-    /// call because the pool itself holds no repeated objects. With 49 lettered and 47 numbered
-    /// entries the pool holds 96, so GenerateQuestions(120) returns all 96.
+    /// call because the pool itself holds no repeated objects. With 48 lettered and 47 numbered
+    /// entries the pool holds 95, so GenerateQuestions(120) returns all 95.
     /// </summary>
     public List<BlockCountingQuestion> GenerateQuestions(int count)
     {

@@ -26,6 +26,10 @@ public sealed class CloudUpdateCheckResult
     /// other channel value does not.
     /// </summary>
     public bool IsTestingVersion => string.Equals(Channel, "testing", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// The content level the update is scoped to; null for a whole-version update.
+    /// </summary>
+    public int? Level { get; init; }
 }
 
 /// <summary>

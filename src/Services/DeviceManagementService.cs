@@ -128,7 +128,7 @@ public sealed class DeviceManagementService
         var response = await WindowsFunctionsGatewayService.Instance.PostAsync(
             "registerDevice",
             request,
-            requireAuthentication: true).ConfigureAwait(false);
+            includeAuthToken: true).ConfigureAwait(false);
 
         if (!response.IsSuccess || !response.Payload.HasValue)
         {
@@ -220,7 +220,7 @@ public sealed class DeviceManagementService
         var response = await WindowsFunctionsGatewayService.Instance.PostAsync(
             "deactivateDevice",
             request,
-            requireAuthentication: true).ConfigureAwait(false);
+            includeAuthToken: true).ConfigureAwait(false);
 
         if (!response.IsSuccess || !response.Payload.HasValue)
         {

@@ -11,6 +11,7 @@ public enum DownloadSessionStatus
     Idle,
     Preparing,
     Downloading,
+    Downloaded,
     Validating,
     Completed,
     Failed,

@@ -79,7 +79,7 @@ public sealed class EntitlementService : INotifyPropertyChanged
     private Task<WindowsFunctionsGatewayService.GatewayResponse> FetchEntitlementAsync(AccountSessionTracker.Snapshot session)
         => _fetchEntitlement != null
             ? _fetchEntitlement(session)
-            : WindowsFunctionsGatewayService.Instance.GetEntitlementAsync(uid: session.Uid);
+            : WindowsFunctionsGatewayService.Instance.GetEntitlementAsync(expectedUid: session.Uid);
 
     /// <summary>
     /// Scheduler hooks run before the commit so a test scheduler can interleave session changes;

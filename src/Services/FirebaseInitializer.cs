@@ -13,6 +13,7 @@ public static class FirebaseInitializer
 
     private const string EnvProjectId = "FIREBASE_PROJECT_ID";
     private const string EnvFunctionsBaseUrl = "FIREBASE_FUNCTIONS_BASE_URL";
+    private const string EnvAuthBaseUrl = "FIREBASE_AUTH_BASE_URL";
     private const string EnvFirebaseWebApiKey = "FIREBASE_WEB_API_KEY";
     private const string EnvFirebaseApiKey = "FIREBASE_API_KEY";
 
@@ -20,6 +21,11 @@ public static class FirebaseInitializer
 
     public static string ProjectId { get; private set; } = DefaultProjectId;
     public static string FunctionsBaseUrl { get; private set; } = DefaultFunctionsBaseUrl;
+    /// <summary>
+    /// A loopback sign-in stand-in origin that replaces the sign-in hosts, or null for the hosts
+    /// AuthService names.
+    /// </summary>
+    public static string? AuthBaseUrl { get; private set; }
     public static string? FirebaseWebApiKey { get; private set; }
     public static bool IsInitialized => _isInitialized;
 
@@ -34,6 +40,20 @@ public static class FirebaseInitializer
                 EnvProjectId,
                 "firebaseProjectId",
                 DefaultProjectId);
+
+            // Only a loopback origin is taken; it must be resolved before the functions origin,
+            // whose policy admits loopback only while the sign-in origin is loopback too.
+            AuthBaseUrl = FunctionsOriginPolicy.TryNormalizeLoopbackOrigin(
+                ResolveValueOrDefault(EnvAuthBaseUrl, "firebaseAuthBaseUrl", string.Empty),
+                out var authOrigin)
+                ? authOrigin
+                : null;
+            // With a sign-in stand-in the connectivity check (a ping, on Uno) reaches for its host
+            // instead of the internet, so account actions are offered while it is up.
+            if (AuthBaseUrl is not null)
+            {
+                Uno.WinRTFeatureConfiguration.NetworkInformation.ReachabilityHostname = new Uri(AuthBaseUrl).Host;
+            }
 
             // The origin goes through the allow-list policy, so an unlisted URL from the
             // environment or settings ends up as the production origin.

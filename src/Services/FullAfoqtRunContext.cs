@@ -10,6 +10,7 @@ public enum FullAfoqtCheckpointKind
 {
   NextSubject,
   Results,
+  RunComplete,
 }
 
 public sealed class FullAfoqtCheckpointState

@@ -72,8 +72,10 @@ internal static class FunctionsOriginPolicy
         }
 
         // With development overrides off, nothing but production is accepted, so loopback and the
-        // emulator gateway address are rejected.
-        if (!allowDevelopmentOverrides || !IsDevelopmentOrigin(parsed))
+        // emulator gateway address are rejected; loopback alone is still taken while the sign-in
+        // setting names a loopback stand-in (FirebaseInitializer.AuthBaseUrl).
+        if (!(allowDevelopmentOverrides && IsDevelopmentOrigin(parsed)) &&
+            !(FirebaseInitializer.AuthBaseUrl is not null && IsLoopbackOrigin(parsed)))
         {
             return false;
         }
@@ -112,6 +114,27 @@ internal static class FunctionsOriginPolicy
         }
 
         normalizedOrigin = canonicalOrigin;
+        return true;
+    }
+
+    /// <summary>
+    /// An http(s) loopback origin with no path, such as "http://127.0.0.1:5080", for the sign-in
+    /// stand-in setting; anything else is refused.
+    /// </summary>
+    internal static bool TryNormalizeLoopbackOrigin(string? candidate, out string normalizedOrigin)
+    {
+        normalizedOrigin = string.Empty;
+        var trimmed = candidate?.Trim();
+        if (string.IsNullOrWhiteSpace(trimmed) ||
+            !Uri.TryCreate(trimmed, UriKind.Absolute, out var parsed) ||
+            !HasSafeBaseUrlShape(parsed) ||
+            !IsLoopbackOrigin(parsed) ||
+            !string.Equals(parsed.AbsolutePath, "/", StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        normalizedOrigin = parsed.GetLeftPart(UriPartial.Authority);
         return true;
     }
 
@@ -169,6 +192,11 @@ internal static class FunctionsOriginPolicy
             StringComparison.OrdinalIgnoreCase) &&
         uri.IsDefaultPort &&
         string.Equals(uri.AbsolutePath, "/", StringComparison.Ordinal);
+
+    private static bool IsLoopbackOrigin(Uri uri) =>
+        (string.Equals(uri.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) ||
+         string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) &&
+        uri.IsLoopback;
 
     private static bool IsDevelopmentOrigin(Uri uri) =>
         (string.Equals(

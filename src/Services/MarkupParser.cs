@@ -47,6 +47,9 @@ namespace AFOQTTBASPrep.Services
 
         private static double? _cachedContentWidth;
         private static double? _availableImageWidthOverride;
+        // Typography variants are not implemented on Uno's Skia target, so a run's sup/sub variant
+        // is kept here instead of through Typography.SetVariants/GetVariants.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Run, object> _runVariants = new();
 
         // Track missing images we've already reported so an image that is re-rendered
         // many times is only reported once.
@@ -1165,7 +1168,7 @@ namespace AFOQTTBASPrep.Services
                 run.FontStyle = fontStyle.Value;
 
             if (typographyVariant.HasValue)
-                Typography.SetVariants(run, typographyVariant.Value);
+                _runVariants.AddOrUpdate(run, typographyVariant.Value);
 
             if (foreground != null)
                 run.Foreground = foreground;
@@ -1201,10 +1204,10 @@ namespace AFOQTTBASPrep.Services
                         }
                         
                         // Preserve superscript/subscript formatting
-                        var variant = Typography.GetVariants(run);
+                        var variant = GetRunVariant(run);
                         if (variant != FontVariants.Normal)
                         {
-                            Typography.SetVariants(newRun, variant);
+                            _runVariants.AddOrUpdate(newRun, variant);
                         }
                         
                         AddSingleRunInline(paragraph, newRun);
@@ -1263,9 +1266,12 @@ namespace AFOQTTBASPrep.Services
             return true;
         }
 
+        private static FontVariants GetRunVariant(Run run) =>
+            _runVariants.TryGetValue(run, out var variant) ? (FontVariants)variant : FontVariants.Normal;
+
         private static void AddSingleRunInline(Paragraph paragraph, Run run)
         {
-            var variant = Typography.GetVariants(run);
+            var variant = GetRunVariant(run);
             // Superscript and subscript are drawn as TextBlocks shifted by a TranslateTransform
             // instead of as Runs with a typography variant. The Tag metadata lets
             // TryUpdateScriptInlineScale find and rescale them later.
@@ -1884,13 +1890,11 @@ namespace AFOQTTBASPrep.Services
                 var window = App.CurrentWindow;
                 if (window != null)
                 {
-                    var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
-                    var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
-                    var appWindow = Microsoft.UI.Windowing.AppWindow.GetFromWindowId(windowId);
-
-                    if (appWindow != null)
+                    // The window's own bounds stand in for the Win32 AppWindow lookup, which Uno
+                    // does not implement.
+                    if (window.Bounds.Width > 0)
                     {
-                        double totalWindowWidth = appWindow.Size.Width;
+                        double totalWindowWidth = window.Bounds.Width;
                         
                         // Navigation Menu = 220, Scroll bar allowance = 2, Padding = 15x2, Margin = 17 => 269
                         double leftAndRightMargin = 220 + 2 + 30 + 17;

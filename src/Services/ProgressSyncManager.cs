@@ -133,13 +133,13 @@ namespace AFOQTTBASPrep.Services
             AccountSessionTracker.Snapshot session,
             Dictionary<string, object?> categories)
         {
-            // replaceCategories is always true, and the expected uid is the captured session's
+            // updateMetadata is always true, and the expected uid is the captured session's
             // rather than a re-read one.
             return _dependencies == null
                 ? WindowsFunctionsGatewayService.Instance.PushProgressBatchAsync(
                     categories,
                     UserDocumentService.Instance.GetOrCreateInstallDeviceId(),
-                    replaceCategories: true,
+                    updateMetadata: true,
                     expectedUid: session.Uid)
                 : _dependencies.Push.Invoke(session, categories);
         }

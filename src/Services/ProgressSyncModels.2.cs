@@ -6,6 +6,7 @@ using System.Linq;
 
 namespace AFOQTTBASPrep.Services
 {
+#if false // repeat of the model classes in ProgressSyncModels.cs; only ProgressSyncModelHelpers below is built
     /// <summary>
     /// Sync details shared by every record; serialized as a nested map under "syncMetadata" in each
     /// record's dictionary.
@@ -445,6 +446,7 @@ namespace AFOQTTBASPrep.Services
         }
     }
 
+#endif
     public static class ProgressSyncModelHelpers
     {
         /// <summary>

@@ -122,6 +122,29 @@ public sealed class StandardTestDataService
         return results;
     }
 
+    /// <summary>
+    /// The saved test with this id, or null when none is stored or its payload is unreadable.
+    /// </summary>
+    public async Task<CompletedTestData?> LoadCompletedTestByUuidAsync(Guid testUuid)
+    {
+        var db = await GetConnectionAsync();
+        var testUuidText = testUuid.ToString();
+        var row = await db.Table<CompletedStandardTestRecord>()
+            .Where(record => record.TestUuid == testUuidText)
+            .FirstOrDefaultAsync();
+        if (row is null || string.IsNullOrWhiteSpace(row.JsonPayload))
+            return null;
+
+        try
+        {
+            return JsonSerializer.Deserialize<CompletedTestData>(row.JsonPayload);
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     private async Task<SQLiteAsyncConnection> GetConnectionAsync()
     {
         // Fast path without the lock once set up; the second check inside the lock stops two
@@ -134,6 +157,10 @@ public sealed class StandardTestDataService
         {
             if (initialized && connection is not null)
                 return connection;
+
+            // On a fresh machine the app-data folder may not exist yet; SQLite creates the file
+            // but not its folder.
+            Directory.CreateDirectory(Path.GetDirectoryName(DatabaseService.Instance.DatabasePath)!);
 
             // Initializes the SQLite native provider before the first connection.
             Batteries_V2.Init();

@@ -37,6 +37,9 @@ public sealed class UserSettingsService
     public string? SkippedContentVersion { get => _data.SkippedContentVersion; set => _data.SkippedContentVersion = value; }
     public DateTimeOffset? LastContentUpdatePromptUtc { get => _data.LastContentUpdatePromptUtc; set => _data.LastContentUpdatePromptUtc = value; }
 
+    public QuestionAnswerLayoutMode LayoutMode { get => _data.LayoutMode; set => _data.LayoutMode = value; }
+    public double LayoutGuidelinePercent { get => _data.LayoutGuidelinePercent; set => _data.LayoutGuidelinePercent = value; }
+
     public int MTSDurationSeconds { get => _data.MTSDurationSeconds; set => _data.MTSDurationSeconds = value; }
     public bool MTSMemorizationEnabled { get => _data.MTSMemorizationEnabled; set => _data.MTSMemorizationEnabled = value; }
     public bool MTSCalculationEnabled { get => _data.MTSCalculationEnabled; set => _data.MTSCalculationEnabled = value; }
@@ -114,6 +117,8 @@ public sealed class UserSettingsService
         public int FlashcardTextSize { get; set; } = 100;
         public string? SkippedContentVersion { get; set; }
         public DateTimeOffset? LastContentUpdatePromptUtc { get; set; }
+        public QuestionAnswerLayoutMode LayoutMode { get; set; }
+        public double LayoutGuidelinePercent { get; set; } = 0.5;
         public DateTimeOffset? AppUpdateLastCheckTime { get; set; }
         public string? AppUpdateLastResultJson { get; set; }
         public string? AppUpdateLastShownVersion { get; set; }

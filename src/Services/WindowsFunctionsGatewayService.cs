@@ -276,7 +276,7 @@ namespace AFOQTTBASPrep.Services
             string functionName,
             IDictionary<string, object> payload,
             bool includeAuthToken,
-            CancellationToken cancellationToken,
+            CancellationToken cancellationToken = default,
             string expectedUid = null,
             bool retryAsCallableOn400 = true,
             bool refreshTokenOn401 = false)
@@ -298,7 +298,7 @@ namespace AFOQTTBASPrep.Services
 
             // Loopback and private origins are refused here, so the base URL must pass the origin
             // policy before any token is fetched.
-            if (!FunctionsOriginPolicy.TryNormalizeAllowedOrigin(FirebaseInitializer.FunctionsBaseUrl, allowPrivateLoopback: false, out var normalizedBaseUrl))
+            if (!FunctionsOriginPolicy.TryNormalizeAllowedOrigin(FirebaseInitializer.FunctionsBaseUrl, allowDevelopmentOverrides: FirebaseInitializer.AllowDevelopmentFunctionsOverrides, out var normalizedBaseUrl))
             {
                 return GatewayResponse.Fail(0, "Functions base URL is not allowed", "functions_origin_not_allowed");
             }

@@ -300,7 +300,7 @@ public partial class FlashcardViewModel : ObservableObject
         ShowBanner(isEditing
                 ? "Flashcard updated successfully"
                 : "Flashcard added successfully",
-            isEditing ? FlashcardBannerType.Edit : FlashcardBannerType.Add,
+            isEditing ? FlashcardBannerType.EditSuccess : FlashcardBannerType.AddSuccess,
             autoDismissSeconds: 3);
     }
 

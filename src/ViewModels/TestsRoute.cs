@@ -20,5 +20,12 @@ public enum TestsRoute
     StandardTest,
     SpecialTest,
     TestReview,
-    TestExplanation
+    TestExplanation,
+    TestInstructionAFOQT,
+    FullTBASInstruction,
+    FullAFOQTInstruction,
+    FullAFOQTTransition,
+    FullAFOQTResult,
+    FullTBASTransition,
+    FullTBASResult
 }

@@ -191,10 +191,10 @@ public sealed partial class UserProgressViewModel : ObservableObject
         OverallProgressText = $"{completedLessons}/{totalLessons} lessons completed ({Math.Round(percentComplete):0}%)";
         SyllabusSnapshotText = $"{tracks.Count} tracks";
 
-        await LoadTestDataAsync(forceReload: true);
+        await LoadTestDataAsync(showLoading: true);
     }
 
-    public async Task LoadTestDataAsync(bool forceReload = false)
+    public async Task LoadTestDataAsync(bool showLoading = false)
     {
         // This call has no try/catch. If it throws, none of the simulator or full-run lists below
         // are reloaded.

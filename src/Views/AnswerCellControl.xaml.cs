@@ -229,8 +229,8 @@ namespace AFOQTTBASPrep.Views
                     centeredText,
                     baseFontSize: 21,
                     fontFamily: "Times New Roman",
-                    scaleFactor: currentTextScaleFactor,
-                    targetWidth: null
+                    textScaleFactor: currentTextScaleFactor,
+                    availableImageWidth: null
                 );
                 UpdateAutomationName();
                 MatrixLayoutInvalidated?.Invoke(this, EventArgs.Empty);
@@ -272,7 +272,7 @@ namespace AFOQTTBASPrep.Views
 
                 var matrixControl = new MatrixControl(
                         answerData.Matrix,
-                        currentBaseFontSize: 21,
+                        baseFontSize: 21,
                         textScaleFactor: currentTextScaleFactor)
                 {
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -522,7 +522,7 @@ namespace AFOQTTBASPrep.Views
 
                 // The tap is queued on the cell's dispatcher instead of raised inside the
                 // automation call. The IsEnabled check is repeated when ActivateAnswer runs.
-                owner.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, owner.ActivateAnswer);
+                owner.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, owner.ActivateAnswer);
             }
         }
     }

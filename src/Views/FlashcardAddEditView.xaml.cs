@@ -12,7 +12,7 @@ namespace AFOQTTBASPrep.Views
         public FlashcardAddEditView()
         {
             // Provide a default VM so bindings are safe before SetViewModel is called
-            ViewModel = new FlashcardViewModel(DatabaseService.Instance);
+            ViewModel = new FlashcardViewModel(DatabaseService.Instance, 0, autoLoad: false);
             InitializeComponent();
         }
         public void SetViewModel(FlashcardViewModel viewModel)

@@ -127,7 +127,7 @@ namespace AFOQTTBASPrep.Views
         {
             // The items panel exists only after the template is applied, so an early call is
             // skipped and a later size or load event does the sizing.
-            if (FlashcardOptionsContainer.ItemsPanelRoot is not ItemsWrapGrid wrapGrid)
+            if (WrapGridPanel.FindIn(FlashcardOptionsContainer) is not { } wrapGrid)
                 return;
             
             // ActualWidth is zero before the first layout pass, so the size passed in by whichever

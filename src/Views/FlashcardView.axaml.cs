@@ -20,7 +20,7 @@ public sealed partial class FlashcardView : UserControl
 
     public FlashcardView()
     {
-        ViewModel = new FlashcardViewModel(DatabaseService.Instance);
+        ViewModel = new FlashcardViewModel(DatabaseService.Instance, 0, autoLoad: false);
         InitializeComponent();
         _textSizeAutoHideTimer.Interval = TimeSpan.FromSeconds(10);
         _textSizeAutoHideTimer.Tick += OnTextSizeAutoHideTimerTick;

@@ -1,35 +1,7 @@
 namespace AFOQTTBASPrep.Views
 {
-    [global::WinRT.WinRTExposedType(typeof(global::WinRT.AFOQTTBASPrepVtableClasses.AFOQTTBASPrep_Views_SyllabusCellViewWinRTTypeDetails))]
-    public sealed partial class FullAFOQTInstructionView : global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class FullAFOQTInstructionView : global::Microsoft.UI.Xaml.Controls.UserControl
     {
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.ScrollViewer MainScrollViewer;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock PresetSubtitleText;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.Image FullAfoqtPretestIconImage;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock ComponentsSequenceText;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock DescriptionText;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock ExcludedNoteText;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.Button ContinueButton;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock QuestionCountText;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        private bool _contentLoaded;
-
         /// <summary>
         /// Raised on every back click; the view does not navigate by itself.
         /// </summary>
@@ -93,72 +65,6 @@ namespace AFOQTTBASPrep.Views
             if (!ApplyStartVisibility())
             { return; }
             ContinueRequested?.Invoke(this, global::System.EventArgs.Empty);
-        }
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-
-            _contentLoaded = true;
-
-            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///Views/Tests/FullAFOQTInstructionView/FullAFOQTInstructionView.xaml");
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator, global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        public void Connect(int connectionId, object target)
-        {
-            // The XAML compiler assigns these ids, and they must match the markup; ids not listed
-            // fall to default and are ignored.
-            switch(connectionId)
-            {
-            case 2:
-                this.MainScrollViewer = target.As<global::Microsoft.UI.Xaml.Controls.ScrollViewer>();
-                break;
-            case 3:
-                this.PresetSubtitleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
-                break;
-            case 4:
-                this.FullAfoqtPretestIconImage = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
-                break;
-            case 5:
-                this.ComponentsSequenceText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
-                break;
-            case 6:
-                this.DescriptionText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
-                break;
-            case 7:
-                this.ExcludedNoteText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
-                break;
-            case 8:
-                this.ContinueButton = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.ContinueButton).Click += this.OnContinueClick;
-                break;
-            case 15:
-                this.QuestionCountText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
-                break;
-            case 16:
-                {
-                    global::Microsoft.UI.Xaml.Controls.Button element16 = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element16).Click += this.OnBackClick;
-                }
-                break;
-            default:
-                break;
-            }
-            this._contentLoaded = true;
-        }
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
-        {
-            // Always null; this view hands out no binding connector.
-            global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
-            return returnValue;
         }
     }
 }

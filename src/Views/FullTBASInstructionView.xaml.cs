@@ -1,5 +1,4 @@
 using AFOQTTBASPrep.Models;
-using AFOQTTBASPrep.Shared.Performance;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;

@@ -1,6 +1,4 @@
 using AFOQTTBASPrep.Services;
-using AFOQTTBASPrep.Shared;
-using AFOQTTBASPrep.Shared.Scoring;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;

@@ -56,12 +56,13 @@ public sealed partial class FullTbasTestCard : UserControl
         }
 
         DateTakenText = FormatDateTaken(RunData.CompletedAt);
-        UavOutcomeText = OutcomeLabel(RunData.Outcomes.Uav);
-        MtsOutcomeText = OutcomeLabel(RunData.Outcomes.Mts);
-        CockpitOutcomeText = OutcomeLabel(RunData.Outcomes.Cockpit);
-        UavBorderBrush = OutcomeBrush(RunData.Outcomes.Uav);
-        MtsBorderBrush = OutcomeBrush(RunData.Outcomes.Mts);
-        CockpitBorderBrush = OutcomeBrush(RunData.Outcomes.Cockpit);
+        var outcomes = RunData.Outcomes.GetValueOrDefault();
+        UavOutcomeText = OutcomeLabel(outcomes.Uav);
+        MtsOutcomeText = OutcomeLabel(outcomes.Mts);
+        CockpitOutcomeText = OutcomeLabel(outcomes.Cockpit);
+        UavBorderBrush = OutcomeBrush(outcomes.Uav);
+        MtsBorderBrush = OutcomeBrush(outcomes.Mts);
+        CockpitBorderBrush = OutcomeBrush(outcomes.Cockpit);
         // x:Bind defaults to OneTime and these properties raise no change notification, so without
         // this call the card keeps showing the values it had when it loaded.
         Bindings.Update();

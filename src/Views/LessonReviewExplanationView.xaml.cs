@@ -758,7 +758,7 @@ namespace AFOQTTBASPrep.Views
                         reportQuestionNumber,
                         reportQuestionTotal,
                         this.XamlRoot,
-                        isReviewCategoryContext: true
+                        fromExplanation: true
                     );
                 }
             }

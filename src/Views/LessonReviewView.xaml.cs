@@ -24,7 +24,7 @@ namespace AFOQTTBASPrep.Views
     /// - Navigates back to LessonListView when the review is finished
     /// - Single feedback button (reports current question)
     /// </summary>
-    public sealed partial class LessonReviewView : UserControl, IComponentConnector
+    public sealed partial class LessonReviewView : UserControl
     {
         private const double MaxNavigationButtonWidth = 280;
         private const double NavigationButtonHeight = 50;
@@ -278,10 +278,10 @@ namespace AFOQTTBASPrep.Views
                 MarkupParser.PopulateRichTextBlock(
                     QuestionRichTextBlock,
                     questionText,
-                    fontSize: 21,
+                    baseFontSize: 21,
                     fontFamily: "Times New Roman",
                     textScaleFactor: currentTextScaleFactor,
-                    maxImageWidth: cw > 0 ? cw : (double?)null);
+                    availableImageWidth: cw > 0 ? cw : (double?)null);
 
                 if (QuestionScrollViewer != null)
                 {

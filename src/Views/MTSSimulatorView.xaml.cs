@@ -179,10 +179,10 @@ public sealed partial class MTSSimulatorView : UserControl
                             finalResult.CalculationScore,
                             finalResult.GaugeScore,
                             finalResult.RadioScore,
-                            memorization: true,
-                            calculation: true,
-                            gauge: true,
-                            radio: true)),
+                            useMemory: true,
+                            useCalculation: true,
+                            useGauge: true,
+                            useRadio: true)),
                     finalResult => _ = SaveAndShowFullResultAsync(finalResult)))
         {
             case MTSFullRoundOutcome.Break:
@@ -235,7 +235,7 @@ public sealed partial class MTSSimulatorView : UserControl
         {
             // The save is tied to the owner and leg captured when the session started, not to
             // whoever is signed in now. SaveLegRowAsync decides whether the row is written.
-            var saved = await TbasRunHost.SaveLegRowAsync(saveLeg, saveOwner, async () =>
+            var saved = await TbasRunHost.SaveLegRowAsync(saveLeg, saveOwner ?? AuthService.Instance.Sessions.Capture(), async () =>
             {
                 await dataService.SaveResultAsync(result);
                 return true;

@@ -502,8 +502,8 @@ namespace AFOQTTBASPrep.Views
             {
                 detectedControllers.Add(new DetectedControllerInfo
                 {
-                    DisplayName = controller.displayName,
-                    ProfileType = controller.profileType
+                    DisplayName = controller.Name,
+                    ProfileType = controller.ControllerType
                 });
             }
 

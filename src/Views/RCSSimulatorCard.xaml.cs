@@ -1,4 +1,3 @@
-using AFOQTTBASPrep.Utilities;
 using AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Models;
 using AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Services;
 using Microsoft.UI.Xaml;
@@ -294,8 +293,8 @@ public sealed partial class RCSSimulatorCard : UserControl
             // from the section's TargetBiasDidPass.
             var passed = RCSScoreManager.TargetBiasDidPass(
                 targetBiasDifference,
-                targetBiasMainPercent: main,
-                targetBiasRudderPercent: rudder);
+                mainBias: main,
+                rudderBias: rudder);
             FullModeExpandedTargetBiasVisibility = Visibility.Visible;
             FullModeExpandedTargetBiasBrush = passed ? GreenBrush() : RedBrush();
             FullModeExpandedRudderPercentageText = $"{rudder}%";

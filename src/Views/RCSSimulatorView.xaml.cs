@@ -85,10 +85,10 @@ namespace AFOQTTBASPrep.Views
             DetachCurrentScene();
             fullModeOrchestrator.BeginBreak();
             var breakView = new RCSBreakView(
-                sectionNumber: fullModeOrchestrator.CompletedSectionNumber(),
-                nextSection: fullModeOrchestrator.NextSectionAfterBreak(),
-                onComplete: OnBreakComplete,
-                isFixedFull: fullModeOrchestrator.IsFixedFull
+                completedSectionNumber: fullModeOrchestrator.CompletedSectionNumber(),
+                nextMode: fullModeOrchestrator.NextSectionAfterBreak(),
+                onBreakComplete: OnBreakComplete,
+                playCountdownBeeps: fullModeOrchestrator.IsFixedFull
             );
             ScenePresenter.Content = breakView;
         }
@@ -140,13 +140,13 @@ namespace AFOQTTBASPrep.Views
 
             var completeData = fullModeOrchestrator.BuildFinalGameData();
             fullModeOrchestrator.FinishSession();
-            // Inside a run means a captured leg or the composite profile. A legacy summary
+            // Inside a run means a captured leg or the composite profile. A full result
             // completes analytics and saves the combined result. CouldNotSave cancels analytics,
             // reports the failure and shows no scene. Any other route saves and shows only the
             // last section.
             var route = FullTbasRunContext.RouteFullFinish(saveLeg != null || FullTbasRunContext.UsesCompositeRcsProfile,
                 completeData?.FullModeData != null);
-            if (route == FullTbasFinishRoute.ShowLegacySummary)
+            if (route == FullTbasFinishRoute.SaveFullResult)
             {
                 this.analyticsRun?.Complete(completeData!.TimeUsed, SimulatorAnalyticsRun.PercentScore(
                     completeData.TimeOnTGTPercentageInteger));
@@ -209,7 +209,7 @@ namespace AFOQTTBASPrep.Views
 
             try
             {
-                saved = await TbasRunHost.SaveLegRowAsync(runLeg, saveOwner, async () =>
+                saved = await TbasRunHost.SaveLegRowAsync(runLeg, saveOwner ?? AuthService.Instance.Sessions.Capture(), async () =>
                 {
                     await dataService.SaveResultAsync(result);
                     return true;
@@ -294,7 +294,7 @@ namespace AFOQTTBASPrep.Views
                 "rear_cockpit",
                 controllerName,
                 (eventName, values) => UserSessionAnalyticsReporter.Instance.ReportSchemaEventAsync(eventName, values),
-                telemetryContext: FullTbasRunContext.TelemetryFor(FullTbasLeg.Rcs));
+                runContext: FullTbasRunContext.TelemetryFor(FullTbasLeg.Rcs));
             // Either the fixed-full flag or the Full mode selection starts a sectioned session.
             // Otherwise any leftover session is cancelled, so the completion is not taken as a
             // section.

@@ -36,6 +36,21 @@ namespace AFOQTTBASPrep.Views
 		public Visibility OneStatBoxVisibility { get; private set; } = Visibility.Collapsed;
 		public double CardMaxWidth { get; private set; } = 430;
 
+		/// <summary>
+		/// On the full-run results screen the card fills its lane instead of keeping its fixed width.
+		/// </summary>
+		public bool UseResultReviewLane
+		{
+			get => useResultReviewLane;
+			set
+			{
+				useResultReviewLane = value;
+				UpdateDisplay();
+			}
+		}
+
+		private bool useResultReviewLane;
+
 		public SpecialTestCard()
 		{
 			InitializeComponent();
@@ -99,7 +114,7 @@ namespace AFOQTTBASPrep.Views
 			bool isInstrumentComprehension = TestData.Subject == TestSubject.InstrumentComprehension;
 			TwoStatBoxVisibility = isInstrumentComprehension ? Visibility.Collapsed : Visibility.Visible;
 			OneStatBoxVisibility = isInstrumentComprehension ? Visibility.Visible : Visibility.Collapsed;
-			CardMaxWidth = isInstrumentComprehension ? 420 : 430;
+			CardMaxWidth = useResultReviewLane ? double.PositiveInfinity : isInstrumentComprehension ? 420 : 430;
 
 			Bindings?.Update();
 		}

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using AFOQTTBASPrep.Helpers;
 using AFOQTTBASPrep.Models;
 using AFOQTTBASPrep.Services;
 using AFOQTTBASPrep.Services.Analytics;
@@ -580,7 +579,7 @@ public sealed partial class StandardTestView : UserControl
             currentAnswerCells[i].State =
                 i == tappedIndex
                     ? AnswerUIVisualState.Selected
-                    : AnswerUIVisualState.Unselected;
+                    : AnswerUIVisualState.Normal;
         }
 
         NextQuestionButton.Visibility = Visibility.Visible;
@@ -674,10 +673,10 @@ public sealed partial class StandardTestView : UserControl
             MarkupParser.PopulateRichTextBlock(
                 QuestionRichTextBlock,
                 questionText,
-                fontSize: 21,
+                baseFontSize: 21,
                 fontFamily: "Times New Roman",
-                scaleFactor: currentTextScaleFactor,
-                availableTextBoxWidth: contentWidth > 0 ? contentWidth : null);
+                textScaleFactor: currentTextScaleFactor,
+                availableImageWidth: contentWidth > 0 ? contentWidth : null);
 
             if (QuestionScrollViewer != null)
             {

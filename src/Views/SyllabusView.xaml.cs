@@ -224,7 +224,7 @@ public sealed partial class SyllabusView : UserControl
     {
         // ItemsPanelRoot is null until the panel has been created, so early size events are
         // ignored. The container's Loaded handler runs the layout again once the panel exists.
-        if (this.SyllabusOptionsContainer.ItemsPanelRoot is not ItemsWrapGrid grid)
+        if (WrapGridPanel.FindIn(this.SyllabusOptionsContainer) is not { } grid)
         {
             return;
         }

@@ -125,6 +125,11 @@ public sealed partial class TestInstructionView : UserControl
         return false;
     }
     
+    private void OnBackClick(object sender, RoutedEventArgs e)
+    {
+        NavigateBackRequested?.Invoke(this, EventArgs.Empty);
+    }
+
     private void OnStartClick(object sender, RoutedEventArgs e)
     {
         if (currentSubject != null)

@@ -141,7 +141,8 @@ public sealed partial class TestQuestionReportView : UserControl
 				question: currentQuestion,
 				category: category,
 				description: description,
-				userEmail: FeedbackManager.ResolveSubmitterEmail());
+				userEmail: FeedbackManager.ResolveSubmitterEmail(),
+				userName: string.Empty);
 		}
 		catch (Exception)
 		{

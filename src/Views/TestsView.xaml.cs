@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 using AFOQTTBASPrep.Models;
 using AFOQTTBASPrep.Services;
 using AFOQTTBASPrep.ViewModels;
+using UAVSimulatorView = AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.UAVSimulatorView;
 
 namespace AFOQTTBASPrep.Views
 {
@@ -80,6 +81,7 @@ namespace AFOQTTBASPrep.Views
             this.testReviewView.NavigateBackRequested += this.OnTestReviewBackRequested;
             this.testReviewView.NavigateToExplanationRequested += this.OnNavigateToExplanationFromTestReview;
             this.ViewModel.PropertyChanged += this.OnTestsViewModelPropertyChanged;
+            this.InitializeFullRuns();
             EntitlementService.Instance.EntitlementChanged += OnEntitlementChanged;
             this.Unloaded += this.OnUnloaded;
         }
@@ -98,6 +100,7 @@ namespace AFOQTTBASPrep.Views
         /// </summary>
         public void ResetToSelection()
         {
+            this.LeaveActiveFullRuns();
             this.StopAllTestRunners();
             this.navigateBackFromUserProgress = null;
             this.ViewModel.ResetToSelection();
@@ -140,6 +143,9 @@ namespace AFOQTTBASPrep.Views
                 TestsRoute.SpecialTest => this.ResolveSpecialTestView(),
                 TestsRoute.TestReview => this.testReviewView,
                 TestsRoute.TestExplanation => this.explanationView ?? (object)this.testReviewView,
+                TestsRoute.FullAFOQTInstruction or TestsRoute.FullAFOQTTransition or TestsRoute.FullAFOQTResult
+                    or TestsRoute.FullTBASInstruction or TestsRoute.FullTBASTransition or TestsRoute.FullTBASResult
+                    => this.ResolveFullRunView(route),
                 _ => this.testSelectionView
             };
         }
@@ -226,6 +232,11 @@ namespace AFOQTTBASPrep.Views
 
         private void OnInstructionBackRequested(object sender, System.EventArgs e)
         {
+            if (this.TryLeaveFullAfoqtRun())
+            {
+                return;
+            }
+
             this.ViewModel.NavigateBackFromInstruction();
             this.Bindings.Update();
             this.ApplyShellNavigationVisibility();
@@ -361,6 +372,11 @@ namespace AFOQTTBASPrep.Views
         private void OnStandardTestBackRequested(object sender, System.EventArgs e)
         {
             this.standardTestView.StopCurrentTest();
+            if (this.TryLeaveFullAfoqtRun())
+            {
+                return;
+            }
+
             this.ViewModel.NavigateBackFromStandard();
             this.Bindings.Update();
         }
@@ -370,6 +386,10 @@ namespace AFOQTTBASPrep.Views
             // A test review reached from a finished test must return to selection, so any leftover
             // User Progress back action is cleared here.
             this.navigateBackFromUserProgress = null;
+            if (this.TryCompleteFullAfoqtComponent(completedTestData))
+            {
+                return;
+            }
 
             // The result is saved before the review screen opens. Progress recording is then
             // started without being awaited, so the review does not wait for it.
@@ -413,6 +433,11 @@ namespace AFOQTTBASPrep.Views
         private void OnSpecialTestBackRequested(object sender, System.EventArgs e)
         {
             this.StopSpecialTestRunners();
+            if (this.TryLeaveFullAfoqtRun())
+            {
+                return;
+            }
+
             // The sender's type picks the menu to return to. Any other sender goes back through
             // the generic special-test route.
             if (sender is BlockCountingTestView)
@@ -441,6 +466,11 @@ namespace AFOQTTBASPrep.Views
             // behind the result screen.
             this.StopSpecialTestRunners();
             this.navigateBackFromUserProgress = null;
+            if (this.TryCompleteFullAfoqtComponent(completedTestData))
+            {
+                return;
+            }
+
             // The result is saved before the result or review screen is shown. If the save throws,
             // the handler stops and the route does not change.
             await this.standardTestDataService.SaveTestResultAsync(completedTestData);
@@ -566,7 +596,7 @@ namespace AFOQTTBASPrep.Views
                 questionNumber,
                 totalQuestionsInTest);
 
-            this.ViewModel.NavigateToTestExplanation();
+            this.ViewModel.NavigateToTestExplanation(TestsRoute.TestReview);
             this.Bindings.Update();
             this.ApplyShellNavigationVisibility();
         }

@@ -641,7 +641,7 @@ namespace AFOQTTBASPrep.Views
             overlayContainer.Children.Clear();
 
             // Create and add the Help view to the overlay container
-            var helpView = new UAVHelpView(onExit: () => HideHelpPage());
+            var helpView = new UAVHelpView(onBackPressed: () => HideHelpPage());
 
             // overlayContainer is shared with the report popup. Clearing it first means only one
             // popup is ever hosted at a time.
@@ -692,8 +692,8 @@ namespace AFOQTTBASPrep.Views
 
             // Create and add the Report Errors & Suggestions popup to the overlay
             reportPopup = new UAVReportErrorsSuggestionsView(
-                onExit: () => HideReportErrorsPopup(),
-                onSound: () => soundManager.PlayLSKToggle()
+                onClose: () => HideReportErrorsPopup(),
+                onSubmitSuccess: () => soundManager.PlayLSKToggle()
             );
 
             overlayContainer.Children.Add(reportPopup);

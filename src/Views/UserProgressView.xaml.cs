@@ -1,5 +1,5 @@
 using AFOQTTBASPrep.Models;
-using AFOQTTBASPrep.Services.Session;
+using TbasRunGateResult = AFOQTTBASPrep.Services.TBASRun.TbasRunHost.GateResult;
 using AFOQTTBASPrep.Services.TBASRun;
 using AFOQTTBASPrep.ViewModels;
 using AFOQTTBASPrep.Services;

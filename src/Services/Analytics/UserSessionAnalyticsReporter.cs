@@ -94,11 +94,10 @@ public sealed class UserSessionAnalyticsReporter
             await gateway.PostAsync(
                 "windowsSubmitSessionAnalytics",
                 requestPayload,
-                requireAuth: true,
-                ct: CancellationToken.None,
+                includeAuthToken: true,
+                cancellationToken: CancellationToken.None,
                 expectedUid: owner.Uid,
-                requiredEpochPreflight: true,
-                usesActiveAuthorizationForRetry: false).ConfigureAwait(false);
+                refreshTokenOn401: false).ConfigureAwait(false);
         }
         catch (Exception)
         {

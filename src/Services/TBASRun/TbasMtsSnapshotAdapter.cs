@@ -72,6 +72,13 @@ public static class TbasMtsSnapshotAdapter
         }
     }
 
+    /// <summary>Whether this build can play a snapshot's embedded profile (none means the built-in one).</summary>
+    public static readonly Func<JsonObject?, bool> ProfileAccepted = profile =>
+    {
+        try { return Parse(profile) is not null; }
+        catch (JsonException) { return false; }
+    };
+
     private static (MTSProfile Values, MTSFullLadder Ladder)? Parse(JsonObject? profile)
     {
         if (profile is null)

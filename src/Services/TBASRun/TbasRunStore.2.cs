@@ -87,6 +87,42 @@ public sealed class TbasRunStore : ITbasSenderStore
     public T Locked<T>(Func<T> work) { lock (gate) { return work(); } }
     public void Locked(Action work) { lock (gate) { work(); } }
 
+    /// <summary>A store read or write that failed in a way the sender backs off from.</summary>
+    public sealed class TbasDataException(string message) : Exception(message);
+
+    /// <summary>Per owner, for this process: the op ids last sent, the highest client class and the version the server
+    /// reported.</summary>
+    private readonly Dictionary<string, (List<string> Intended, int ClientClass, string? Reported)> sendState = new(StringComparer.Ordinal);
+
+    public IReadOnlyList<string> IntendOps(string ownerUid, IEnumerable<string> opIds)
+    {
+        lock (gate)
+        {
+            var ids = opIds.ToList();
+            var state = sendState.GetValueOrDefault(ownerUid);
+            sendState[ownerUid] = (ids, state.ClientClass, state.Reported);
+            return ids;
+        }
+    }
+
+    public void MarkClientClassHighest(string ownerUid, int clientClass)
+    {
+        lock (gate)
+        {
+            var state = sendState.GetValueOrDefault(ownerUid);
+            sendState[ownerUid] = (state.Intended ?? new List<string>(), Math.Max(state.ClientClass, clientClass), state.Reported);
+        }
+    }
+
+    public void MarkReportedVersion(string ownerUid, string version)
+    {
+        lock (gate)
+        {
+            var state = sendState.GetValueOrDefault(ownerUid);
+            sendState[ownerUid] = (state.Intended ?? new List<string>(), state.ClientClass, version);
+        }
+    }
+
     public void SaveRecord(TbasRunRecord record)
     {
         lock (gate)

@@ -827,7 +827,7 @@ public sealed partial class AccountSettingsView : UserControl
         try
         {
             var result = await _deviceManagementService.DeactivateDeviceAsync(deviceId);
-            ShowDeviceStatus(result.UserMessage ?? "Unable to deactivate this device.", isError: !result.IsSuccess);
+            ShowDeviceStatus(result.UserMessage ?? (result.IsSuccess ? "Device deactivated." : "Unable to deactivate this device."), isError: !result.IsSuccess);
 
             if (result.IsSuccess)
             {

@@ -224,8 +224,8 @@ namespace AFOQTTBASPrep.Views.Account
             if (!_authService.IsAnonymous && refreshVerificationState)
             {
                 _ = await _authService.RefreshEmailVerificationStatusAsync(
-                    force: true,
-                    publishShellRefresh: true);
+                    forceTokenRefresh: true,
+                    raiseStateChanged: true);
             }
 
             bool isAnonymous = _authService.IsAnonymous;
@@ -423,8 +423,8 @@ namespace AFOQTTBASPrep.Views.Account
                 // force: false lets the service decide whether a new server check is due. The UI
                 // refresh after it passes false to avoid a second request.
                 _ = await _authService.RefreshEmailVerificationStatusAsync(
-                    force: false,
-                    publishShellRefresh: true);
+                    forceTokenRefresh: false,
+                    raiseStateChanged: true);
                 await RefreshAuthUiAsync(refreshVerificationState: false);
             }
             catch
@@ -495,8 +495,8 @@ namespace AFOQTTBASPrep.Views.Account
                     // After a send succeeds, the state is forced to refresh once and the panel is
                     // redrawn, so polling starts right away.
                     _ = await _authService.RefreshEmailVerificationStatusAsync(
-                        force: true,
-                        publishShellRefresh: true);
+                        forceTokenRefresh: true,
+                        raiseStateChanged: true);
                     await RefreshAuthUiAsync(refreshVerificationState: false);
                 }
             }
@@ -595,7 +595,7 @@ namespace AFOQTTBASPrep.Views.Account
         {
             try
             {
-                SignedInSettingsView.SetAuthBusyState(isBusy: true, isSignInMode: true);
+                SignedInSettingsView.SetAuthBusyState(isBusy: true, isSignIn: true);
                 AuthService.AuthActionResult result = await _authService.SignInWithEmailPasswordAsync(credentials.Email, credentials.Password);
                 // Hitting a device limit or cooldown still counts as a successful sign-in for
                 // analytics, because the credentials were accepted. The status bar still shows it
@@ -629,7 +629,7 @@ namespace AFOQTTBASPrep.Views.Account
             }
             finally
             {
-                SignedInSettingsView.SetAuthBusyState(isBusy: false, isSignInMode: true);
+                SignedInSettingsView.SetAuthBusyState(isBusy: false, isSignIn: true);
             }
         }
 
@@ -646,7 +646,7 @@ namespace AFOQTTBASPrep.Views.Account
 
             try
             {
-                SignedInSettingsView.SetAuthBusyState(isBusy: true, isSignInMode: false);
+                SignedInSettingsView.SetAuthBusyState(isBusy: true, isSignIn: false);
                 AuthService.AuthActionResult result = await _authService.SignUpWithEmailPasswordAsync(credentials.Email, credentials.Password);
                 ShowStatus(result.UserMessage, isError: !result.IsSuccess);
                 if (result.IsSuccess)
@@ -656,7 +656,7 @@ namespace AFOQTTBASPrep.Views.Account
             }
             finally
             {
-                SignedInSettingsView.SetAuthBusyState(isBusy: false, isSignInMode: false);
+                SignedInSettingsView.SetAuthBusyState(isBusy: false, isSignIn: false);
             }
         }
 

@@ -257,8 +257,8 @@ public sealed partial class ContentUpdatePromptView : UserControl
 
         // Initialize the embedded progress view.
         this.DownloadProgress.Initialize(
-            onCancel: null,
-            onDismiss: () => _ = this.AnimateExitAndDismissAsync());
+            cancelRequested: null,
+            continueRequested: () => _ = this.AnimateExitAndDismissAsync());
     }
 
     private async Task RunDownloadAsync(CancellationToken cancellationToken)
@@ -452,7 +452,7 @@ public sealed partial class ContentUpdatePromptView : UserControl
             this.DownloadSuccess.Initialize(
                 this.updateInfo.LatestVersion,
                 this.successMessage,
-                onExit: () => _ = this.AnimateExitAndDismissAsync());
+                onDismiss: () => _ = this.AnimateExitAndDismissAsync());
         });
     }
 
@@ -476,8 +476,8 @@ public sealed partial class ContentUpdatePromptView : UserControl
         this.DownloadError.Initialize(
             DownloadErrorView.GetFriendlyErrorMessage(errorMessage),
             errorMessage,
-            onRetry: this.StartDownloadFlow,
-            onCancel: () =>
+            retryRequested: this.StartDownloadFlow,
+            cancelRequested: () =>
             {
                 if (this.updateInfo.Level is not null)
                 {

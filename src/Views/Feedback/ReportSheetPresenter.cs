@@ -29,7 +29,7 @@ public static class ReportSheetPresenter
         CompletedQuestionResult? testQuestion,
         int questionNumber,
         int questionTotal,
-        TestSubject testSubject,
+        TestSubject? testSubject,
         XamlRoot xamlRoot)
         => await ShowAsync(
             ReportSheetRequest.ForTestQuestion(testQuestion, questionNumber, questionTotal, testSubject),
@@ -37,6 +37,12 @@ public static class ReportSheetPresenter
 
     public static async Task ShowWholeTestAsync(CompletedTestData? completedTest, XamlRoot xamlRoot)
         => await ShowAsync(ReportSheetRequest.ForWholeTest(completedTest), xamlRoot);
+
+    public static async Task ShowFullAfoqtTestAsync(FullAfoqtResultSnapshot snapshot, XamlRoot xamlRoot, Guid runSessionId = default)
+        => await ShowAsync(ReportSheetRequest.ForFullAfoqtTest(snapshot, runSessionId), xamlRoot);
+
+    public static async Task ShowFullTbasTestAsync(Services.FullTbasResultSnapshot snapshot, XamlRoot xamlRoot, Guid runSessionId = default)
+        => await ShowAsync(ReportSheetRequest.ForFullTbasTest(snapshot, runSessionId), xamlRoot);
 
     public static async Task ShowAsync(ReportSheetRequest? request, XamlRoot xamlRoot)
     {

@@ -54,6 +54,14 @@ namespace AFOQTTBASPrep.Views.Onboarding
 
         private async Task NavigateToDocumentAsync(Uri uri)
         {
+            // Only Windows has the WebView2 runtime; elsewhere the fallback panel stands in.
+            if (!OperatingSystem.IsWindows())
+            {
+                LoadingPanel.Visibility = Visibility.Collapsed;
+                BrowserFallbackPanel.Visibility = Visibility.Visible;
+                return;
+            }
+
             try
             {
                 await AgreementWebView.EnsureCoreWebView2Async();

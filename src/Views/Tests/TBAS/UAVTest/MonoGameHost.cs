@@ -168,27 +168,14 @@ public class MonoGameHost : Grid
     }
 
     /// <summary>
-    /// The device uses a null window handle and is never presented. Frames reach the screen only by
-    /// being copied into renderBitmap.
+    /// The device is the shared hidden Game's and is never presented. Frames reach the screen only
+    /// by being copied into renderBitmap.
     /// </summary>
     private async Task InitializeGraphicsAsync()
     {
         try
         {
-            var parameters = new PresentationParameters
-            {
-                BackBufferWidth = renderWidth,
-                BackBufferHeight = renderHeight,
-                BackBufferFormat = SurfaceFormat.Color,
-                DepthStencilFormat = DepthFormat.Depth24Stencil8,
-                PresentationInterval = PresentInterval.Immediate,
-                RenderTargetUsage = RenderTargetUsage.PreserveContents,
-                IsFullScreen = false,
-                DeviceWindowHandle = IntPtr.Zero
-            };
-
-            var adapter = GraphicsAdapter.DefaultAdapter;
-            graphicsDevice = new GraphicsDevice(adapter, GraphicsProfile.HiDef, parameters);
+            graphicsDevice = SharedGraphicsGame.Device;
             spriteBatch = new SpriteBatch(graphicsDevice);
             RecreateRenderTarget(renderWidth, renderHeight);
             
@@ -615,6 +602,28 @@ public class MonoGameHost : Grid
         return true;
     }
 
+    /// <summary>
+    /// DesktopGL creates a GraphicsDevice only for a Game's SDL window, so every host shares one
+    /// hidden Game. Its device is created once, on the UI thread where every GL call then runs; its
+    /// window stays hidden because Run is never called. It lives as long as the process.
+    /// </summary>
+    private sealed class SharedGraphicsGame : Game
+    {
+        private static SharedGraphicsGame? instance;
+
+        private SharedGraphicsGame()
+        {
+            var graphics = new GraphicsDeviceManager(this)
+            {
+                GraphicsProfile = GraphicsProfile.HiDef,
+                PreferredDepthStencilFormat = DepthFormat.Depth24Stencil8
+            };
+            ((IGraphicsDeviceManager)graphics).CreateDevice();
+        }
+
+        public static GraphicsDevice Device => (instance ??= new SharedGraphicsGame()).GraphicsDevice;
+    }
+
     private void Cleanup()
     {
         try
@@ -638,8 +647,7 @@ public class MonoGameHost : Grid
             spriteBatch?.Dispose();
             spriteBatch = null;
             
-            // Disposed last, after the scene, target and sprite batch that were created from it.
-            graphicsDevice?.Dispose();
+            // The device belongs to the shared hidden Game and lives on for the next host.
             graphicsDevice = null;
 
             isInitialized = false;

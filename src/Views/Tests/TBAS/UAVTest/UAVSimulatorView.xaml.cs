@@ -125,7 +125,7 @@ public sealed partial class UAVSimulatorView : UserControl
     private void ShowGameScene()
     {
         analyticsRun?.Cancel();
-        analyticsRun = new AFOQTTBASPrep.Services.Analytics.SimulatorAnalyticsRun("uav_tbas", "keyboard", (n, v) => AFOQTTBASPrep.Services.Analytics.UserSessionAnalyticsReporter.Instance.ReportSchemaEventAsync(n, v), telemetry: AFOQTTBASPrep.Services.FullTbasRunContext.TelemetryFor(AFOQTTBASPrep.Services.FullTbasLeg.Uav));
+        analyticsRun = new AFOQTTBASPrep.Services.Analytics.SimulatorAnalyticsRun("uav_tbas", "keyboard", (n, v) => AFOQTTBASPrep.Services.Analytics.UserSessionAnalyticsReporter.Instance.ReportSchemaEventAsync(n, v), runContext: AFOQTTBASPrep.Services.FullTbasRunContext.TelemetryFor(AFOQTTBASPrep.Services.FullTbasLeg.Uav));
         // Held in a local so this game's completion reports to its own run, even after a later
         // ShowGameScene replaces the field.
         AFOQTTBASPrep.Services.Analytics.SimulatorAnalyticsRun currentRun = analyticsRun;

@@ -84,6 +84,21 @@ public static class MTSGrader
         "radioPrompts", "radioRight", "radioWrong", "radioMissed", "radioExtraTaps",
     };
 
+    /// <summary>The windows a graded record ran: a window counts as selected when any of its count
+    /// keys is present, readable or not, so a ran window with unreadable counts is still graded
+    /// against the line rather than dropped.</summary>
+    public static MTSSelectedSubtests DeriveSelectedSubtests(IReadOnlyDictionary<string, object?> record)
+    {
+        bool Ran(string window) => GradingKeys.Any(key => key.StartsWith(window, StringComparison.Ordinal) && record.ContainsKey(key));
+        return new MTSSelectedSubtests
+        {
+            Memorization = Ran("memorization"),
+            Calculation = Ran("calculation"),
+            Gauge = Ran("gauge"),
+            Radio = Ran("radio"),
+        };
+    }
+
     /// <summary>Per-window merge for one result. A grading-2 value is more recent than any
     /// grading-1 value for the same window, so when local is grading-2, or neither side is, local's
     /// set stays; when only remote is grading-2, remote's readable values win over local's. That keeps

@@ -77,9 +77,9 @@ public sealed class MTSProfileStore
 
     private static Task<WindowsFunctionsGatewayService.GatewayResponse> DefaultPost(
         IDictionary<string, object?> payload, string expectedUid, CancellationToken cancellationToken)
-        => WindowsFunctionsGatewayService.Instance.PostAsync(FunctionName, payload, sendIdToken: true,
+        => WindowsFunctionsGatewayService.Instance.PostAsync(FunctionName, payload, includeAuthToken: true,
             cancellationToken: cancellationToken, expectedUid: expectedUid,
-            userInitiated: true, forceRefresh: false);
+            refreshTokenOn401: false);
 }
 
 /// <summary>One profile channel's own cache, its own round flag and its own last-read decision.</summary>
@@ -154,8 +154,8 @@ internal sealed class MTSProfileChannelStore
         // Every signed-out user shares the bucket drawn for "unknown".
         if (string.IsNullOrEmpty(user)) user = "unknown";
         double bucket = MTSProfileStore.Bucket(decoded.Revision?.ProfileId ?? "", user);
-        var values = decoded.Effective(platform: 2, now: now(), fetchedThisSession: sessionUsed,
-            serverBucket: bucket);
+        var values = decoded.Effective(clientLevel: 2, now: now(), fetchedThisSession: sessionUsed,
+            rolloutBucket: bucket);
         return sourceOverride.HasValue ? values.WithSource(sourceOverride.Value) : values;
     }
 
@@ -272,7 +272,7 @@ internal sealed class MTSProfileChannelStore
             return FetchOutcome.Nothing;
 
         double at = now();
-        MTSProfileRevision? revision = MTSProfileRevision.Parse(revisionId, profileObject, platform: 2, now: at);
+        MTSProfileRevision? revision = MTSProfileRevision.Parse(revisionId, profileObject, clientLevel: 2, now: at);
         if (revision is null) return FetchOutcome.Rejected;   // rejected as a whole, last read revision stays
 
         return Accept(revision, generation, at);
@@ -289,7 +289,7 @@ internal sealed class MTSProfileChannelStore
             // The change is worked on a copy, so a refused revision or a failed write leaves the
             // live cache untouched.
             MTSProfileCache candidate = cache.Copy();
-            bool changed = candidate.Accept(revision, generation, platform: 2, now: at);
+            bool changed = candidate.Accept(revision, generation, clientLevel: 2, now: at);
             if (!changed)
             {
                 MTSProfileLog.Log($"{Channel}: {revision.Revision} not applied (older or equal generation); cache generation {cache.Generation}");
@@ -314,7 +314,7 @@ internal sealed class MTSProfileChannelStore
             // Memory and the session flag change only once the file is written.
             cache = candidate;
             fetchedThisSession = true;
-            MTSProfileLog.Log($"{Channel}: accepted {(revision.Values.PlatformValid ? "the new revision" : "a cleared revision")}, generation {generation}, {revision.Percentage}%, expires {DateTimeOffset.FromUnixTimeMilliseconds((long)(revision.ExpiresAt * 1000)):o}; cached, cache generation {cache.Generation}");
+            MTSProfileLog.Log($"{Channel}: accepted {(revision.Values.PlatformValid ? "the new revision" : "a cleared revision")}, generation {generation}, {revision.RolloutFraction * 100}%, expires {DateTimeOffset.FromUnixTimeMilliseconds((long)(revision.ExpiresAt * 1000)):o}; cached, cache generation {cache.Generation}");
             return FetchOutcome.Updated;
         }
     }

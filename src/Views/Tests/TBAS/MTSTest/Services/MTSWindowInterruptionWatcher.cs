@@ -77,13 +77,26 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.MTSTest.Services
         {
             // Attach works once per instance. A null window, or a second call while hwnd is set,
             // does nothing.
-            if (window is null || hwnd != IntPtr.Zero)
+            if (window is null || hwnd != IntPtr.Zero || attachedWindow is not null)
             {
                 return;
             }
 
             // Captured so that auth events raised on other threads can be handled on this thread.
             dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread() ?? window.DispatcherQueue;
+
+            // Off Windows there is no window subclass, session or power message: the window's own
+            // visibility and activation events, and the account check, are the whole watch.
+            if (!OperatingSystem.IsWindows())
+            {
+                attachedWindow = window;
+                attachedWindow.VisibilityChanged += OnVisibilityChanged;
+                attachedWindow.Activated += OnWindowActivated;
+                lastUid = AFOQTTBASPrep.Services.AuthService.Instance.CurrentUid ?? "";
+                AFOQTTBASPrep.Services.AuthService.Instance.AuthStateChanged += OnAuthStateChanged;
+                reasons = window.Visible ? PauseReason.None : PauseReason.Hidden;
+                return;
+            }
             hwnd = WindowNative.GetWindowHandle(window);
 
             // The notification registrations come first: if seeding already sees a locked

@@ -10,5 +10,7 @@ public enum RCSControllerType
     Xbox,
     PS5,
     Thrustmaster,
-    X52
+    X52,
+    /// <summary>No input type chosen yet; reads no SDL input.</summary>
+    Unknown
 }

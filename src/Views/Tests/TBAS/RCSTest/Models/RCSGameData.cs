@@ -12,6 +12,8 @@ public sealed class RCSFullModeSectionResult
     public int? TargetBiasRudder { get; set; }
     public int? TargetBiasMain { get; set; }
     public int? TargetBiasDifference { get; set; }
+    /// <summary>The pass mark the section was graded with; null on rows saved before it was stamped.</summary>
+    public int? PassThreshold { get; set; }
 
     /// <summary>
     /// Bias values are kept only for the Combo section; other sections store null.
@@ -32,6 +34,15 @@ public sealed class RCSFullModeSectionResult
 
 public sealed class RCSFullModeData
 {
+    /// <summary>2 for a fixed full run (three sections of a fixed length); null on older rows.</summary>
+    public int? SchemaVersion { get; set; }
+    public int? SectionCount { get; set; }
+    public int? SectionSeconds { get; set; }
+
+    /// <summary>The progress card's title: a fixed full run (schema 2 or later) reads FULL.</summary>
+    public static string ProgressTitleFor(int? schemaVersion) =>
+        (schemaVersion ?? 0) >= 2 ? "Cockpit Simulator Test - FULL" : "Cockpit Simulator Test - 3 SECTIONS";
+
     public RCSFullModeSectionResult HttSection { get; set; } = new();
     public RCSFullModeSectionResult AttSection { get; set; } = new();
     public RCSFullModeSectionResult ComboSection { get; set; } = new();
@@ -137,6 +148,8 @@ public sealed class RCSGameSettings
     public int DurationSeconds { get; init; } = 300;
     public RCTrainingMode TrainingMode { get; init; }
     public RCSControllerType ControllerType { get; init; }
+    /// <summary>A full run with the fixed section length, not the menu's duration.</summary>
+    public bool IsFixedFull { get; init; }
 }
 
 public sealed class RCSSessionResult : RCSGameData

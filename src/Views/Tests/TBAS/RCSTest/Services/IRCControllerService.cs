@@ -21,13 +21,13 @@ internal enum SDL_EventType : uint
 }
 
 /// <summary>
-/// Sequential layout with an inline 16-byte array matches the native GUID passed by value.
+/// Sequential layout with an inline 16-byte buffer matches the native GUID passed by value; the fixed
+/// buffer keeps the struct blittable, which a by-value return requires.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-internal struct SDL_GUID
+internal unsafe struct SDL_GUID
 {
-    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-    public byte[] data;
+    public fixed byte data[16];
 }
 
 /// <summary>
@@ -44,6 +44,13 @@ internal struct SDL_JoyDeviceEvent
     public int which; // joystick instance ID
 }
 
+
+/// <summary>
+/// A fixed 128-byte buffer is large enough for any native event union; only the leading type is
+/// read here.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 128)]
+internal struct SDL_Event { public SDL_EventType type; }
 
 /// <summary>
 /// Raw SDL3 imports; every function uses the C calling convention and the library's own return
@@ -90,13 +97,6 @@ internal static class SDL3Native
     /// </summary>
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
     public static extern void SDL_PumpEvents();
-
-    /// <summary>
-    /// A fixed 128-byte buffer is large enough for any native event union; only the leading type is
-    /// read here.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = 128)]
-    internal struct SDL_Event { public uint type; }
 
     /// <summary>
     /// Returns false when the queue is empty, so it is polled in a loop until false.

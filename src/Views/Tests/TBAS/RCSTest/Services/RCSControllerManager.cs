@@ -288,7 +288,8 @@ public sealed class RCSControllerManager
         _lastTickTime = now;
 
         // Hotplug handling runs before input reads so that removed devices are not read this tick.
-        ProcessSDLHotplugEvents();
+        // Without SDL there is nothing to poll.
+        PollHotplugEvents();
         foreach (var c in _controllers)
             c.ReadInputs();
 

@@ -364,6 +364,10 @@ public sealed class RCSGameEngine : IDisposable
             }
             return false;
         }
+        // Windows.Gaming.Input exists only on Windows; elsewhere its device lists throw, and SDL
+        // above is the only controller path.
+        if (!OperatingSystem.IsWindows())
+            return false;
         // Only the first gamepad is read, and any gamepad takes precedence over a flight stick.
         var gamepad = Gamepad.Gamepads.Count > 0 ? Gamepad.Gamepads[0] : null;
         if (gamepad != null)

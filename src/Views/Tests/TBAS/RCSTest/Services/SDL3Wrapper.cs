@@ -14,10 +14,28 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Services
 
         private static bool _initialized;
 
+        static SDL3Wrapper()
+        {
+            // The imports name the Windows file. Elsewhere that name is not found, and the packaged
+            // native library is loaded by its plain name instead.
+            System.Runtime.Loader.AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
+                name == "SDL3.dll" && NativeLibrary.TryLoad("SDL3", assembly, null, out IntPtr handle) ? handle : IntPtr.Zero;
+        }
+
         public static bool Initialize()
         {
             // If joystick or gamepad is already running, SDL is reused and no hints are reapplied.
-            bool joystickSubsystemInitialized = (SDL3Native.SDL_WasInit(0u) & InitJoystickAndGamepad) != 0;
+            // Without the native library there is no controller support, and keyboard and mouse
+            // carry on.
+            bool joystickSubsystemInitialized;
+            try
+            {
+                joystickSubsystemInitialized = (SDL3Native.SDL_WasInit(0u) & InitJoystickAndGamepad) != 0;
+            }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
+            {
+                return false;
+            }
             if (joystickSubsystemInitialized)
             {
                 _initialized = true;

@@ -8,6 +8,7 @@ using AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SkiaSharp;
 
 namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.GameScene;
 
@@ -379,10 +380,10 @@ public class UAVGameScene : IDisposable
         quitDialogAcceptTextTexture?.Dispose();
         quitDialogCancelTextTexture?.Dispose();
 
-        quitDialogTitleTexture = CreateTextTexture("EXIT UAV SIMULATOR?", "Trebuchet MS", 48f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(0xFF, 0x4B, 0xF1, 0x00));
-        quitDialogMessageTexture = CreateTextTexture("Your current run will end.", "Arial", 30f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF));
-        quitDialogAcceptTextTexture = CreateTextTexture("ACCEPT", "Arial", 30f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF));
-        quitDialogCancelTextTexture = CreateTextTexture("CANCEL", "Arial", 30f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF));
+        quitDialogTitleTexture = CreateTextTexture("EXIT UAV SIMULATOR?", "Trebuchet MS", 48f, SKFontStyle.Bold, new SKColor(0x4B, 0xF1, 0x00, 0xFF));
+        quitDialogMessageTexture = CreateTextTexture("Your current run will end.", "Arial", 30f, SKFontStyle.Bold, new SKColor(0xFF, 0xFF, 0xFF, 0xFF));
+        quitDialogAcceptTextTexture = CreateTextTexture("ACCEPT", "Arial", 30f, SKFontStyle.Bold, new SKColor(0xFF, 0xFF, 0xFF, 0xFF));
+        quitDialogCancelTextTexture = CreateTextTexture("CANCEL", "Arial", 30f, SKFontStyle.Bold, new SKColor(0xFF, 0xFF, 0xFF, 0xFF));
     }
     
     /// <summary>
@@ -1339,25 +1340,19 @@ public class UAVGameScene : IDisposable
             targetLabelTextTexture = null;
 
             string requestedFontFamily = "Trebuchet MS";
-            using var font = new System.Drawing.Font(requestedFontFamily, 72f, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel);
+            using var font = CreateFont(requestedFontFamily, 72f, SKFontStyle.Bold);
             // Measure text size
-            using var measuringBitmap = new System.Drawing.Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using var measureGraphics = System.Drawing.Graphics.FromImage(measuringBitmap);
-            measureGraphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            var size = measureGraphics.MeasureString(text, font, int.MaxValue, System.Drawing.StringFormat.GenericDefault);
-
-            int textWidth = (int)Math.Ceiling(size.Width);
-            int textHeight = (int)Math.Ceiling(size.Height);
+            int textWidth = (int)Math.Ceiling(font.MeasureText(text));
+            int textHeight = (int)Math.Ceiling(font.Spacing);
 
             // Create bitmap with measured dimensions
-            using var bitmap = new System.Drawing.Bitmap(textWidth, textHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            using var bitmap = new SKBitmap(new SKImageInfo(textWidth, textHeight, SKColorType.Rgba8888, SKAlphaType.Premul));
+            using (var canvas = new SKCanvas(bitmap))
             {
-                graphics.Clear(System.Drawing.Color.Transparent);
-                graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                using (var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(0xFF, 0x4B, 0xF1, 0x00)))
+                canvas.Clear(SKColors.Transparent);
+                using (var brush = new SKPaint { Color = new SKColor(0x4B, 0xF1, 0x00, 0xFF), IsAntialias = true })
                 {
-                    graphics.DrawString(text, font, brush, 0, 0);
+                    canvas.DrawText(text, 0, -font.Metrics.Ascent, font, brush);
                 }
             }
 
@@ -1371,82 +1366,51 @@ public class UAVGameScene : IDisposable
     }
 
     /// <summary>
-    /// Creates a MonoGame texture from a System.Drawing.Bitmap to support TTF-based HUD elements
+    /// Creates a MonoGame texture from an SKBitmap to support TTF-based HUD elements
     /// </summary>
-    private Texture2D CreateTextureFromBitmap(System.Drawing.Bitmap bmp)
+    private Texture2D CreateTextureFromBitmap(SKBitmap bmp)
     {
         int width = bmp.Width;
         int height = bmp.Height;
         var texture = new Texture2D(graphicsDevice, width, height, false, SurfaceFormat.Color);
-        var rect = new System.Drawing.Rectangle(0, 0, width, height);
-        // Use the native 32bppArgb ordering (B,G,R,A) and convert once here
-        var bmpData = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        try
-        {
-            // Each row starts at a stride offset that can be larger than width * 4 because of
-            // padding. That is why the source index is reset per row rather than running on
-            // continuously.
-            int stride = Math.Abs(bmpData.Stride);
-            int bytes = stride * height;
-            byte[] raw = new byte[bytes];
-            System.Runtime.InteropServices.Marshal.Copy(bmpData.Scan0, raw, 0, bytes);
-
-            var colors = new Color[width * height];
-            int src = 0;
-            for (int y = 0; y < height; y++)
-            {
-                for (int x = 0; x < width; x++)
-                {
-                    // Format32bppArgb stores bytes in memory as B, G, R, A. They are swapped into
-                    // the RGBA order of MonoGame's Color here.
-                    byte b = raw[src + 0];
-                    byte g = raw[src + 1];
-                    byte r = raw[src + 2];
-                    byte a = raw[src + 3];
-                    colors[y * width + x] = new Color(r, g, b, a);
-                    src += 4;
-                }
-                src = (y + 1) * bmpData.Stride; // move to next row (stride may include padding)
-            }
-
-            texture.SetData(colors);
-        }
-        finally
-        {
-            bmp.UnlockBits(bmpData);
-        }
+        // The bitmap is RGBA with premultiplied alpha, the byte order and blend MonoGame's Color
+        // and SpriteBatch use, so its bytes go in unchanged.
+        texture.SetData(bmp.Bytes);
         return texture;
+    }
+
+    /// <summary>
+    /// A family the system lacks falls back to the default typeface.
+    /// </summary>
+    private static SKFont CreateFont(string fontFamily, float fontSize, SKFontStyle fontStyle)
+    {
+        var typeface = SKTypeface.FromFamilyName(fontFamily, fontStyle) ?? SKTypeface.Default;
+        return new SKFont(typeface, fontSize);
     }
 
     /// <summary>
     /// Creates a MonoGame texture from text using the given font settings
     /// </summary>
-    private Texture2D? CreateTextTexture(string text, string fontFamily, float fontSize, System.Drawing.FontStyle fontStyle, System.Drawing.Color color)
+    private Texture2D? CreateTextTexture(string text, string fontFamily, float fontSize, SKFontStyle fontStyle, SKColor color)
     {
         try
         {
-            using var font = new System.Drawing.Font(fontFamily, fontSize, fontStyle, System.Drawing.GraphicsUnit.Pixel);
+            using var font = CreateFont(fontFamily, fontSize, fontStyle);
 
             // Measure text size
-            using var measuringBitmap = new System.Drawing.Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using var measureGraphics = System.Drawing.Graphics.FromImage(measuringBitmap);
-            measureGraphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            var size = measureGraphics.MeasureString(text, font, int.MaxValue, System.Drawing.StringFormat.GenericDefault);
-
-            // Both sizes are clamped to at least 1, because System.Drawing.Bitmap throws for a
-            // zero width or height, for example with empty text.
-            int textWidth = Math.Max(1, (int)Math.Ceiling(size.Width));
-            int textHeight = Math.Max(1, (int)Math.Ceiling(size.Height));
+            // Both sizes are clamped to at least 1, because a texture can't have a zero width or
+            // height, for example with empty text.
+            int textWidth = Math.Max(1, (int)Math.Ceiling(font.MeasureText(text)));
+            int textHeight = Math.Max(1, (int)Math.Ceiling(font.Spacing));
 
             // Create bitmap with measured dimensions
-            using var bitmap = new System.Drawing.Bitmap(textWidth, textHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            using var bitmap = new SKBitmap(new SKImageInfo(textWidth, textHeight, SKColorType.Rgba8888, SKAlphaType.Premul));
+            using (var canvas = new SKCanvas(bitmap))
             {
-                graphics.Clear(System.Drawing.Color.Transparent);
-                graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                using (var brush = new System.Drawing.SolidBrush(color))
+                canvas.Clear(SKColors.Transparent);
+                using (var brush = new SKPaint { Color = color, IsAntialias = true })
                 {
-                    graphics.DrawString(text, font, brush, 0, 0);
+                    canvas.DrawText(text, 0, -font.Metrics.Ascent, font, brush);
                 }
             }
 
@@ -1604,8 +1568,11 @@ public class UAVGameScene : IDisposable
     /// </summary>
     private void HandleInput()
     {
-        MouseState mouseState = Mouse.GetState();
-        KeyboardState keyboardState = Keyboard.GetState();
+        // Input comes only from the host's XAML events (HandlePointerPressed,
+        // HandleVirtualKeyDown). Polling Mouse/Keyboard would read the host's hidden MonoGame
+        // window, so the polled states stay empty and never fire.
+        MouseState mouseState = default;
+        KeyboardState keyboardState = default;
         
         bool escapePressed = keyboardState.IsKeyDown(Keys.Escape) && !previousKeyboardState.IsKeyDown(Keys.Escape);
         bool deletePressed = keyboardState.IsKeyDown(Keys.Delete) && !previousKeyboardState.IsKeyDown(Keys.Delete);
@@ -1896,48 +1863,43 @@ public class UAVGameScene : IDisposable
             string[] lines = box.Text.Split('\n');
             
             // Font size 32px
-            using var font = new System.Drawing.Font("Arial", 32f, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel);
+            using var font = CreateFont("Arial", 32f, SKFontStyle.Bold);
             
             // Calculate total size with proper alignment
             float maxWidth = 0;
             float totalHeight = 0;
             
-            using (var measureBitmap = new System.Drawing.Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
-            using (var graphics = System.Drawing.Graphics.FromImage(measureBitmap))
+            foreach (string line in lines)
             {
-                graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                
-                foreach (string line in lines)
-                {
-                    var size = graphics.MeasureString(line, font);
-                    maxWidth = Math.Max(maxWidth, size.Width);
-                    totalHeight += size.Height;
-                }
+                maxWidth = Math.Max(maxWidth, font.MeasureText(line));
+                totalHeight += font.Spacing;
             }
             
             int textWidth = (int)Math.Ceiling(maxWidth);
             int textHeight = (int)Math.Ceiling(totalHeight);
             
-            using var bitmap = new System.Drawing.Bitmap(textWidth, textHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            using var bitmap = new SKBitmap(new SKImageInfo(textWidth, textHeight, SKColorType.Rgba8888, SKAlphaType.Premul));
+            using (var canvas = new SKCanvas(bitmap))
             {
-                graphics.Clear(System.Drawing.Color.Transparent);
-                graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+                canvas.Clear(SKColors.Transparent);
                 
-                using (var brush = new System.Drawing.SolidBrush(
-                    System.Drawing.Color.FromArgb(0xFF, box.TextColor.R, box.TextColor.G, box.TextColor.B)))
+                using (var brush = new SKPaint
+                {
+                    Color = new SKColor(box.TextColor.R, box.TextColor.G, box.TextColor.B, 0xFF),
+                    IsAntialias = true
+                })
                 {
                     // Draw centered text
                     float yOffset = 0;
                     foreach (string line in lines)
                     {
-                        var size = graphics.MeasureString(line, font);
+                        float lineWidth = font.MeasureText(line);
                         
                         // Center the line
-                        float xOffset = (maxWidth - size.Width) / 2;
+                        float xOffset = (maxWidth - lineWidth) / 2;
                         
-                        graphics.DrawString(line, font, brush, xOffset, yOffset);
-                        yOffset += size.Height;
+                        canvas.DrawText(line, xOffset, yOffset - font.Metrics.Ascent, font, brush);
+                        yOffset += font.Spacing;
                     }
                 }
             }
@@ -2436,7 +2398,7 @@ public class UAVGameScene : IDisposable
             boxRect.Y + boxPadding);
             
         // Apply opacity to the text color
-        Color textColor = new Color(255, 255, 255, (byte)(255 * box.Opacity));
+        Color textColor = new Color(255, 255, 255, (int)(255 * box.Opacity));
         spriteBatch.Draw(box.TextTexture, textPos, textColor);
     }
 

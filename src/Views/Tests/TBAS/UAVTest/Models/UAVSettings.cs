@@ -375,6 +375,9 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Models
         
         private void SaveSettings()
         {
+            // Full mode's fixed values live in memory only, so the stored practice values stay.
+            if (SuppressSave) return;
+
             try
             {
                 // The store is opened again on every save rather than cached. So a store that was
@@ -1375,6 +1378,45 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Models
             set => TotalTestQuestions = value;
         }
         
+        /// <summary>
+        /// True while the full-mode values are applied. Setters then change values in memory
+        /// without saving them.
+        /// </summary>
+        public bool SuppressSave { get; set; }
+
+        /// <summary>
+        /// Puts back the saved practice values, starting from the defaults so a key that was never
+        /// saved does not keep a full-mode value.
+        /// </summary>
+        public void ReloadPracticeSettings()
+        {
+            _difficultyIsHard = false;
+            _isRapidFireMode = true;
+            _isDesiredAudioCalloutOn = true;
+            _isShowCorrectAnswerIfIncorrect = true;
+            _totalTestQuestions = 20;
+            LoadSettings();
+            OnPropertyChanged(nameof(DifficultyIsHard));
+            OnPropertyChanged(nameof(IsRapidFireMode));
+            OnPropertyChanged(nameof(IsDesiredAudioCalloutOn));
+            OnPropertyChanged(nameof(IsShowCorrectAnswerIfIncorrect));
+            OnPropertyChanged(nameof(TotalTestQuestions));
+        }
+
+        /// <summary>
+        /// Applies the locked full-mode values (48 targets, hard, rapid fire, callouts, no
+        /// show-correct) without saving them over the practice values.
+        /// </summary>
+        public void ApplyFullModeValues()
+        {
+            SuppressSave = true;
+            DifficultyIsHard = true;
+            IsRapidFireMode = true;
+            IsDesiredAudioCalloutOn = true;
+            IsShowCorrectAnswerIfIncorrect = false;
+            TotalTestQuestions = 48;
+        }
+
         // Debug mode settings
         private bool _enableDebugMode = false;
         /// <summary>

@@ -269,7 +269,7 @@ public static class AssetLoader
                 float opacity = 1.0f - ((float)frameNum / 7.0f); // Fade from 1.0 to 0.0
                 // Alpha falls linearly over 8 frames: frame 0 is 255, frame 7 is 0, frame 3 is
                 // about 146.
-                Color fireColor = new Color(255, 100, 0, (byte)(255 * opacity)); // Orange fire
+                Color fireColor = new Color(255, 100, 0, (int)(255 * opacity)); // Orange fire
                 var frameTexture = CreateSolidColorTexture(fireColor, 128, 128);
                 // CreateSolidColorTexture returns null only without a device, and LoadTexture
                 // would already have failed then, so the fallback frames are assumed non-null.

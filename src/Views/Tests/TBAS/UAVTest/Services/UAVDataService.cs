@@ -4,6 +4,10 @@ using AFOQTTBASPrep.Models;
 using AFOQTTBASPrep.Services;
 using AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Models;
 
+// The test project reaches the test hooks below (the database-path constructor and the
+// injectable save of UAVRunSaver).
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AFOQTTBASPrep.Tests")]
+
 namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Services;
 
 /// <summary>

@@ -128,9 +128,9 @@ namespace AFOQTTBASPrep.Views
                 //Parses the markup into a temporary RichTextBlock
                 RichTextBlock parsed = MarkupParser.ParseToRichTextBlock(
                                             markupText,
-                                            fontSize: 20,
-                                            fontFamilyName: "Times New Roman",
-                                            fontWeight: 1);
+                                            baseFontSize: 20,
+                                            fontFamily: "Times New Roman",
+                                            textScaleFactor: 1);
 
                 while (parsed.Blocks.Count > 0) //Extracts all blocks from RTB
                 {
