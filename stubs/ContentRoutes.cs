@@ -2,8 +2,9 @@
 // windowsGetContentOrdering, windowsGetContentQuestions, windowsGetContentProfiles and their V2 names,
 // which answer the same shapes). It serves the stub's own small sample set in data/content/:
 // version.json, lessons.json, questions/<subject>.json, profiles.json. Orderings and statistics are
-// worked out from those files. Env STUB_CONTENT_VERSION overrides the versionId; STUB_CONTENT_FAIL=1
-// makes every content function answer 503 (to show the program's error view).
+// worked out from those files; each call served is logged in contentRequests.json. Env
+// STUB_CONTENT_VERSION overrides the versionId; STUB_CONTENT_FAIL=1 makes every content function
+// answer 503 (to show the program's error view).
 using System.Text.Json.Nodes;
 
 namespace AFOQTTBASPrep.Stubs;
@@ -17,8 +18,13 @@ public sealed class ContentRoutes
     };
 
     private readonly string _folder;
+    private readonly StubStore _store;
 
-    public ContentRoutes(string folder) => _folder = folder;
+    public ContentRoutes(string folder, StubStore store)
+    {
+        _folder = folder;
+        _store = store;
+    }
 
     public bool Handles(string name) => Names.Contains(name.EndsWith("V2") ? name[..^2] : name);
 
@@ -31,6 +37,16 @@ public sealed class ContentRoutes
 
         var versionId = VersionId();
         var function = name.EndsWith("V2") ? name[..^2] : name;
+        _store.Update("contentRequests", log =>
+        {
+            StubStore.List(log, "served").Add(new JsonObject
+            {
+                ["function"] = name,
+                ["request"] = body.DeepClone(),
+                ["at"] = DateTimeOffset.UtcNow.ToString("O")
+            });
+            return 0;
+        });
         if (function != "windowsGetContentVersion" && SignInRoutes.Str(body, "versionId") != versionId)
         {
             return FunctionRoutes.Fail(404, "Unknown content version", "not_found");

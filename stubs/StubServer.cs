@@ -24,7 +24,7 @@ public static class StubServer
             Results.Text(File.ReadAllText(Path.Combine(DataFolder, "app-version.json")), "application/json"));
         SignInRoutes.Map(app, store);
         FullRunRoutes.Map(app, store);
-        FunctionRoutes.Map(app, store, new ContentRoutes(Path.Combine(DataFolder, "content")));
+        FunctionRoutes.Map(app, store, new ContentRoutes(Path.Combine(DataFolder, "content"), store));
         return app;
     }
 

@@ -139,7 +139,7 @@ namespace AFOQTTBASPrep.Services
         {
             var richTextBlock = new RichTextBlock
             {
-                FontFamily = new FontFamily(fontFamily),
+                FontFamily = CreateInstalledFontFamily(fontFamily),
                 FontSize = baseFontSize * textScaleFactor,
                 TextWrapping = TextWrapping.Wrap,
                 IsTextSelectionEnabled = true,
@@ -165,6 +165,7 @@ namespace AFOQTTBASPrep.Services
             {
                 richTextBlock.Blocks.Add(paragraph);
             }
+            ApplyUniformParagraphAlignment(richTextBlock, paragraphs);
 
             // Apply image width scaling after all content is added
             if (availableWidth is > 0)
@@ -195,7 +196,7 @@ namespace AFOQTTBASPrep.Services
                 return;
             }
 
-            target.FontFamily = new FontFamily(fontFamily);
+            target.FontFamily = CreateInstalledFontFamily(fontFamily);
             target.FontSize = baseFontSize * textScaleFactor;
             target.RequestedTheme = Microsoft.UI.Xaml.ElementTheme.Light;
 
@@ -213,6 +214,7 @@ namespace AFOQTTBASPrep.Services
                 {
                     target.Blocks.Add(paragraph);
                 }
+                ApplyUniformParagraphAlignment(target, paragraphs);
                 if (availableImageWidth is > 0)
                 {
                     AdjustInlineContentToFitAvailableWidth(target, availableImageWidth.Value);
@@ -224,6 +226,50 @@ namespace AFOQTTBASPrep.Services
                 // render.
                 _availableImageWidthOverride = null;
             }
+        }
+
+        /// <summary>
+        /// Uno's RichTextBlock lays text out by its own TextAlignment and ignores the paragraph's
+        /// (inline elements still follow the paragraph's), so when every paragraph has the same
+        /// alignment the block takes it too. Mixed content is laid out left, and paragraphs with
+        /// text are set left as well so their inline elements stay beside their text.
+        /// </summary>
+        private static void ApplyUniformParagraphAlignment(RichTextBlock target, List<Paragraph> paragraphs)
+        {
+            if (paragraphs.Count > 0 && paragraphs.All(paragraph => paragraph.TextAlignment == paragraphs[0].TextAlignment))
+            {
+                target.TextAlignment = paragraphs[0].TextAlignment;
+                return;
+            }
+
+            target.TextAlignment = Microsoft.UI.Xaml.TextAlignment.Left;
+            foreach (var paragraph in paragraphs.Where(paragraph => paragraph.Inlines.OfType<Run>().Any()))
+            {
+                paragraph.TextAlignment = Microsoft.UI.Xaml.TextAlignment.Left;
+            }
+        }
+
+        // Stand-ins for Windows fonts that are not installed (for example on Linux), in order of
+        // preference; Uno draws a missing family with a fallback face that has no bold or italic.
+        private static readonly Dictionary<string, string[]> FontSubstitutes = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Times New Roman"] = ["Liberation Serif", "Nimbus Roman", "Tinos", "DejaVu Serif"],
+        };
+
+        private static readonly ConcurrentDictionary<string, string> _installedFontFamilies = new(StringComparer.OrdinalIgnoreCase);
+
+        private static FontFamily CreateInstalledFontFamily(string fontFamily)
+        {
+            return new FontFamily(_installedFontFamilies.GetOrAdd(fontFamily, name =>
+            {
+                if (!FontSubstitutes.TryGetValue(name, out var substitutes))
+                {
+                    return name;
+                }
+
+                var installed = new HashSet<string>(SkiaSharp.SKFontManager.Default.FontFamilies, StringComparer.OrdinalIgnoreCase);
+                return installed.Contains(name) ? name : substitutes.FirstOrDefault(installed.Contains) ?? name;
+            }));
         }
 
         public static void RescaleRichTextBlockInPlace(RichTextBlock target, double scaleFactor, double baseFontSize = DefaultBaseFontSize)

@@ -32,11 +32,11 @@ public static class TbasFullModeQaOverrides
         return $"{total / 60:00}:{total % 60:00}";
     }
 
-    /// <summary>The caption over the full-mode timer: the section chain and each section's length.</summary>
+    /// <summary>The caption over the full-mode timer: the number of sections and each one's length.</summary>
     public static string FormatRcsFullChainCaption(bool compositeRun)
     {
         int seconds = SectionSeconds(compositeRun);
-        return $"HTT → ATT → COMBO, {seconds / 60:00}:{seconds % 60:00} each";
+        return $"3 sections × {seconds / 60:00}:{seconds % 60:00}";
     }
 
     private static int SectionSeconds(bool compositeRun) =>

@@ -132,7 +132,7 @@ public sealed class UserSettingsService
         public string RCSTrainingMode { get; set; } = "ATT";
         public string RCSControllerType { get; set; } = "Keyboard";
         public string RCSSessionMode { get; set; } = "practice";
-        public int ICQuestionCount { get; set; } = 10;
+        public int ICQuestionCount { get; set; } = 20;
         public bool UAVDatabaseMovedV1 { get; set; }
     }
 }

@@ -122,9 +122,9 @@ namespace AFOQTTBASPrep.Views
         /// </summary>
         private void UpdateGridLayout(Windows.Foundation.Size containerSize)
         {
-            // Before the items panel is realized there is no WrapPanel to size, so early calls
+            // Before the items panel is realized there is no WrapGridPanel to size, so early calls
             // are no-ops.
-            if (TestOptionsContainer.ItemsPanelRoot is not WrapPanel itemsGrid)
+            if (WrapGridPanel.FindIn(TestOptionsContainer) is not { } itemsGrid)
                 return;
 
             // Calculate available width - use ActualWidth if available, otherwise use provided size
@@ -149,26 +149,28 @@ namespace AFOQTTBASPrep.Views
             // with padding.
             if (usableWidth >= twoColumnWidth)
             {
-                // Use 2 columns layout (two item widths fill the usable width)
+                // Use 2 columns layout
+                itemsGrid.MaximumRowsOrColumns = 2;
                 
                 // Calculate optimal item width for 2 columns
                 var calculatedItemWidth = (usableWidth - columnSpacing) / 2;
                 // Example: width 800 gives usable 760, so each item is (760 - 16) / 2 = 372 wide.
-                itemsGrid.ItemWidth = (float)Math.Max(minimumItemWidth, calculatedItemWidth);
+                itemsGrid.ItemWidth = Math.Max(minimumItemWidth, calculatedItemWidth);
             }
             else
             {
                 // Use 1 column layout for smaller screens
+                itemsGrid.MaximumRowsOrColumns = 1;
                 
                 // Use full available width for single column
                 var singleColumnWidth = usableWidth - columnSpacing; // Account for some padding
                 // One column is capped at 600 and floored at 200; example: width 300 gives usable
                 // 260, 260 - 16 = 244 wide.
-                itemsGrid.ItemWidth = (float)Math.Max(minimumItemWidth, Math.Min(singleColumnWidth, 600));
+                itemsGrid.ItemWidth = Math.Max(minimumItemWidth, Math.Min(singleColumnWidth, 600));
             }
 
             // Ensure proper aspect ratio - height is auto-calculated by the items
-            itemsGrid.ItemHeight = null; // Let WrapPanel calculate height automatically
+            itemsGrid.ItemHeight = double.NaN; // Let WrapGridPanel calculate height automatically
             
             // Force layout refresh
             itemsGrid.InvalidateMeasure();

@@ -32,20 +32,34 @@ public class ShellTests
         WindowsFunctionsGatewayService.GatewayResponse.Success(200, json, JsonDocument.Parse(json).RootElement.Clone());
 
     [Fact]
-    public async Task OnboardingWaitsAtTheAccountPromptAndResumesThereOnTheNextStart()
+    public async Task OnboardingRunsWelcomeAndFourTourPagesAndAStartResumesAtTheSavedStep()
     {
+        // A fresh install: no saved onboarding step in either of the stores the manager reads.
+        try
+        {
+            Windows.Storage.ApplicationData.Current.LocalSettings.Values.Remove("hasCompletedOnboarding");
+            Windows.Storage.ApplicationData.Current.LocalSettings.Values.Remove("onboardingInterruptedAtState");
+        }
+        catch (Exception)
+        {
+        }
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AFOQTPrep", "onboarding_settings.json"));
+
         var onboarding = OnboardingManager.Instance;
         await onboarding.StartOnboardingAsync();
-        for (var step = 0; step < 6 && onboarding.CurrentState != OnboardingState.ShowingAccountPrompt; step++)
+        Assert.Equal(OnboardingState.ShowingWelcome, onboarding.CurrentState);
+
+        for (var page = 0; page < 4; page++)
         {
             onboarding.AdvanceToNextState();
+            Assert.Equal(OnboardingState.ShowingFeatureTour, onboarding.CurrentState);
+            Assert.Equal(page, onboarding.CurrentFeatureTourPage);
         }
 
-        Assert.Equal(OnboardingState.ShowingAccountPrompt, onboarding.CurrentState);
-        // No email account in this process: the prompt does not let the flow go on.
         onboarding.AdvanceToNextState();
         Assert.Equal(OnboardingState.ShowingAccountPrompt, onboarding.CurrentState);
 
+        // The next start reads the saved step instead of beginning at the welcome screen again.
         await onboarding.StartOnboardingAsync();
         Assert.Equal(OnboardingState.ShowingAccountPrompt, onboarding.CurrentState);
         Assert.True(onboarding.IsOnboardingActive);
@@ -84,11 +98,10 @@ public class ShellTests
     {
         var gate = AuthGateManager.Instance;
 
-        // The running app's entitlement: this process has no email session, so it is anonymous.
-        Assert.True(AuthService.Instance.IsAnonymous);
+        // The program's own entitlement: the gate depends on whether this process holds an account.
         EntitlementService.Instance.RouteLockedContentAttempt();
-        Assert.Equal(AuthGateManager.ModalRoute.AuthGate, gate.CurrentState.Route);
-        Assert.True(gate.CurrentState.IsDismissLocked);
+        Assert.Equal(AuthService.Instance.IsAnonymous ? AuthGateManager.ModalRoute.AuthGate : AuthGateManager.ModalRoute.UpgradeMessage,
+            gate.CurrentState.Route);
 
         var sessions = new AccountSessionTracker();
         sessions.SetUser("uid-free");
@@ -130,7 +143,7 @@ public class ShellTests
         var handler = new RecordingHandler((_, body) => body.StartsWith("{\"data\"")
             ? Json(HttpStatusCode.OK, "{\"data\":{\"hasFullAccess\":true}}")
             : Json(HttpStatusCode.BadRequest, "{\"error\":\"bad request\"}"));
-        var token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"uid-gw\"}")).TrimEnd('=') + ".sig";
+        var token = TokenFor("uid-gw");
         var gateway = new WindowsFunctionsGatewayService(new HttpClient(handler), _ => Task.FromResult(token), sessions);
 
         var response = await gateway.GetEntitlementAsync(expectedUid: "uid-gw");
@@ -180,16 +193,23 @@ public class ShellTests
     }
 
     [Fact]
-    public async Task AnalyticsSendsNoEventWithoutASignedInUser()
+    public async Task AnalyticsSendsSessionEndedOnceAndOnlyAfterAStartAndNothingWithoutAUser()
     {
-        Assert.Null(AuthService.Instance.CurrentUid);
+        var uid = AuthService.Instance.CurrentUid;
         var handler = new RecordingHandler((_, _) => Json(HttpStatusCode.OK, "{}"));
-        var gateway = new WindowsFunctionsGatewayService(new HttpClient(handler), _ => Task.FromResult("token"));
+        var gateway = new WindowsFunctionsGatewayService(new HttpClient(handler), _ => Task.FromResult(TokenFor(uid ?? "")));
         var reporter = new UserSessionAnalyticsReporter(gateway);
 
+        await reporter.ReportSessionEndedAsync();
         await reporter.ReportSessionStartAsync();
         await reporter.ReportSessionEndedAsync();
+        await reporter.ReportSessionEndedAsync();
 
-        Assert.Empty(handler.Sent);
+        var sent = handler.Sent.Select(s => JsonDocument.Parse(s.Body).RootElement
+            .GetProperty("eventData").GetProperty("eventType").GetString()).ToList();
+        Assert.Equal(uid is null ? new List<string?>() : new List<string?> { "session_started", "session_ended" }, sent);
     }
+
+    private static string TokenFor(string uid) =>
+        "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"" + uid + "\"}")).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
 }

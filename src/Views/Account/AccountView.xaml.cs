@@ -420,7 +420,7 @@ namespace AFOQTTBASPrep.Views.Account
             try
             {
                 _isEmailVerificationPollingInFlight = true;
-                // force: false lets the service decide whether a new server check is due. The UI
+                // forceTokenRefresh: false lets the service decide whether a new server check is due. The UI
                 // refresh after it passes false to avoid a second request.
                 _ = await _authService.RefreshEmailVerificationStatusAsync(
                     forceTokenRefresh: false,

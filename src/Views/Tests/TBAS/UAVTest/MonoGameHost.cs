@@ -153,10 +153,12 @@ public class MonoGameHost : Grid
                 renderHeight = (int)(e.NewSize.Width / targetAspect);
             }
 
-            // Each axis is clamped on its own, so the 16:10 ratio can be lost at the limits. A
-            // 500x200 host gives 800x500, and a 4000x1000 host gives 1600x1000.
-            renderWidth = Math.Max(800, Math.Min(3200, renderWidth));
-            renderHeight = Math.Max(500, Math.Min(2000, renderHeight));
+            // Each axis is clamped on its own, so the 16:10 ratio can be lost at the limits. The
+            // scene draws its fixed 1600x1000 frame unscaled, so the target is never smaller than
+            // that frame and the image scales it down to the host: a 1024x640 host gives
+            // 1600x1000, and a 4000x1000 host gives 1600x1000.
+            renderWidth = Math.Max(1600, Math.Min(3200, renderWidth));
+            renderHeight = Math.Max(1000, Math.Min(2000, renderHeight));
 
             // Before InitializeGraphicsAsync runs, only the stored size changes, and
             // initialization reads it to create the device and target.
