@@ -71,6 +71,7 @@ public sealed partial class WrapGridPanel : Panel
 
     private Size cellSize;
     private int columns = 1;
+    private bool watchingViewer;
 
     private static void OnLayoutPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
@@ -79,6 +80,23 @@ public sealed partial class WrapGridPanel : Panel
 
     protected override Size MeasureOverride(Size availableSize)
     {
+        // Like ItemsWrapGrid, wrap at the enclosing ScrollViewer's viewport when the width given is
+        // unbounded (a ScrollViewer whose horizontal bar is not Disabled measures with infinity).
+        if (double.IsInfinity(availableSize.Width) && FindScrollViewer(this) is { } viewer)
+        {
+            if (!watchingViewer)
+            {
+                // The viewport is known only after the viewer's first layout.
+                viewer.SizeChanged += (_, _) => InvalidateMeasure();
+                watchingViewer = true;
+            }
+
+            if (viewer.ViewportWidth > 0)
+            {
+                availableSize = new Size(viewer.ViewportWidth, availableSize.Height);
+            }
+        }
+
         var childConstraint = new Size(
             double.IsNaN(ItemWidth) ? availableSize.Width : ItemWidth,
             double.IsNaN(ItemHeight) ? double.PositiveInfinity : ItemHeight);
@@ -104,7 +122,16 @@ public sealed partial class WrapGridPanel : Panel
         }
 
         var rows = (Children.Count + columns - 1) / columns;
-        return new Size(cellSize.Width * Math.Min(columns, Math.Max(1, Children.Count)), cellSize.Height * rows);
+        var width = double.IsInfinity(availableSize.Width)
+            ? cellSize.Width * Math.Min(columns, Math.Max(1, Children.Count))
+            : availableSize.Width;
+        return new Size(width, cellSize.Height * rows);
+    }
+
+    private static ScrollViewer? FindScrollViewer(DependencyObject element)
+    {
+        var parent = VisualTreeHelper.GetParent(element);
+        return parent as ScrollViewer ?? (parent is null ? null : FindScrollViewer(parent));
     }
 
     protected override Size ArrangeOverride(Size finalSize)

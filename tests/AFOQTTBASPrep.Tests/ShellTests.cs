@@ -43,7 +43,8 @@ public class ShellTests
         catch (Exception)
         {
         }
-        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AFOQTPrep", "onboarding_settings.json"));
+        var savedSteps = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AFOQTPrep", "onboarding_settings.json");
+        if (File.Exists(savedSteps)) File.Delete(savedSteps);
 
         var onboarding = OnboardingManager.Instance;
         await onboarding.StartOnboardingAsync();
