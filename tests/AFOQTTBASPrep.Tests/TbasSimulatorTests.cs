@@ -223,6 +223,14 @@ public class TbasSimulatorTests
     }
 
     [Fact]
+    public void FullRunOnARemoteProfileRecordsItsSource()
+    {
+        var remote = new MTSEffectiveProfile(MTSProfile.BuiltIn, "rev-1", 1, MTSProfileSource.RemoteThisSession);
+        var data = MTSFullModeData.Build(remote.FullLadder, remote, Array.Empty<MTSSessionResult>(), Array.Empty<int>());
+        Assert.Equal(("rev-1", "cloud"), (data.SettingsRevision, data.SettingsSource));
+    }
+
+    [Fact]
     public void FullRunIsDiscardedWhenAnotherAccountSignsIn()
     {
         var orchestrator = new MTSFullModeOrchestrator();

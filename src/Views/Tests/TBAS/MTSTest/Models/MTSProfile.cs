@@ -9,8 +9,9 @@ public enum MTSProfileSource
     Bundled,
     RemoteThisSession,
     RemoteSnapshot,
-    Cloud,
-    Cache,
+    // The saved rows and run snapshots name a remote profile "cloud" (fetched this session) or "cache".
+    Cloud = RemoteThisSession,
+    Cache = RemoteSnapshot,
     Test,
 }
 

@@ -184,7 +184,8 @@ public class UAVGameScene : IDisposable
         targetBuildings = new List<TargetBuilding>();
         buildingPositions = new List<Vector2>();
         trees = new List<TreeSprite>();
-        testSessionId = Guid.NewGuid();
+        // Inside a Full TBAS run the session id is the leg's reserved attempt id, as in the MTS and RCS legs.
+        testSessionId = AFOQTTBASPrep.Services.FullTbasRunContext.AttemptOr(AFOQTTBASPrep.Services.FullTbasLeg.Uav, Guid.NewGuid());
         
         // Initialize feedback boxes
         correctFeedbackBox = new FeedbackBox();
@@ -1681,7 +1682,8 @@ public class UAVGameScene : IDisposable
             CorrectIndex = correctTargetIndex,
             IsCorrect = wasCorrect,
             ReactionTime = reactionTime,
-            Timestamp = DateTime.UtcNow
+            Timestamp = DateTime.UtcNow,
+            DifficultyIsHard = UAVSettings.Instance.DifficultyIsHard
         };
         
         // Store data
