@@ -259,7 +259,11 @@ public static class FunctionRoutes
         {
             if (profile["pointer"] is JsonObject pointer && profile["revision"] is JsonObject revision)
             {
-                return Ok(new JsonObject { ["status"] = "ok", ["pointer"] = pointer.DeepClone(), ["revision"] = revision.DeepClone() });
+                // A profile without expiresAt (data/mtsProfile.sample.json) is served as expiring in 30 days.
+                var served = revision.DeepClone();
+                if (served["profile"] is JsonObject body && body["expiresAt"] is null)
+                    body["expiresAt"] = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds();
+                return Ok(new JsonObject { ["status"] = "ok", ["pointer"] = pointer.DeepClone(), ["revision"] = served });
             }
             return Ok(new JsonObject { ["status"] = "ok", ["unusable"] = "no_active_profile" });
         });
