@@ -27,9 +27,7 @@ public class StubBackendTests
     public async Task AccountIsCreatedSignedInAndServedThroughTheStub()
     {
         var store = Path.Combine(Path.GetTempPath(), "stub-store-" + Guid.NewGuid().ToString("N"));
-        await using var app = StubServer.Build(StubUrl, store);
-        await app.StartAsync();
-        FirebaseInitializer.Initialize();
+        await using var app = await TestStub.StartAsync(store);
         var auth = new AuthService(new AccountSessionTracker(), AuthService.CreateAuthHttpClient(),
             new Dictionary<string, string>(), new SessionWorkScheduler());
         var email = $"cadet-{Guid.NewGuid():N}@example.com";
