@@ -77,7 +77,7 @@ public sealed partial class MTSMenuView : UserControl
 
     // Overlay elements for Help and Report functionality
     private MTSHelpView? helpView;
-    private MTSReportView? reportView;
+    private BCReportView? reportView;
     private readonly Grid overlayContainer;
 
     public event EventHandler? NavigateBackRequested;
@@ -751,11 +751,13 @@ public sealed partial class MTSMenuView : UserControl
         if (this.overlayContainer.Visibility == Visibility.Visible)
             return;
 
-        // Create new MTSReportView instance
-        this.reportView = new MTSReportView
+        // The simulators' shared report view, sending as MTS
+        this.reportView = new BCReportView
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            VerticalAlignment = VerticalAlignment.Stretch
+            VerticalAlignment = VerticalAlignment.Stretch,
+            PromptText = "Found an issue or have a suggestion for the Multi-Tasking Simulator? Let us know here. We value your feedback and will work to address it promptly. Thank you for helping us improve. Your feedback matters.",
+            ReportSimulatorType = FeedbackManager.SimulatorType.MTS
         };
 
         // Subscribe to BackRequested event to close overlay
