@@ -14,7 +14,11 @@ namespace AFOQTTBASPrep
 
             var host = UnoPlatformHostBuilder.Create()
                 .App(() => new App())
-                .UseX11()
+                // Uno's OpenGL presenter blits each frame to the window with the scissor test that
+                // Skia's last clipped draw left on, so only that element reaches the screen (the
+                // lesson review stopped drawing at larger text sizes); the software backend presents
+                // whole frames.
+                .UseX11(x11 => x11.ForceRenderingBackend(X11RenderingBackend.Software))
                 .Build();
             host.Run();
         }
