@@ -13,6 +13,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Services
         private const uint InitEventsJoystickAndGamepad = 0x6200u;
 
         private static bool _initialized;
+        private static bool _ownsSdl;
 
         static SDL3Wrapper()
         {
@@ -61,6 +62,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Services
                 // Event delivery is enabled so PollEvent sees joystick events.
                 SDL3Native.SDL_SetJoystickEventsEnabled(true);
                 _initialized = true;
+                _ownsSdl = true;
                 return true;
             }
             catch (Exception)
@@ -77,8 +79,12 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Services
             }
 
             // Shuts down all of SDL, not only the joystick subsystems, and only when this wrapper
-            // set the flag.
-            SDL3Native.SDL_Quit();
+            // started SDL itself.
+            if (_ownsSdl)
+            {
+                SDL3Native.SDL_Quit();
+                _ownsSdl = false;
+            }
             _initialized = false;
         }
 
