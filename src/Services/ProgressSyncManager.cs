@@ -849,7 +849,7 @@ namespace AFOQTTBASPrep.Services
         }
 
         // After the /snapshot pull, ask TBASRun for anything the run index
-        // does not list (TBASRun/PROGRESS_SYNC_BRIEF.md §4.4 step 5). The
+        // does not list. The
         // miss flag is session-scoped and stamped with the session's own
         // uid on every write, so a sign-out/sign-in between the gateway
         // read and here simply fails ownership.
@@ -1166,8 +1166,7 @@ namespace AFOQTTBASPrep.Services
             // Cleanup lives in MergeRemoteAcademicAsync (DivertRunLedger):
             // a copy deleted here without an actional verdict would be
             // dropped from the ledger and lost from the device. This build
-            // step is now read-only and upload-side only (FullAfoqtRun
-            // brief §2.4).
+            // step is now read-only and upload-side only.
             var uploadRows = AcademicUploadRows(tests, snapshot);
             foreach (var test in uploadRows)
             {
@@ -1179,7 +1178,7 @@ namespace AFOQTTBASPrep.Services
         }
 
         // Upload rows = local rows minus run-owned rows. Two ways a row can
-        // be run-owned: the local row carries a FullAfoqtRunId (post-PR
+        // be run-owned: the local row carries a FullAfoqtRunId (newer
         // tests), or it legacy-matches a cloud run row - the case the device
         // divert can never fix because the stale LOCAL copy is exactly what
         // re-ships the run. Every cloud run row counts, failed runs
@@ -1261,11 +1260,11 @@ namespace AFOQTTBASPrep.Services
         private async Task<List<Dictionary<string, object?>>?> BuildMtsUploadAsync(
             JsonElement snapshot)
         {
-            // While a PR2 full attempt is in flight (autosave seat
+            // While a full attempt is in flight (autosave seat
             // authority), its cloud row is the server's business and this
             // category is deferred, not drained: nothing may ship device
-            // stamp state out from under a live attempt. The PR3-era shake
-            // test is RETIRED (FullAfoqtRunDeviceCleanupBrief §6.3 test 6):
+            // stamp state out from under a live attempt. The earlier shake
+            // test is RETIRED:
             // a run-owned cloud/legacy MTS row must NOT defer uploads, or a
             // failed run's shared copies pin the pre-fix local stamps and
             // the cross-device stamp divergence never converges.
@@ -1298,11 +1297,11 @@ namespace AFOQTTBASPrep.Services
             // so a locally known session is not sent again.
             foreach (var result in local)
             {
-                // Device PR3, second boundary layer: the import seam's outer
-                // guard (TBASRun/DEVICE_PR3_BRIEF.md §2.2) is the primary
+                // Second boundary layer: the import seam's outer
+                // guard is the primary
                 // answer to the in-flight race; this skips a run-leg session
                 // that already rides the gateway so two legs of one sitting
-                // are never both drained if a pre-PR3 reader ever wrote one.
+                // are never both drained if an older reader ever wrote one.
                 if (cloudSessions.Contains(result.TestUuid) ||
                     TbasRunLeakGuard.IsRunLeg(result.TestUuid))
                 {
@@ -1312,11 +1311,11 @@ namespace AFOQTTBASPrep.Services
                 var unified = ToUnifiedMts(
                     result,
                     windowsMetadata(result.DateTaken)).ToFirestoreDictionary();
-                // Device PR3 first debt: MTS is the one category whose upload
+                // MTS is the one category whose upload
                 // rebuilds a fixed 9-key document, so the provenance the
                 // converter stamped (cloudSyncMetadata) was dropped on every
                 // outbound drain. Re-emit the local blob byte-preserving so a
-                // run leg ships as sync_imported/import_repair and DTD Rule 5
+                // run leg ships as sync_imported/import_repair and the provenance rule
                 // has an enforceable backstop (single definition of "ours" on
                 // the forward path). Values round-trip through JSON element
                 // form only - the value types stay uninterpreted.
@@ -1371,7 +1370,7 @@ namespace AFOQTTBASPrep.Services
             return ids;
         }
 
-        // Device PR3.5 debt repair: full keyed fidelity for the upload
+        // Full keyed fidelity for the upload
         // blob (a feedback envelope throws away unknown keys, and may-touch
         // won't write through a typed dictionary - Models/SyncMetadata.cs).
         private static object? ToPlainValue(JsonElement value)
@@ -1487,7 +1486,7 @@ namespace AFOQTTBASPrep.Services
             var results = await local.LoadResultsAsync().ConfigureAwait(false);
             foreach (var result in results)
             {
-                // Device PR3, second boundary layer — see BuildMtsUploadAsync:
+                // Second boundary layer — see BuildMtsUploadAsync:
                 // never ship a run-leg session that already rides the gateway.
                 if (TbasRunLeakGuard.IsRunLeg(result.TestUuid))
                 {
@@ -1538,7 +1537,7 @@ namespace AFOQTTBASPrep.Services
                     continue;
                 }
 
-                // Device PR3, second boundary layer — see BuildMtsUploadAsync:
+                // Second boundary layer — see BuildMtsUploadAsync:
                 // never ship a run-leg session that already rides the gateway.
                 if (TbasRunLeakGuard.IsRunLeg(sessionGuid))
                 {
@@ -1653,7 +1652,7 @@ namespace AFOQTTBASPrep.Services
 
             // Single-subject realm only: a third caller storing full-AFOQT
             // flags onto one legacy realm row would recreate the old bundle
-            // bug (FullAfoqtRunDeviceCleanupBrief §10). The full-AFOQT branch
+            // bug. The full-AFOQT branch
             // is a dead device seam — no current caller produces imported
             // full-AFOQT rows — and its payload also has no id. If resurrected,
             // it rides the lossless FullRun path (FullRun/RunBundleDocument.cs)
@@ -1875,7 +1874,7 @@ namespace AFOQTTBASPrep.Services
 
                     ApplyLocalCompletedTestFlags(test, subject);
 
-                    // The canonical divert locator (PR2.1): routes run-owned and
+                    // The canonical divert locator: routes run-owned and
                     // recoverable rows into the ledger - including rows the
                     // parser shelved as malformed with a recoverable result -
                     // and ONLY accepts a replay-only ledger entry for the
@@ -1923,7 +1922,7 @@ namespace AFOQTTBASPrep.Services
         // Best-effort delete of one legacy answer-replay copy of a cloud
         // run row, main copy only. Direct SQLite + ownership-proof rules in
         // FullAfoqtRun/StaleLocalRunRowCleanup.cs Step 2, including the
-        // finding-1 guard: a run whose final file cannot be read keeps its
+        // guard: a run whose final file cannot be read keeps its
         // copies (recoverable debt), and any other failed path keeps the
         // row for the next cycle's full guard checkpoint.
         private static async Task RemoveStaleAcademicCopyAsync(
@@ -2050,10 +2049,10 @@ namespace AFOQTTBASPrep.Services
                         continue;
                     }
 
-                    // Device PR3: run-leg UUIDs ride aggregates.tbas only - a
+                    // Run-leg UUIDs ride aggregates.tbas only - a
                     // legacy simulator row pulled down for one is dropped,
                     // and the drop is answered from the per-test import
-                    // counter (DEVICE_PR3_BRIEF.md §2.2).
+                    // counter.
                     TbasRunLeakGuard.NotePulledRow(doc, testUuid);
 
                     // NotePulledRow above runs before any local match, so every pulled row with a
@@ -2108,13 +2107,11 @@ namespace AFOQTTBASPrep.Services
                     // No backfill re-stamp needed: the converter marks a
                     // pulled row pulled-already (CloudSyncMetadata), so the
                     // next drain neither re-uploads it nor rewrites its
-                    // file (Device PR3 StampDebt repair). The run-import
-                    // seam's validated cloud-row bridge (RIS-BACKFILL-CLOUD-
-                    // READ-1) is an opt-in, run-only member gate - satisfying
+                    // file. The run-import
+                    // seam's validated cloud-row bridge is an opt-in, run-only member gate - satisfying
                     // it here would fire that consumer on every non-run row
-                    // and alias attic rows once PR7 swaps its source -
-                    // FullAfoqtRunDataService.RunMemberCloudRow post-review
-                    // finding #6.
+                    // and alias attic rows once its source is swapped -
+                    // FullAfoqtRunDataService.RunMemberCloudRow.
                 }
                 catch (Exception)
                 {
@@ -2124,7 +2121,7 @@ namespace AFOQTTBASPrep.Services
         }
 
         // Builds a local row the same way every pulled category does (one
-        // private Models type per category - admin#214). Malformed input
+        // private Models type per category). Malformed input
         // throws (to the caller's per-doc catch) before a local row
         // exists, via the Remote.cs row readers.
         internal static MTSSessionResult FromRemoteMts(
@@ -2135,15 +2132,15 @@ namespace AFOQTTBASPrep.Services
             var totalTime = ReadIntNullable(doc, "totalSimulatorTime")
                             ?? ReadIntNullable(doc, "timeUsed") ?? 0;
             MTSSelectedSubtests? subtests = null;
-            if (doc.TryGetProperty("selectedSubtests", out var titlesEl) &&
-                titlesEl.ValueKind == JsonValueKind.Object)
+            if (doc.TryGetProperty("selectedSubtests", out var subtestsEl) &&
+                subtestsEl.ValueKind == JsonValueKind.Object)
             {
                 subtests = new MTSSelectedSubtests
                 {
-                    Memorization = ReadBool(titlesEl, "memorization"),
-                    Gauge = ReadBool(titlesEl, "gauge"),
-                    Calculation = ReadBool(titlesEl, "calculation"),
-                    Radio = ReadBool(titlesEl, "radio")
+                    Memorization = ReadBool(subtestsEl, "memorization"),
+                    Gauge = ReadBool(subtestsEl, "gauge"),
+                    Calculation = ReadBool(subtestsEl, "calculation"),
+                    Radio = ReadBool(subtestsEl, "radio")
                 };
             }
 
@@ -2175,11 +2172,11 @@ namespace AFOQTTBASPrep.Services
                 SelectedSubtests = subtests ?? new MTSSelectedSubtests()
             };
             // Classify + pull the break-break full-mode detail
-            // together. Device S4 (FullModeData.cs) is the
+            // together. FullModeData.cs is the
             // LOCAL schema (minutes); this pull of the UTC/seconds
             // WINDOWS detail schema routes through this type's own
             // parser seam below (FromJson = FromRemote), so this
-            // method owns no pull parser (admin#216 seed 10).
+            // method owns no pull parser.
             var (trainingMode, fullMode) = ClassifyRemoteMts(doc);
             localResult.TrainingMode = trainingMode;
             localResult.FullModeData = fullMode;
@@ -2213,8 +2210,8 @@ namespace AFOQTTBASPrep.Services
         // "full" plus the break-break detail when the mirrored map
         // carries one; a present but unparsable map still marks the row
         // "full"; otherwise the legacy workout-kind rule.
-        // Device S4 (admin#206 §7, mts.js:2298-2307 sniff):
-        // legacy-shaped docs resolve null and stay grouped as quick.
+        // Legacy-shaped docs (mts.js:2298-2307 sniff)
+        // resolve null and stay grouped as quick.
         // The nested fromRemote throws on malformed chart maps.
         internal static (string TrainingMode, MTSFullModeData? FullMode)
             ClassifyRemoteMts(JsonElement doc)
@@ -2235,10 +2232,10 @@ namespace AFOQTTBASPrep.Services
             return (isFull ? "full" : null, null);
         }
 
-        // The pull half of the PR2 single-seat MTS refresh: a local
+        // The pull half of the single-seat MTS refresh: a local
         // full row (recovery-seeded or attic-moved) adopts the remote
-        // chart once the cloud value parses (admin#216 seed 8). Never
-        // propagated back upstream (Device PR3.5 brief §2.9 — the
+        // chart once the cloud value parses. Never
+        // propagated back upstream (the
         // row-creating import seam owns the converter's desktop-sim
         // token; this adopt is display-only).
         internal static MTSFullModeData? MtsFullRepairFor(
@@ -2300,7 +2297,7 @@ namespace AFOQTTBASPrep.Services
             return (int)t;
         }
 
-        // CloudFirestoreSchemaContract.md §10.5: carried keys are kept,
+        // Carried keys are kept,
         // numeric presence is NOT, and missing stays missing. This reader
         // is the boundary that keeps the rules from drifting apart.
         private static IReadOnlyDictionary<string, object?> ReadMtsGradingRecord(JsonElement doc)
@@ -2361,8 +2358,7 @@ namespace AFOQTTBASPrep.Services
                         continue;
                     }
 
-                    // Device PR3 seam 4 (TBASRun/DEVICE_PR3_BRIEF.md §2.2):
-                    // the completeness verdict on a run-leg row this reader
+                    // The completeness verdict on a run-leg row this reader
                     // drops rides the per-test import counter.
                     TbasRunLeakGuard.NotePulledRow(doc, testUuid);
 
@@ -2402,7 +2398,7 @@ namespace AFOQTTBASPrep.Services
         }
 
         // Builds a local RC row from a pulled document (one private
-        // Models type per category - admin#214). Throws on malformed
+        // Models type per category). Throws on malformed
         // input before a row exists; the caller wraps it in its
         // per-doc try, matching the Remote.cs row seam.
         internal static RCSGameData FromRemoteRc(JsonElement doc, Guid testUuid)
@@ -2412,12 +2408,12 @@ namespace AFOQTTBASPrep.Services
             {
                 TestUuid = testUuid,
                 DateTaken = RequiredDateOrThrow(doc, "dateTaken"),
-                // device-truth R8 (RCSade): map to the TrainingMode the
+                // Map to the TrainingMode the
                 // device browser/stats already read (MTS pulls do the
                 // same with their modes) and promote a malformed full
                 // payload to Full whenever a full-mode map is present.
                 TrainingMode = ClassifyRemoteRcTrainingMode(doc),
-                // device-truth R8 (RCSade; desktop rcs-runs.js:585-602):
+                // Desktop rcs-runs.js:585-602:
                 // gateway and desktop uploads need the device-shaped names
                 // above.
                 ControllerType = RCSControllerType.Keyboard, // not keys shipped back; keep flow default
@@ -2436,7 +2432,7 @@ namespace AFOQTTBASPrep.Services
             return localResult;
         }
 
-        // device-truth R8 (RCSade; desktop rcs-runs.js:1452-1524): pulled
+        // Desktop rcs-runs.js:1452-1524: pulled
         // full-mode detail uses the device schema (minutes/seconds) rather
         // than the converter's storage-unit schema (seconds/ms), so it
         // cannot reuse ToUnifiedFullModeData. A present but unparsable
@@ -2463,7 +2459,7 @@ namespace AFOQTTBASPrep.Services
                    ParseFullModeData(doc) == null;
         }
 
-        // The canonical strict RC reader (device-truth R8): the four exact
+        // The canonical strict RC reader: the four exact
         // approved wire spellings. Anything else — including the legacy
         // desktop "control" tag — fails to the ATT default.
         internal static RCTrainingMode ParseRcTrainingMode(string wireValue) =>
@@ -2590,8 +2586,7 @@ namespace AFOQTTBASPrep.Services
                         continue;
                     }
 
-                    // Device PR3 seam 4 (TBASRun/DEVICE_PR3_BRIEF.md §2.2):
-                    // the R6 completeness verdict on a run-leg UAV session
+                    // The completeness verdict on a run-leg UAV session
                     // (desktop uav-runs.js:405-416) rides the per-test
                     // import counter before the legacy drop.
                     TbasRunLeakGuard.NotePulledRow(doc, sessionGuid);
@@ -2604,8 +2599,8 @@ namespace AFOQTTBASPrep.Services
 
                     // An existing session can be missing detail (imported
                     // before the detail schema adopted, or a run leg saved
-                    // without one - admin#214 seed 2). The pull half of
-                    // the PR2 single-seat refresh (admin#216 seed 8):
+                    // without one). The pull half of
+                    // the single-seat refresh:
                     // attach it once instead of dropping every
                     // pulled payload after the first.
                     if (existingSessionIds.Contains(sessionId.ToLowerInvariant()))
@@ -2644,8 +2639,8 @@ namespace AFOQTTBASPrep.Services
             }
         }
 
-        // Builds a repairable UAV record from a pulled session document
-        // (Device S4, admin#206 S4 pull SPEC). Non-object targets are
+        // Builds a repairable UAV record from a pulled session document.
+        // Non-object targets are
         // skipped, and a session with no surviving target yields null.
         // Correct-count is recomputed from target correctness.
         // Throws on a missing session date; the caller skips that row.
@@ -2886,8 +2881,8 @@ namespace AFOQTTBASPrep.Services
             return ReadIntNullable(doc, key) ?? 0;
         }
 
-        // Reads an EXACT wire integer for a gateway-normalized lifecycle field
-        // (remote snapshot item 2). wireTypes pins these to int64, so a JSON
+        // Reads an EXACT wire integer for a gateway-normalized lifecycle field.
+        // wireTypes pins these to int64, so a JSON
         // String/Boolean/Number-with-fraction/exponent is a contract violation
         // and reads as ABSENT rather than coerced into a false lifecycle owner.
         // Deliberately separate from ReadIntNullable, whose lenient contract
