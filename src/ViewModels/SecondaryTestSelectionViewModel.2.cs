@@ -14,10 +14,10 @@ namespace AFOQTTBASPrep.ViewModels
 		/// These four accent colors repeat the first four primary cell colors in
 		/// TestSelectionViewModel and are given to cells by position in the list.
 		/// </summary>
-		private static readonly global::Windows.UI.Color Color1 = global::Windows.UI.Color.FromArgb(byte.MaxValue, (byte)68, (byte)157, (byte)209);
-		private static readonly global::Windows.UI.Color Color2 = global::Windows.UI.Color.FromArgb(byte.MaxValue, (byte)25, (byte)43, (byte)194);
-		private static readonly global::Windows.UI.Color Color3 = global::Windows.UI.Color.FromArgb(byte.MaxValue, (byte)21, (byte)5, (byte)120);
-		private static readonly global::Windows.UI.Color Color4 = global::Windows.UI.Color.FromArgb(byte.MaxValue, (byte)14, (byte)14, (byte)82);
+		private static readonly global::Windows.UI.Color Color1 = global::Windows.UI.Color.FromArgb(byte.MaxValue, 68, 157, 209);
+		private static readonly global::Windows.UI.Color Color2 = global::Windows.UI.Color.FromArgb(byte.MaxValue, 25, 43, 194);
+		private static readonly global::Windows.UI.Color Color3 = global::Windows.UI.Color.FromArgb(byte.MaxValue, 21, 5, 120);
+		private static readonly global::Windows.UI.Color Color4 = global::Windows.UI.Color.FromArgb(byte.MaxValue, 14, 14, 82);
 
 		public IReadOnlyList<SecondaryTestSelectionCellOption> GetOptionsForPrimaryIndex(int primaryIndex)
 		{

@@ -272,8 +272,7 @@ public sealed partial class CompletedTestCard : UserControl
             // Returns the first "Mode:" token, upper-cased, e.g. "Mode: att" gives "ATT". A token
             // holding only "Mode:" gives an empty label. "ATT" is returned only when no token
             // matches.
-            string raw = token["Mode:".Length..].Trim().ToUpperInvariant();
-            return raw;
+            return token["Mode:".Length..].Trim().ToUpperInvariant();
         }
 
         return "ATT";

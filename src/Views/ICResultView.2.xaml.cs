@@ -33,12 +33,12 @@ namespace AFOQTTBASPrep.Views
         public void LoadResult(CompletedTestData data)
         {
             // Format 45/50
-            int number1 = data.QuestionsCorrect;
-            int number2 = data.QuestionsAnswered;
-            RatioValue.Text = $"{number1}/{number2}";
+            int correct = data.QuestionsCorrect;
+            int total = data.QuestionsAnswered;
+            RatioValue.Text = $"{correct}/{total}";
 
             // 90% Success Rate color
-            bool passed = (number2 > 0 && ((double)number1 / (double)number2) >= 0.90);
+            bool passed = (total > 0 && ((double)correct / total) >= 0.90);
             var resultBrush = passed ? SuccessBrush : FailureBrush;
             RatioTitle1.Foreground = resultBrush;
             RatioTitle2.Foreground = resultBrush;
