@@ -367,9 +367,7 @@ namespace AFOQTTBASPrep.Services
                 .Replace("\n", "\x07");        // Single newline = <l> break
 
             // Step 3: Restore paragraph placeholders to actual double newlines
-            var result = withPlaceholders.Replace("\x06\x06", "\n\n");
-
-            return result;
+            return withPlaceholders.Replace("\x06\x06", "\n\n");
         }
 
         /// <summary>
@@ -1500,8 +1498,7 @@ namespace AFOQTTBASPrep.Services
                 string captionText = m.Groups[2].Value.Trim();
                 
                 // Remove the closing bracket ] from the image marker, append ,caption:_text_], and put it back
-                string updatedMarker = imageMarker.TrimEnd(']') + ",caption:_" + captionText + "_]";
-                return updatedMarker;
+                return imageMarker.TrimEnd(']') + ",caption:_" + captionText + "_]";
             }, RegexOptions.Singleline);
         }
 
@@ -2626,7 +2623,7 @@ namespace AFOQTTBASPrep.Services
         /// </summary>
         private static FrameworkElement CreateMatrixControl(
             MatrixV1Value matrixValue,
-            double baseFontSize = 21,
+            double baseFontSize = DefaultBaseFontSize,
             double textScaleFactor = 1.0,
             FontWeight? fontWeight = null,
             FontStyle? fontStyle = null,

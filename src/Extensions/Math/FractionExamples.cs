@@ -112,9 +112,7 @@ namespace AFOQTTBASPrep.Extensions.Math
             /// </summary>
             public static FractionControl CreateHalf()
             {
-                // The value 21 here matches FractionHelper.DefaultBaseFontSize, so these samples
-                // look the same as fractions created with the default size.
-                return FractionHelper.CreateFraction("1", "2", 21);
+                return FractionHelper.CreateFraction("1", "2", FractionHelper.DefaultBaseFontSize);
             }
 
             /// <summary>
@@ -122,7 +120,7 @@ namespace AFOQTTBASPrep.Extensions.Math
             /// </summary>
             public static FractionControl CreateThreeQuarters()
             {
-                return FractionHelper.CreateFraction("3", "4", 21);
+                return FractionHelper.CreateFraction("3", "4", FractionHelper.DefaultBaseFontSize);
             }
 
             /// <summary>
@@ -132,7 +130,7 @@ namespace AFOQTTBASPrep.Extensions.Math
             {
                 // Numerator and denominator are free text, so expressions with variables are drawn
                 // the same way as digits.
-                return FractionHelper.CreateFraction("x + 1", "y - 2", 21);
+                return FractionHelper.CreateFraction("x + 1", "y - 2", FractionHelper.DefaultBaseFontSize);
             }
 
             /// <summary>

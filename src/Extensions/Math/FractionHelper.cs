@@ -204,7 +204,7 @@ namespace AFOQTTBASPrep.Extensions.Math
         /// <summary>
         /// Creates a FractionControl from this fraction element
         /// </summary>
-        public FractionControl CreateControl(double baseFontSize = 21.0, double textScaleFactor = 1.0)
+        public FractionControl CreateControl(double baseFontSize = FractionHelper.DefaultBaseFontSize, double textScaleFactor = 1.0)
         {
             return new FractionControl(Numerator, Denominator, baseFontSize, textScaleFactor);
         }

@@ -276,7 +276,7 @@ public sealed partial class MatrixControl : UserControl
         var columns = Elements[0].Length;
         // Rejects ragged, oversized (over 20 by 20) and blank-celled matrices so that every later
         // loop can index Elements[i][j] with the first row's width.
-        return Elements.Length <= 20 && columns <= 20 &&
+        return Elements.Length <= MatrixV1Contract.MaxRows && columns <= MatrixV1Contract.MaxColumns &&
             Elements.All(row => row != null && row.Length == columns &&
                 row.All(cell => !string.IsNullOrWhiteSpace(cell)));
     }

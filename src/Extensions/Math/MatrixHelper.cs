@@ -29,7 +29,7 @@ namespace AFOQTTBASPrep.Extensions.Math
         // ✅ Create MatrixControl from 2D string array using the global text scale factor
         public static MatrixControl CreateMatrix(
             string[][] matrix,
-            double baseFontSize = 21,
+            double baseFontSize = DefaultBaseFontSize,
             bool centered = true)
         {
             // Any construction failure becomes a one-cell "?" control, so callers never get an
@@ -52,7 +52,7 @@ namespace AFOQTTBASPrep.Extensions.Math
         // ✅ Create MatrixControl from List<List<string>>
         public static MatrixControl CreateMatrix(
             List<List<string>> matrix,
-            double baseFontSize = 21,
+            double baseFontSize = DefaultBaseFontSize,
             bool centered = true)
         {
             try
@@ -76,7 +76,7 @@ namespace AFOQTTBASPrep.Extensions.Math
         // ✅ Create MatrixControl from numeric matrix (converts to strings)
         public static MatrixControl CreateMatrix(
             int[][] matrix,
-            double baseFontSize = 21,
+            double baseFontSize = DefaultBaseFontSize,
             bool centered = true)
         {
             try
@@ -101,7 +101,7 @@ namespace AFOQTTBASPrep.Extensions.Math
         // ✅ Create identity matrix
         public static MatrixControl CreateIdentityMatrix(
             int size,
-            double baseFontSize = 21)
+            double baseFontSize = DefaultBaseFontSize)
         {
             try
             {
@@ -219,7 +219,7 @@ namespace AFOQTTBASPrep.Extensions.Math
         // ✅ Safe matrix creation with validation
         public static MatrixControl CreateMatrixSafe(
             string[][] matrix,
-            double baseFontSize = 21)
+            double baseFontSize = DefaultBaseFontSize)
         {
             // Unlike CreateMatrix, this reports invalid input with null instead of a "?"
             // placeholder.
@@ -231,7 +231,7 @@ namespace AFOQTTBASPrep.Extensions.Math
 
         public static MatrixControl CreateMatrixSafe(
             List<List<string>> matrix,
-            double baseFontSize = 21)
+            double baseFontSize = DefaultBaseFontSize)
         {
             try
             {

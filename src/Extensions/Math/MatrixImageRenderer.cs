@@ -20,7 +20,7 @@ public static class MatrixImageRenderer
     /// <summary>
     /// The effective font size is fontSize times textScaleFactor, so 21 at 1.5 lays out at 31.5.
     /// </summary>
-    public static async Task<ImageSource> CreateMatrixImageAsync(string[][] matrix, double fontSize = 21.0, double textScaleFactor = 1.0)
+    public static async Task<ImageSource> CreateMatrixImageAsync(string[][] matrix, double fontSize = Config.DefaultFontSize, double textScaleFactor = 1.0)
     {
         try
         {
@@ -47,7 +47,7 @@ public static class MatrixImageRenderer
     }
 
     // Overload for a 2D List<List<string>> matrix
-    public static async Task<ImageSource> CreateMatrixImageAsync(List<List<string>> matrix, double fontSize = 21.0, double textScaleFactor = 1.0)
+    public static async Task<ImageSource> CreateMatrixImageAsync(List<List<string>> matrix, double fontSize = Config.DefaultFontSize, double textScaleFactor = 1.0)
     {
         try
         {
@@ -109,7 +109,7 @@ public static class MatrixImageRenderer
         for (int j = 0; j < cols; j++)
         {
             layoutInfo.XPositions.Add(x);
-            x += layoutInfo.ColumnWidths[j] + 15.0;
+            x += layoutInfo.ColumnWidths[j] + Config.ElementSpacing;
         }
 
         // Y positions
@@ -119,14 +119,14 @@ public static class MatrixImageRenderer
         for (int i = 0; i < rows; i++)
         {
             layoutInfo.YPositions.Add(y);
-            y += layoutInfo.RowHeights[i] + 8.0;
+            y += layoutInfo.RowHeights[i] + Config.RowSpacing;
         }
 
         // Total dims include bracket width and a small safety pad
-        layoutInfo.TotalWidth = (x - 15.0) + 10.0 + 3.0;
+        layoutInfo.TotalWidth = (x - Config.ElementSpacing) + Config.CellPadding + Config.BracketWidth;
         // The trailing row gap is removed and 20 is added for bottom space. DrawBrackets subtracts
         // the same 20 to find the bracket's bottom, so the two values must change together.
-        layoutInfo.TotalHeight = (y - 8.0) + 20.0;
+        layoutInfo.TotalHeight = (y - Config.RowSpacing) + 20.0;
         return layoutInfo;
     }
 
@@ -181,20 +181,20 @@ public static class MatrixImageRenderer
         double xSt = 1.5;
 
         // Left top horizontal
-        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xSt, Y1 = ySt, X2 = xSt + 6.0, Y2 = ySt, Stroke = stroke, StrokeThickness = 2.0 });
+        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xSt, Y1 = ySt, X2 = xSt + 6.0, Y2 = ySt, Stroke = stroke, StrokeThickness = Config.BracketThickness });
         // Left vertical
-        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xSt, Y1 = ySt, X2 = xSt, Y2 = ySt2, Stroke = stroke, StrokeThickness = 2.0 });
+        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xSt, Y1 = ySt, X2 = xSt, Y2 = ySt2, Stroke = stroke, StrokeThickness = Config.BracketThickness });
         // Left bottom horizontal
-        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xSt, Y1 = ySt2, X2 = xSt + 6.0, Y2 = ySt2, Stroke = stroke, StrokeThickness = 2.0 });
+        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xSt, Y1 = ySt2, X2 = xSt + 6.0, Y2 = ySt2, Stroke = stroke, StrokeThickness = Config.BracketThickness });
 
         double xEnd = layoutInfo.TotalWidth - 1.5; // right side bracket
 
         // Right top horizontal
-        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xEnd - 6.0, Y1 = ySt, X2 = xEnd, Y2 = ySt, Stroke = stroke, StrokeThickness = 2.0 });
+        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xEnd - 6.0, Y1 = ySt, X2 = xEnd, Y2 = ySt, Stroke = stroke, StrokeThickness = Config.BracketThickness });
         // Right vertical
-        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xEnd, Y1 = ySt, X2 = xEnd, Y2 = ySt2, Stroke = stroke, StrokeThickness = 2.0 });
+        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xEnd, Y1 = ySt, X2 = xEnd, Y2 = ySt2, Stroke = stroke, StrokeThickness = Config.BracketThickness });
         // Right bottom horizontal
-        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xEnd - 6.0, Y1 = ySt2, X2 = xEnd, Y2 = ySt2, Stroke = stroke, StrokeThickness = 2.0 });
+        canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = xEnd - 6.0, Y1 = ySt2, X2 = xEnd, Y2 = ySt2, Stroke = stroke, StrokeThickness = Config.BracketThickness });
     }
 
     private static void DrawMatrixElements(Canvas canvas, string[][] matrix, MatrixLayoutInfo layoutInfo)
@@ -322,13 +322,13 @@ public static class MatrixImageRenderer
         catch { return 1.0; }
     }
 
-    public static async Task<ImageSource> CreateMatrixImageWithGlobalScaleAsync(string[][] matrix, double fontSize = 21.0)
+    public static async Task<ImageSource> CreateMatrixImageWithGlobalScaleAsync(string[][] matrix, double fontSize = Config.DefaultFontSize)
     {
         return await CreateMatrixImageAsync(matrix, fontSize, GetGlobalTextScaleFactor());
     }
 
     // Overload helper for list-of-lists when using the global scale factor
-    public static async Task<ImageSource> CreateMatrixImageWithGlobalScaleAsync(List<List<string>> matrix, double fontSize = 21.0)
+    public static async Task<ImageSource> CreateMatrixImageWithGlobalScaleAsync(List<List<string>> matrix, double fontSize = Config.DefaultFontSize)
     {
         return await CreateMatrixImageAsync(matrix, fontSize, GetGlobalTextScaleFactor());
     }
@@ -336,9 +336,6 @@ public static class MatrixImageRenderer
     public static class Config
     {
         public const double DefaultFontSize = 21.0;
-        /// <summary>
-        /// The layout code uses its own literal values rather than these constants.
-        /// </summary>
         public const double CellPadding = 10.0;
         public const double BracketWidth = 3.0;
         public const double BracketThickness = 2.0;
