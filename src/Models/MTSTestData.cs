@@ -24,7 +24,7 @@ public sealed class MTSTestData
     /// <summary>True for a saved full run (its rounds folded into one row).</summary>
     public bool IsFullRun { get; set; }
     /// <summary>Per-window grades, read once from the saved result by MTSGrader.ReadRecord.</summary>
-    public MTSResultReading Reading { get; set; } = new(true, 70, new System.Collections.Generic.Dictionary<string, (string, bool)>());
+    public MTSResultReading Reading { get; set; } = new(true, MTSGrader.PassLine, new System.Collections.Generic.Dictionary<string, (string, bool)>());
     public MTSFullModeData? FullModeData { get; set; }
 
     /// <summary>The progress card's view of one saved MTS result.</summary>
@@ -50,7 +50,7 @@ public sealed class MTSTestData
     /// <summary>
     /// A 180-minute session needs 35; any other length, including zero, needs 70.
     /// </summary>
-    public int MinimumScore => TotalSimulatorTime == 180 ? 35 : 70;
+    public int MinimumScore => TotalSimulatorTime == 180 ? 35 : MTSGrader.PassLine;
     /// <summary>
     /// PassingScore always equals MinimumScore, so changing the minimum moves the pass mark too.
     /// </summary>

@@ -101,8 +101,8 @@ public sealed partial class MTSSimulatorCard : UserControl
         DateTakenText = FormatDateTaken(MTSTestData.DateTaken);
         // Only a simulator time of exactly 180 keeps 180; any other value shows 360. The value is
         // shown as minutes and seconds, so 180 gives "03:00" and 360 gives "06:00".
-        int memLimit = MTSTestData.TotalSimulatorTime == 180 ? 180 : 360;
-        TimeLimitText = $"Time Limit: {memLimit / 60:D2}:{memLimit % 60:D2}";
+        int timeLimit = MTSTestData.TotalSimulatorTime == 180 ? 180 : 360;
+        TimeLimitText = $"Time Limit: {timeLimit / 60:D2}:{timeLimit % 60:D2}";
         var reading = MTSTestData.Reading;
         // Older readings show their raw line. Newer ones take their whole text from
         // MTSBuiltInSettings.PassingLine.
@@ -110,7 +110,7 @@ public sealed partial class MTSSimulatorCard : UserControl
             ? $"Passing Score: {reading.Line}"
             : MTSBuiltInSettings.PassingLine(reading.Line);
 
-        (string WindowSeconds, bool Passed)? WindowFor(string key)
+        (string Shown, bool Passed)? WindowFor(string key)
             => reading.Windows.TryGetValue(key, out var window) ? window : null;
 
         ApplySubtest(ref _memorizationText, ref _memorizationBrush, ref _memorizationVisibility,
@@ -140,7 +140,7 @@ public sealed partial class MTSSimulatorCard : UserControl
         ref SolidColorBrush brushField,
         ref Visibility visibilityField,
         string label,
-        (string WindowSeconds, bool Passed)? window,
+        (string Shown, bool Passed)? window,
         bool isSelected)
     {
         // A hidden box keeps its previous text and brush. Only its visibility changes.
@@ -152,7 +152,7 @@ public sealed partial class MTSSimulatorCard : UserControl
 
         visibilityField = Visibility.Visible;
         brushField = window.Value.Passed ? GreenBrush() : RedBrush();
-        textField = $"{label}\n{window.Value.WindowSeconds}";
+        textField = $"{label}\n{window.Value.Shown}";
     }
 
     private void AdjustScoreBoxLayout()

@@ -120,10 +120,10 @@ public sealed partial class MTSSimulatorView : UserControl
     {
         DetachCurrentScene();
 
-        var result2 = new MTSResultView(OverlayContainer);
-        result2.LoadResult(result);
-        result2.DoneRequested += OnResultDoneRequested;
-        ScenePresenter.Content = result2;
+        var resultView = new MTSResultView(OverlayContainer);
+        resultView.LoadResult(result);
+        resultView.DoneRequested += OnResultDoneRequested;
+        ScenePresenter.Content = resultView;
     }
 
     private void ShowFullResultScene(MTSFullModeData fullModeData)

@@ -53,7 +53,7 @@ public sealed class MTSFullModeData
             var result = roundResults[i];
             // Rounds 1 to 4 are baseline by position, independent of the BaselineRounds property.
             // A failed baseline round is recorded but never affects OverallPassed.
-            var isBaseline = round <= 4;
+            var isBaseline = round <= MTSFullLadder.BaselineRounds;
             var roundPassed = RoundPassed(result, passThreshold);
  
             if (!isBaseline && !roundPassed)
@@ -95,12 +95,12 @@ public sealed class MTSFullModeData
             || !WholeInt(value, "schemaVersion", 1, int.MaxValue, out var schemaVersion)
             || schemaVersion < 1
             || !WholeInt(value, "baselineRounds", 0, int.MaxValue, out var baselineRounds)
-            || baselineRounds != 4
+            || baselineRounds != MTSFullLadder.BaselineRounds
             || !WholeInt(value, "scoredFromRound", 0, int.MaxValue, out var scoredFromRound)
             || scoredFromRound != 5
             || !WholeInt(value, "scoredRounds", 1, 20, out var scoredRounds)
             || !WholeInt(value, "roundCount", 0, int.MaxValue, out var roundCount)
-            || roundCount != 4 + scoredRounds
+            || roundCount != MTSFullLadder.BaselineRounds + scoredRounds
             || !WholeInt(value, "passThreshold", 1, 100, out var passThreshold)
             || !WholeInt(value, "roundSeconds", 0, int.MaxValue, out var roundSeconds)
             || !WholeInt(value, "settingsGeneration", 0, int.MaxValue, out var settingsGeneration)
@@ -206,7 +206,7 @@ public sealed class MTSFullModeData
     /// </summary>
     public static bool RoundPassed(MTSSessionResult result, int line)
     {
-        var windows = new List<(long start, string window, bool passed)>();
+        var windows = new List<(long attempted, string shown, bool passed)>();
         if (result.SelectedSubtests.Memorization)
         {
             windows.Add(MTSGrader.GradeWindow(WindowCountsFromResult("memorization", result), line));
@@ -332,7 +332,7 @@ public sealed class MTSFullModeData
     {
         if (!map.TryGetProperty("kind", out var kind)
             || kind.ValueKind != JsonValueKind.String
-            || kind.GetString() != (round <= 4 ? "baseline" : "scored"))
+            || kind.GetString() != (round <= MTSFullLadder.BaselineRounds ? "baseline" : "scored"))
         {
             return false;
         }

@@ -55,7 +55,7 @@ public sealed class MTSSessionResult
     public static MTSSessionResult FromRound(
         MTSSessionResult points,
         IReadOnlyDictionary<string, MTSWindowCounts> counts,
-        int passThreshold = 70,
+        int passThreshold = MTSBuiltInSettings.PassThreshold,
         string settingsRevision = MTSEffectiveProfile.BuiltInRevision)
     {
         // Counts are taken only for selected subtests. An unselected subtest's counts stay null
@@ -78,7 +78,7 @@ public sealed class MTSSessionResult
             RadioScore = points.RadioScore,
             TotalSimulatorTime = points.TotalSimulatorTime,
             SelectedSubtests = selected,
-            ScoringVersion = 2,
+            ScoringVersion = MTSBuiltInSettings.ScoringVersion,
             PassThreshold = passThreshold,
             SettingsRevision = settingsRevision,
             MemorizationPrompts = m?.Prompts,

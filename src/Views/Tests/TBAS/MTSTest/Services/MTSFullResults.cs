@@ -49,9 +49,9 @@ public static class MTSFullResults
     public static IReadOnlyList<MTSFullBaselineTile> BuildBaselineTiles(MTSFullModeData data)
     {
         int line = data.PassThreshold;
-        var tiles = new List<MTSFullBaselineTile>(4);
+        var tiles = new List<MTSFullBaselineTile>(MTSFullLadder.BaselineRounds);
 
-        for (int roundNumber = 1; roundNumber <= 4; roundNumber++)
+        for (int roundNumber = 1; roundNumber <= MTSFullLadder.BaselineRounds; roundNumber++)
         {
             if (!TryGetRoundMap(data, roundNumber, out var map))
                 continue;

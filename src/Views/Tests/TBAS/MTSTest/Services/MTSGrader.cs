@@ -12,16 +12,16 @@ public static class MTSGrader
 
     /// <summary>Whole percent of a round's attempted tasks (right plus wrong plus missed plus
     /// extra taps) answered right, and whether it clears the pass line. Percent only: nothing in
-    /// this window measures speed, so none comes back (GBL-007). With nothing attempted it cannot
+    /// this window measures speed, so none comes back. With nothing attempted it cannot
     /// pass — an empty window is never the lowest window, and an all-empty round is blocked from
     /// saving before it gets here.</summary>
     /// <example>5 right, 1 wrong: <c>GradeWindow(new(0,5,1,0,0))</c> is <c>(6, "83%", true)</c>,
     /// clearing the 70% line; 4 right, 2 wrong is 66%, which does not.</example>
-    public static (long attempted, string shown, bool passed) GradeWindow(MTSWindowCounts c, int line = 70)
+    public static (long attempted, string shown, bool passed) GradeWindow(MTSWindowCounts c, int line = PassLine)
     {
         // The sum is taken in long so four int counts near int.MaxValue cannot wrap before the
         // division.
-        long done = (long)c.Right + c.Wrong + (long)c.Missed + c.ExtraTaps;
+        long done = (long)c.Right + c.Wrong + c.Missed + c.ExtraTaps;
         if (done == 0) { return (done, Dash, false); }
         // Integer division truncates, so 139 right of 200 shows "69%", not 70%.
         long rightPct = 100L * c.Right / done;
@@ -164,7 +164,7 @@ public static class MTSGrader
     }
 
     /// <summary>One ran window's grade, or a failing dash when the disk has no counts for it, so a
-    /// ran window with null counts is not trusted rather than guessing a number (GBL-007).</summary>
+    /// ran window with null counts is not trusted rather than guessing a number.</summary>
     private static void TryAddWindow(Dictionary<string, (string shown, bool passed)> windows,
         string key, bool selected, MTSWindowCounts? counts, int passLine)
     {
@@ -189,7 +189,7 @@ public static class MTSGrader
     }
 
     /// <summary>A result's counts for one window, or null when any of right, wrong, missed or extra
-    /// taps is absent. A null result is graded AGAINST the line, not excluded (GBL-007).</summary>
+    /// taps is absent. A null result is graded AGAINST the line, not excluded.</summary>
     private static MTSWindowCounts? UsableCounts(MTSSessionResult r, string window)
     {
         var (p, rt, w, m, x) = window switch
@@ -249,7 +249,7 @@ public static class MTSGrader
     /// — the lowest attempted window's percent, set in a practice run or a full round over all
     /// windows. An event for a window the round did not enable is a malformed fixture and throws,
     /// by the harness's own rule.</summary>
-    public static RoundReplayOutput GradeRoundFromJson(JsonElement round, int passLine = 70)
+    public static RoundReplayOutput GradeRoundFromJson(JsonElement round, int passLine = PassLine)
     {
         // GetProperty throws when lengthSec, mode, windows or events is missing. Only a JSON null
         // mode falls back to practice.

@@ -154,7 +154,7 @@ internal sealed class MTSProfileChannelStore
         // Every signed-out user shares the bucket drawn for "unknown".
         if (string.IsNullOrEmpty(user)) user = "unknown";
         double bucket = MTSProfileStore.Bucket(decoded.Revision?.ProfileId ?? "", user);
-        var values = decoded.Effective(clientLevel: 2, now: now(), fetchedThisSession: sessionUsed,
+        var values = decoded.Effective(clientLevel: MTSProfileRevision.ClientLevel, now: now(), fetchedThisSession: sessionUsed,
             rolloutBucket: bucket);
         return sourceOverride.HasValue ? values.WithSource(sourceOverride.Value) : values;
     }
@@ -272,7 +272,7 @@ internal sealed class MTSProfileChannelStore
             return FetchOutcome.Nothing;
 
         double at = now();
-        MTSProfileRevision? revision = MTSProfileRevision.Parse(revisionId, profileObject, clientLevel: 2, now: at);
+        MTSProfileRevision? revision = MTSProfileRevision.Parse(revisionId, profileObject, clientLevel: MTSProfileRevision.ClientLevel, now: at);
         if (revision is null) return FetchOutcome.Rejected;   // rejected as a whole, last read revision stays
 
         return Accept(revision, generation, at);
@@ -289,7 +289,7 @@ internal sealed class MTSProfileChannelStore
             // The change is worked on a copy, so a refused revision or a failed write leaves the
             // live cache untouched.
             MTSProfileCache candidate = cache.Copy();
-            bool changed = candidate.Accept(revision, generation, clientLevel: 2, now: at);
+            bool changed = candidate.Accept(revision, generation, clientLevel: MTSProfileRevision.ClientLevel, now: at);
             if (!changed)
             {
                 MTSProfileLog.Log($"{Channel}: {revision.Revision} not applied (older or equal generation); cache generation {cache.Generation}");

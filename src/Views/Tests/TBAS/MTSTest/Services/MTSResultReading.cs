@@ -6,4 +6,4 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.MTSTest.Services;
 /// <summary>One reading: whether it is the older one, its 1-based line, and what was read off each
 /// window.</summary>
 public sealed record MTSResultReading(bool Older, int Line,
-    IReadOnlyDictionary<string, (string Created, bool Present)> Windows);
+    IReadOnlyDictionary<string, (string Shown, bool Passed)> Windows);
