@@ -1082,27 +1082,27 @@ namespace AFOQTTBASPrep.Views
             // in.
             double startY = -40;
 
-            int velocityXComponentDirectionalComponent = 0;
-            int velocityYComponentDirectionalComponent = 0;
+            int velocityX = 0;
+            int velocityY = 0;
 
             // Picks one of three drift families, all moving downward. Case 0 is near-vertical: X
             // -6..6, Y 16..20. Case 1 drifts left: X -12..-6, Y 10..16. Case 2 drifts right: X
             // 6..12, Y 10..16. Random.Next's upper bound is exclusive, so Next(8, 11) yields
             // 8..10.
-            int numberForDirectionSelection = random.Next(3);
-            switch (numberForDirectionSelection)
+            int type = random.Next(3);
+            switch (type)
             {
                 case 0:
-                    velocityXComponentDirectionalComponent = random.Next(-3, 4) * 2;
-                    velocityYComponentDirectionalComponent = random.Next(8, 11) * 2;
+                    velocityX = random.Next(-3, 4) * 2;
+                    velocityY = random.Next(8, 11) * 2;
                     break;
                 case 1:
-                    velocityXComponentDirectionalComponent = random.Next(-6, -2) * 2;
-                    velocityYComponentDirectionalComponent = random.Next(5, 9) * 2;
+                    velocityX = random.Next(-6, -2) * 2;
+                    velocityY = random.Next(5, 9) * 2;
                     break;
                 case 2:
-                    velocityXComponentDirectionalComponent = random.Next(3, 7) * 2;
-                    velocityYComponentDirectionalComponent = random.Next(5, 9) * 2;
+                    velocityX = random.Next(3, 7) * 2;
+                    velocityY = random.Next(5, 9) * 2;
                     break;
             }
 
@@ -1116,8 +1116,8 @@ namespace AFOQTTBASPrep.Views
                 Element = container,
                 X = startX,
                 Y = startY,
-                VelocityX = velocityXComponentDirectionalComponent / perTickDivisor,
-                VelocityY = velocityYComponentDirectionalComponent / perTickDivisor
+                VelocityX = velocityX / perTickDivisor,
+                VelocityY = velocityY / perTickDivisor
             };
 
             Canvas.SetLeft(container, target.X);

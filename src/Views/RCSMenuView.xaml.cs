@@ -1207,15 +1207,15 @@ namespace AFOQTTBASPrep.Views
             // by it turns each integer velocity into pixels per second: 20 / 33.3 = 0.6 px per 30
             // ms tick, which is 20 px per second. This holds only while FIXED_HEIGHT is 1000, so
             // changing the height or the interval changes the drift speed.
-            double pixelsPerTick = FIXED_HEIGHT / backgroundAnimationTimer!.Interval.TotalMilliseconds;
+            double ticksPerSecond = FIXED_HEIGHT / backgroundAnimationTimer!.Interval.TotalMilliseconds;
 
             var animatedTarget = new AnimatedTarget
             {
                 Element = grid,
                 X = startX,
                 Y = startY,
-                VelocityX = velocityX / pixelsPerTick,
-                VelocityY = velocityY / pixelsPerTick
+                VelocityX = velocityX / ticksPerSecond,
+                VelocityY = velocityY / ticksPerSecond
             };
 
             Canvas.SetLeft(grid, animatedTarget.X);

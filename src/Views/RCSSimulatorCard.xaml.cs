@@ -217,7 +217,7 @@ public sealed partial class RCSSimulatorCard : UserControl
     {
         // UpdateDisplay calls this only after confirming FullModeData is non-null.
         var fullMode = data.FullModeData!;
-        var http = fullMode.HttSection;
+        var htt = fullMode.HttSection;
         var att = fullMode.AttSection;
         var combo = fullMode.ComboSection;
 
@@ -225,8 +225,8 @@ public sealed partial class RCSSimulatorCard : UserControl
         TrainingModeVisibility = Visibility.Collapsed;
         MainPerformanceRowVisibility = Visibility.Collapsed;
 
-        FullModeHttScoreText = $"HTT\n{http.TimeOnTGTPercentageInteger}%";
-        FullModeHttScoreBrush = http.Passed ? GreenBrush() : RedBrush();
+        FullModeHttScoreText = $"HTT\n{htt.TimeOnTGTPercentageInteger}%";
+        FullModeHttScoreBrush = htt.Passed ? GreenBrush() : RedBrush();
         FullModeAttScoreText = $"ATT\n{att.TimeOnTGTPercentageInteger}%";
         FullModeAttScoreBrush = att.Passed ? GreenBrush() : RedBrush();
         FullModeComboScoreText = $"COMBO\n{combo.TimeOnTGTPercentageInteger}%";
@@ -247,7 +247,7 @@ public sealed partial class RCSSimulatorCard : UserControl
             _expandedFullSection = null;
         }
 
-        UpdateExpandedFullModeDetailRows(http, att, combo);
+        UpdateExpandedFullModeDetailRows(htt, att, combo);
     }
 
     private void UpdateExpandedFullModeDetailRows(

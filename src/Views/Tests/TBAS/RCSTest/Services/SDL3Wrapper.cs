@@ -131,8 +131,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Services
 
         public static IntPtr OpenJoystick(int joystickID)
         {
-            IntPtr joystick = SDL3Native.SDL_OpenJoystick(joystickID);
-            return joystick;
+            return SDL3Native.SDL_OpenJoystick(joystickID);
         }
 
         public static void CloseJoystick(IntPtr joystick)
