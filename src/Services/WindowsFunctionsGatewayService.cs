@@ -936,26 +936,26 @@ namespace AFOQTTBASPrep.Services
                     }
                     else if (errorElement.ValueKind == JsonValueKind.Object)
                     {
-                        if (errorElement.TryGetProperty("message", out var msg) && msg.ValueKind == JsonValueKind.String)
+                        if (errorElement.TryGetProperty("message", out var messageElement) && messageElement.ValueKind == JsonValueKind.String)
                         {
-                            message = msg.GetString();
+                            message = messageElement.GetString();
                         }
 
-                        if (errorElement.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String)
+                        if (errorElement.TryGetProperty("code", out var codeElement) && codeElement.ValueKind == JsonValueKind.String)
                         {
-                            code = c.GetString();
+                            code = codeElement.GetString();
                         }
                     }
                 }
 
-                if (string.IsNullOrEmpty(message) && document.RootElement.TryGetProperty("message", out var message2) && message2.ValueKind == JsonValueKind.String)
+                if (string.IsNullOrEmpty(message) && document.RootElement.TryGetProperty("message", out var rootMessageElement) && rootMessageElement.ValueKind == JsonValueKind.String)
                 {
-                    message = message2.GetString();
+                    message = rootMessageElement.GetString();
                 }
 
-                if (string.IsNullOrEmpty(code) && document.RootElement.TryGetProperty("errorCode", out var c2) && c2.ValueKind == JsonValueKind.String)
+                if (string.IsNullOrEmpty(code) && document.RootElement.TryGetProperty("errorCode", out var rootErrorCodeElement) && rootErrorCodeElement.ValueKind == JsonValueKind.String)
                 {
-                    code = c2.GetString();
+                    code = rootErrorCodeElement.GetString();
                 }
 
                 return (message, code);
