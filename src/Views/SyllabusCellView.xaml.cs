@@ -1,166 +1,56 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using AFOQTTBASPrep.Views;
 
-using System;
-using AFOQTTBASPrep.Services;
-using AFOQTTBASPrep.Models;
-
-namespace AFOQTTBASPrep.Views;
-
-public sealed partial class SecondaryTestSelectionCellView : UserControl
+namespace AFOQTTBASPrep.Views
 {
-    private const double DefaultCellCornerRadius = 10;
-    /// <summary>
-    /// The same 3 px as the shadow's negative margin.
-    /// </summary>
-    private const double DefaultShadowCornerRadius = DefaultCellCornerRadius + 3;
-    private const double FullTbasArtAssetWidth = 640;
-    private const double FullTbasArtCornerRadius = 19;
-    private const double TbasSectionCardWidth = 500;
-
-    public static readonly DependencyProperty OptionProperty =
-        DependencyProperty.Register(nameof(Option), typeof(SecondaryTestSelectionCellOption), typeof(SecondaryTestSelectionCellView), new PropertyMetadata(null, OnOptionChanged));
-
-    public SecondaryTestSelectionCellOption Option
+    public sealed partial class SyllabusCellView : UserControl
     {
-        get => (SecondaryTestSelectionCellOption)GetValue(OptionProperty);
-        set => SetValue(OptionProperty, value);
-    }
+        /// <summary>
+        /// Null by default, so bindings show nothing until a track is set.
+        /// </summary>
+        public static readonly DependencyProperty SyllabusCellTrackProperty =
+            DependencyProperty.Register("SyllabusCellTrack", typeof(global::AFOQTTBASPrep.Models.SyllabusTrack), typeof(SyllabusCellView), new PropertyMetadata(null));
 
-    public SecondaryTestSelectionCellView()
-    {
-        this.InitializeComponent();
-        // The full-art corner radius depends on width, so it is recomputed on every resize.
-        SizeChanged += (_, _) =>
+        public global::AFOQTTBASPrep.Models.SyllabusTrack SyllabusCellTrack
         {
-            if (Option != null)
+            get
             {
-                ApplyCardCornerRadius(Option);
+                return (global::AFOQTTBASPrep.Models.SyllabusTrack)this.GetValue(SyllabusCellTrackProperty);
             }
-        };
-    }
-
-    private void ApplyCardCornerRadius(SecondaryTestSelectionCellOption option)
-    {
-        bool isFullTbasArtCell = option.BackgroundImageName?.Contains(
-            "full_tbas_test_selection_cell_image",
-            StringComparison.OrdinalIgnoreCase) ?? false;
-
-        if (!isFullTbasArtCell)
-        {
-            ApplyStandardCardCorners();
-            return;
+            set
+            {
+                this.SetValue(SyllabusCellTrackProperty, value);
+            }
         }
 
-        ApplyFullTbasArtCorners();
-    }
-
-    private void ApplyStandardCardCorners()
-    {
-        var cellCornerRadius = new CornerRadius(DefaultCellCornerRadius);
-        CellBorder.CornerRadius = cellCornerRadius;
-        ShadowBorder.CornerRadius = new CornerRadius(DefaultShadowCornerRadius);
-        ImageClipBorder.CornerRadius = cellCornerRadius;
-        BlackOverlay.CornerRadius = cellCornerRadius;
-        LockedOverlay.CornerRadius = cellCornerRadius;
-    }
-
-    private void ApplyFullTbasArtCorners()
-    {
-        // ActualWidth is 0 before the first layout pass, so the card width stands in until
-        // SizeChanged supplies the real one.
-        double width = ActualWidth > 0 ? ActualWidth : TbasSectionCardWidth;
-        // Scales the art's corner radius with the rendered width. At the fallback width of 500, 19
-        // × 500 / 640 ≈ 14.84.
-        double artCornerRadius = FullTbasArtCornerRadius * (width / FullTbasArtAssetWidth);
-        var artCorners = new CornerRadius(artCornerRadius);
-
-        // The cell and image clip stay square here. Only the overlays and shadow take the scaled
-        // art radius.
-        CellBorder.CornerRadius = new CornerRadius(0);
-        ImageClipBorder.CornerRadius = new CornerRadius(0);
-        BlackOverlay.CornerRadius = artCorners;
-        LockedOverlay.CornerRadius = artCorners;
-
-        // The shadow sits 3 px outside the card (Margin="-3" in XAML), so its radius is 3 larger
-        // to keep the corners concentric.
-        double shadowCornerRadius = artCornerRadius + 3;
-        ShadowBorder.CornerRadius = new CornerRadius(shadowCornerRadius);
-    }
-
-    public double GetBlackOverlayOpacity(bool showOverlay)
-    {
-        return showOverlay ? 0.4 : 0;
-    }
-
-    public Visibility GetLockVisibility(bool isLocked)
-    {
-        return isLocked ? Visibility.Visible : Visibility.Collapsed;
-    }
-
-    public double GetLockedOverlayOpacity(SecondaryTestSelectionCellOption option)
-    {
-        // A null option counts as unlocked.
-        return option?.IsLocked == true ? 0.3 : 0;
-    }
-
-    private static async void OnOptionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-    {
-        // A null Option leaves the previous layout and image in place.
-        if (d is not SecondaryTestSelectionCellView view || e.NewValue is not SecondaryTestSelectionCellOption option)
+        public SyllabusCellView()
         {
-            return;
+            this.InitializeComponent();
         }
 
-        // Corners are set before the await, so they are correct even when there is no image or the
-        // load is still pending.
-        view.ApplyCardCornerRadius(option);
+        private void OnCellSizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            // A zero width would shrink everything to the lower clamp, so it is skipped.
+            if (e.NewSize.Width <= 0)
+            {
+                return;
+            }
 
-        // With no image name, only the title layout shows.
-        if (string.IsNullOrWhiteSpace(option.BackgroundImageName))
-        {
-            view.BackgroundImage.Visibility = Visibility.Collapsed;
-            view.IconViewbox.Visibility = Visibility.Collapsed;
-            view.StandardContentGrid.Visibility = Visibility.Visible;
-            view.TBASContentGrid.Visibility = Visibility.Collapsed;
-            return;
-        }
+            // Width 350 is the reference size where every value equals its XAML default; the clamp
+            // keeps text and icon between 85% and 120%. Example: width 280 gives 0.8, clamped to
+            // 0.85, so the title is 17 and the icon 72.25.
+            double scale = System.Math.Clamp(e.NewSize.Width / 350.0, 0.85, 1.2);
 
-        var image = await SpecialAssetLoader.LoadPackagedImageAsync(option.BackgroundImageName);
+            TitleText.FontSize = 20 * scale;
+            LessonsText.FontSize = 14 * scale;
+            ProgressText.FontSize = 14 * scale;
 
-        if (option.BackgroundImageName.Contains("mts_cell_logo_background_image", StringComparison.OrdinalIgnoreCase) ||
-            option.BackgroundImageName.Contains("UAVCellBackgroundImage", StringComparison.OrdinalIgnoreCase) ||
-            option.BackgroundImageName.Contains("Cockpit and Sky Background", StringComparison.OrdinalIgnoreCase) ||
-            option.BackgroundImageName.Contains("full_tbas_test_selection_cell_image", StringComparison.OrdinalIgnoreCase))
-        {
-            view.BackgroundImage.Source = image;
-            view.BackgroundImage.Visibility = Visibility.Visible;
-            view.TBASContentGrid.Visibility = Visibility.Visible;
-            view.StandardContentGrid.Visibility = Visibility.Collapsed;
-            view.IconViewbox.Visibility = Visibility.Collapsed;
-            view.TBASTitleText.Visibility = string.IsNullOrWhiteSpace(option.Title) ? Visibility.Collapsed : Visibility.Visible;
-            bool fillCard = option.BackgroundImageName.Contains("full_tbas_test_selection_cell_image", StringComparison.OrdinalIgnoreCase);
-            // Full art uses Uniform so the whole asset shows uncropped. The other backgrounds fill
-            // and crop.
-            view.BackgroundImage.Stretch = fillCard ? Stretch.Uniform : Stretch.UniformToFill;
-        }
-        else if (option.BackgroundImageName.Contains("SyllabusIcons/", StringComparison.OrdinalIgnoreCase))
-        {
-            view.IconImage.Source = image;
-            view.IconViewbox.Visibility = Visibility.Visible;
-            view.BackgroundImage.Visibility = Visibility.Collapsed;
-            view.StandardContentGrid.Visibility = Visibility.Visible;
-            view.TBASContentGrid.Visibility = Visibility.Collapsed;
-        }
-        else
-        {
-            view.BackgroundImage.Source = image;
-            view.BackgroundImage.Visibility = Visibility.Visible;
-            view.IconViewbox.Visibility = Visibility.Collapsed;
-            view.StandardContentGrid.Visibility = Visibility.Visible;
-            view.TBASContentGrid.Visibility = Visibility.Collapsed;
+            double iconSize = 85 * scale;
+            IconViewbox.Width = iconSize;
+            IconViewbox.Height = iconSize;
+
+            TextStackPanel.Spacing = 8 * scale;
+            ContentGrid.Margin = new Thickness(16 * scale);
         }
     }
 }
