@@ -134,12 +134,12 @@ public static class FullAfoqtRunContext
 
     // Read before it is overwritten. The flag stays set only when the caller asks for that and it
     // was already set; every other call clears it.
-    var sameComponentAsLastSave = CurrentLegPlayStarted;
+    var playAlreadyStarted = CurrentLegPlayStarted;
     CurrentIndex = index;
     CurrentSubject = Plan[index];
     // Stored in uppercase hyphenated form (8-4-4-4-12 hex digits).
     CurrentAttemptId = attemptId.ToString("D").ToUpperInvariant();
-    CurrentLegPlayStarted = keepPlayStarted && sameComponentAsLastSave;
+    CurrentLegPlayStarted = keepPlayStarted && playAlreadyStarted;
     AttemptIds[index] = attemptId;
   }
 

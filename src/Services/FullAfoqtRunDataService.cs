@@ -50,7 +50,7 @@ namespace AFOQTTBASPrep.Services
         private static FullAfoqtRunStore CreateStore()
         {
             var created = new FullAfoqtRunStore(DataRoot, AppVersion());
-            created.Log += _ => { System.Diagnostics.Debug.WriteLine(_); };
+            created.Log += message => { System.Diagnostics.Debug.WriteLine(message); };
             return created;
         }
 

@@ -61,7 +61,7 @@ public static class FullTbasRunContext
     /// <summary>
     /// True for the composite-full run's RCS leg — launches the Axis/Stabilator
     /// onboarding lesson before the test and applies the terser full-mode tutorial
-    /// wording (step 1.2). Pacing taper (15 QSTR / 30 SA / 45 GB) already rides on
+    /// wording. Pacing taper (15 QSTR / 30 SA / 45 GB) already rides on
     /// <see cref="IsActive"/> through <c>TbasFullModeQaOverrides.RcsFullSectionSecondsFor</c>.
     /// </summary>
     public static bool UsesCompositeRcsProfile => IsActive && CurrentLeg == FullTbasLeg.Rcs;
@@ -78,16 +78,16 @@ public static class FullTbasRunContext
             : FullTbasFinishRoute.SaveFullResult;
 
     /// <summary>
-    /// True for ANY composite-full leg (UAV/MTS/RCS). Per SPEC, the pickers'
+    /// True for ANY composite-full leg (UAV/MTS/RCS). The pickers'
     /// <c>CurrentMode</c>/<c>DefaultMode</c> persistence under the composite flow
     /// must NOT rewrite the carried-default keys — the composite is a fixed
-    /// <c>m_full</c> walk locked by SPEC. Frozen at leg start.
+    /// <c>m_full</c> walk. Frozen at leg start.
     /// </summary>
     public static bool SuppressMenuPersistence => IsActive;
 
     /// <summary>
-    /// True while ANY composite-full leg is active — UAV, MTS, or RCS. Per SPEC §5
-    /// "mode toggle locked" the pickers' mode toggle is disabled through all three
+    /// True while ANY composite-full leg is active — UAV, MTS, or RCS. The
+    /// pickers' mode toggle is disabled through all three
     /// Full-Test legs; the UAV leg has no mode toggle on its menu so the gating
     /// reads this property harmlessly there too. Frozen at leg start.
     /// </summary>
@@ -95,7 +95,7 @@ public static class FullTbasRunContext
 
     /// <summary>True while ANY composite-full leg is active. The MTS menu reads this
     /// to skip its live-Gemini profile refresh — the frozen snapshot stays authoritative
-    /// for the composite walk (SPEC §0). Frozen at leg start.</summary>
+    /// for the composite walk. Frozen at leg start.</summary>
     public static bool SkipsLiveMtsProfileRefresh => IsActive;
 
     /// <summary>The per-round MTS profile both predecessors passed in. Mid-run Gemini
@@ -173,7 +173,7 @@ public static class FullTbasRunContext
       _ => TbasRunLegKind.Uav };
 
     /// <summary>Nested component telemetry for a composite-full leg kind, or null when
-    /// no run is active. Keys match spec §6: source=full_test, exam_kind=tbas,
+    /// no run is active. Keys: source=full_test, exam_kind=tbas,
     /// component_index 0-based, component_total 3.</summary>
     public static IReadOnlyDictionary<string, object>? TelemetryFor(FullTbasLeg leg)
     {
@@ -196,7 +196,7 @@ public static class FullTbasRunContext
     /// </summary>
     public const int TotalLegs = 3;
 
-    /// <summary>Leg-save checkpoint event (spec C2 1.5). Subscribers must return
+    /// <summary>Leg-save checkpoint event. Subscribers must return
     /// promptly — leg dialogs are suppressed for fail checkpoints, so a blocking
     /// handler produces no visible site. The caller's leg prompt is
     /// <c>TbasSectionOutcomePrompt.ShowAfterCheckpointSaveAsync</c>, shown only

@@ -31,7 +31,7 @@ public enum FullTbasLegOutcome
 
 /// <summary>Per-leg outcome triad for the full-test results footer status grid.
 /// Discrete props (matching <see cref="FullTbasLegPassResults"/>) so PA007 doesn't
-/// flag it; <see cref="AnyPending"/> drives the footer subtitle line per spec C3.</summary>
+/// flag it; <see cref="AnyPending"/> drives the footer subtitle line.</summary>
 public readonly record struct FullTbasLegOutcomes(
     FullTbasLegOutcome Uav,
     FullTbasLegOutcome Mts,
@@ -50,7 +50,7 @@ public readonly record struct FullTbasLegOutcomes(
 /// the persisted JSON blob via <see cref="FullTbasResultLoader"/> and feeds each
 /// leg's existing static pass-rule into <see cref="FullTbasLegPassResults"/>.
 ///
-/// <para>Pass rules (spec C3, source-of-truth at each leg's static predicate):
+/// <para>Pass rules (source-of-truth at each leg's static predicate):
 /// <see cref="UAVFullModeData.Passed"/>,
 /// <see cref="MTSFullResults.OverallPassed"/>,
 /// <see cref="RCSGameData.IsPassing"/>.
@@ -87,7 +87,7 @@ public static class FullTbasRunPassEvaluator
             Cockpit: OutcomeOf(snapshot.Rcs != null, cockpitPassed));
     }
 
-    /// <summary>The string to attach to a Ba.Tbas.Full leg key (spec C3): "PASS", "FAIL",
+    /// <summary>The string to attach to a Ba.Tbas.Full leg key: "PASS", "FAIL",
     /// or "-" for a leg with no saved result (UAV-mid-run exit, etc.).</summary>
     public static string Label(FullTbasLegOutcome outcome) => outcome switch
     {
@@ -139,7 +139,7 @@ public static class FullTbasRunPassEvaluator
         return fullMode.Passed;
     }
 
-    // MTS: delegate to the existing static that decides Layer C1 + C2 + gate pass.
+    // MTS: delegate to the existing static that decides the pass.
     // Reads the FullModeData payload; missing payload returns false (no MTS result yet).
     private static bool EvaluateMts(MTSTestData? mts)
     {

@@ -6,15 +6,13 @@ using AFOQTTBASPrep.Services.TBASRun;
 namespace AFOQTTBASPrep.Services.FullAfoqtRun;
 
 /// <summary>
-/// Builds and interprets the full-run ledger wire contract v1 (spec
-/// Inv-NET-3 / Inv-LOCK-2): pure dictionaries byte-identical to iOS / web /
+/// Builds and interprets the full-run ledger wire contract v1: pure dictionaries byte-identical to iOS / web /
 /// Android, plus the canonical AFOQTTest-row → famData adapter. Platform
 /// differences enter only through the platform / app-version parameters.
 /// </summary>
 public static class FullAfoqtRunOps
 {
-    /// <summary>The canonical testType camelCase token per subject
-    /// (Inv-RESULT-6).</summary>
+    /// <summary>The canonical testType camelCase token per subject.</summary>
     public static string TestTypeName(TestSubject subject) => subject switch
     {
         TestSubject.MathKnowledge => "mathKnowledge",
@@ -47,7 +45,7 @@ public static class FullAfoqtRunOps
             ["sessionId"] = record.RunId,
             ["exam"] = "AFOQT",
             ["preset"] = record.PresetId,
-            ["planVersion"] = 1,
+            ["planVersion"] = FullAfoqtRunContract.PlanVersion,
             ["snapshot"] = record.Snapshot,
             ["lockHash"] = record.LockHash,
             ["mtsProfileSnapshot"] = null,
@@ -94,12 +92,10 @@ public static class FullAfoqtRunOps
             },
         };
 
-    /// <summary>The cloud-compatible full-AFOQT test-data payload (spec
-    /// §Wire): the direct <c>AFOQTTestResultsHistory</c> shape plus the
+    /// <summary>The cloud-compatible full-AFOQT test-data payload: the direct <c>AFOQTTestResultsHistory</c> shape plus the
     /// subtest-only arrays. The ten subject flags (server
-    /// <c>_subject_flags_valid</c> one-of rule) are set canonically
-    /// (Inv-RESULT-6); broad reporting aggregates in-scope ride along
-    /// (Inv-RESULT-8). Special codes carry the answered count as the total
+    /// <c>_subject_flags_valid</c> one-of rule) are set canonically;
+    /// broad reporting aggregates in-scope ride along. Special codes carry the answered count as the total
     /// with every difficulty counter zeroed.</summary>
     public static JsonObject PayloadForRow(CompletedTestData row, string attemptId)
     {
@@ -201,7 +197,7 @@ public static class FullAfoqtRunOps
     private static JsonArray StringArray(IEnumerable<string> values) =>
         new([.. values.Select(v => JsonValue.Create(v))]);
 
-    // ── read interpreter helpers (FA-23) ──
+    // ── read interpreter helpers ──
 
     public static bool TryPulledRunId(JsonObject doc, out string runId)
     {
@@ -264,7 +260,7 @@ public static class FullAfoqtRunOps
         return true;
     }
 
-    /// <summary>Classify a row by its exact subject flag (Inv-RESULT-6),
+    /// <summary>Classify a row by its exact subject flag,
     /// ignoring the broad aggregates; exactly one recognised subject flag
     /// is required.</summary>
     private static bool TrySubjectFromFlags(JsonObject payload, out TestSubject subject)

@@ -10,10 +10,10 @@ public sealed class FullAfoqtRunLeg
     public string Code { get; set; } = string.Empty;
     public string Status { get; set; } = "pending";
     /// <summary>The authoritative live attempt UUID, portability-copied at
-    /// finish (spec §Leg launcher).</summary>
+    /// finish.</summary>
     public string? AttemptId { get; set; }
     /// <summary>The durable finish payload (DeepClone'd) — Published
-    /// republish renders it verbatim (P2-4).</summary>
+    /// republish renders it verbatim.</summary>
     public JsonObject? Payload { get; set; }
 
     public bool IsCompleted => Status == "completed";
@@ -39,8 +39,7 @@ public sealed class FullAfoqtRunLeg
 /// <c>FullAfoqtRun</c> / web <c>FullAfoqtRun</c>. Additive sibling of the
 /// canonical AFOQT <c>TestSession</c>; anchor
 /// <c>NorvoNor_FullAfoqtRun_v1_{ownerUid}</c>. Need-driven controller, persisted-commit-first
-/// finish, exact-retry cursors, success-only republish (spec §Ledger
-/// transition machine, §Protocol lifecycle).
+/// finish, exact-retry cursors, success-only republish.
 /// </summary>
 public sealed class FullAfoqtRunRecord
 {
@@ -195,9 +194,9 @@ public sealed class FullAfoqtRunRecord
             // key.
             if (jsonLeg["payload"] is JsonNode jsonPayload)
             {
-                if (jsonPayload is not JsonObject map2) return false;
+                if (jsonPayload is not JsonObject payloadObject) return false;
                 // The clone is detached from the source document, so the leg owns its payload.
-                payload = map2.DeepClone().AsObject();
+                payload = payloadObject.DeepClone().AsObject();
             }
             legs.Add(new FullAfoqtRunLeg
             {

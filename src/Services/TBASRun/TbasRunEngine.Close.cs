@@ -16,7 +16,7 @@ public sealed partial class TbasRunEngine
         }
         ReconcileSavedRows(record, savedRow, out _);
         record.NextIndex = FirstUnfinished(record);
-        if (record.CompletedLegCount == 3)
+        if (record.CompletedLegCount == TbasRunContract.ComponentCount)
         {
             record.State = "completed";
         }

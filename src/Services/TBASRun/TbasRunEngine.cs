@@ -130,7 +130,7 @@ public sealed partial class TbasRunEngine
             leg.Status = "completed";
             leg.Payload = saved.DeepClone().AsObject();
             fresh.NextIndex = FirstUnfinished(fresh);
-            if (fresh.CompletedLegCount == 3)
+            if (fresh.CompletedLegCount == TbasRunContract.ComponentCount)
             {
                 fresh.State = "completed";
             }
@@ -200,7 +200,7 @@ public sealed partial class TbasRunEngine
             leg.Status = "completed";
             leg.Payload = payload.DeepClone().AsObject();
             fresh.NextIndex = FirstUnfinished(fresh);
-            if (fresh.CompletedLegCount == 3)
+            if (fresh.CompletedLegCount == TbasRunContract.ComponentCount)
             {
                 fresh.State = "completed";
             }
@@ -609,7 +609,7 @@ public sealed partial class TbasRunEngine
             // The store marked this abandon as revivable, so the run comes back paused.
             record.State = "paused";
         }
-        if (record.State != "abandoned" && record.CompletedLegCount == 3)
+        if (record.State != "abandoned" && record.CompletedLegCount == TbasRunContract.ComponentCount)
         {
             record.State = "completed";
         }
@@ -935,7 +935,7 @@ public sealed partial class TbasRunEngine
             Origin = "userProgress",
             UpdatedAtUtc = SessionDate(session["updatedAt"]) ?? SessionDate(session["completedAt"])
                 ?? SessionDate(session["createdAt"]) ?? DateTime.MinValue,
-            Legs = Enumerable.Range(0, 3)
+            Legs = Enumerable.Range(0, TbasRunContract.ComponentCount)
                 .Select(i => new TbasRunLeg { Index = i, Code = TbasRunContract.Code(TbasRunContract.KindFromIndex(i)!.Value) })
                 .ToList()
         };
@@ -1095,7 +1095,7 @@ public sealed partial class TbasRunEngine
         {
             "completed" => "completed",
             "abandoned" => "abandoned",
-            _ when record.CompletedLegCount == 3 => "completed",
+            _ when record.CompletedLegCount == TbasRunContract.ComponentCount => "completed",
             _ when record.CompletedLegCount > 0 => "paused",
             _ => "abandoned"
         };
@@ -1152,12 +1152,12 @@ public sealed partial class TbasRunEngine
             record.Legs[i].Status = "completed";
         }
         // Fewer than three leg ids leave a leg unfinished, so the run is not importable.
-        if (record.CompletedLegCount != 3)
+        if (record.CompletedLegCount != TbasRunContract.ComponentCount)
         {
             return (TbasLegacyImportOutcome.NotImportable, null);
         }
         record.State = "completed";
-        record.NextIndex = 3;
+        record.NextIndex = TbasRunContract.ComponentCount;
         foreach (TbasRunLeg leg in record.Legs)
         {
             store.AddRunLeg(ownerUid, runId, leg.AttemptId!, TbasRunContract.KindFromIndex(leg.Index));
@@ -1198,11 +1198,11 @@ public sealed partial class TbasRunEngine
             return "lock";
         }
         // A missing version reads as int.MaxValue and so reports "schema".
-        if ((snapshot["schemaVersion"]?.GetValue<int>() ?? int.MaxValue) > 1)
+        if ((snapshot["schemaVersion"]?.GetValue<int>() ?? int.MaxValue) > TbasRunContract.SchemaVersion)
         {
             return "schema";
         }
-        if ((snapshot["snapshotVersion"]?.GetValue<int>() ?? int.MaxValue) > 1)
+        if ((snapshot["snapshotVersion"]?.GetValue<int>() ?? int.MaxValue) > TbasRunContract.SnapshotVersion)
         {
             return "schema";
         }
@@ -1215,7 +1215,7 @@ public sealed partial class TbasRunEngine
         // A missing or non-integer clientLevel is rejected like one above 2. MtsSnapshot writes 2.
         if (mts["clientLevel"] is not System.Text.Json.Nodes.JsonValue clientValue
             || !clientValue.TryGetValue<int>(out int clientLevel)
-            || clientLevel > 2)
+            || clientLevel > TbasRunContract.MtsClientLevel)
         {
             return "mts_level";
         }
@@ -1231,7 +1231,7 @@ public sealed partial class TbasRunEngine
             ["generation"] = generation,
             ["source"] = source,
             ["channel"] = channel,
-            ["clientLevel"] = 2,
+            ["clientLevel"] = TbasRunContract.MtsClientLevel,
             ["platform"] = "Windows",
             ["capturedAt"] = TbasRunContract.Iso(capturedAt),
             ["effective"] = new JsonObject
@@ -1247,7 +1247,7 @@ public sealed partial class TbasRunEngine
     /// Returns 3 when all legs are done. With legs 0 and 2 done it returns 1.
     /// </summary>
     public static int FirstUnfinished(TbasRunRecord record) =>
-        record.Legs.OrderBy(l => l.Index).FirstOrDefault(l => !l.IsCompleted)?.Index ?? 3;
+        record.Legs.OrderBy(l => l.Index).FirstOrDefault(l => !l.IsCompleted)?.Index ?? TbasRunContract.ComponentCount;
 
     /// <summary>
     /// A dateTaken with an offset is converted to UTC, and one without an offset is taken as UTC.

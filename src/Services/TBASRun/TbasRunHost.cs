@@ -229,7 +229,7 @@ public static class TbasRunHost
         }
         // MarkContinued may change the record. A run that left paused or in-progress, or whose
         // next leg index is 3 or more (past the third leg), cannot be continued.
-        if (record.State is not ("paused" or "inProgress") || record.NextIndex >= 3)
+        if (record.State is not ("paused" or "inProgress") || record.NextIndex >= TbasRunContract.ComponentCount)
         {
             if (ActiveRecord?.RunId != record.RunId) Engine.ClearOpen(record.RunId);
             return null;

@@ -1165,10 +1165,10 @@ public sealed class TbasRunStore : ITbasSenderStore
             var rebuilt = new List<string>();
             // Collects every readable outbox's unacknowledged start and abandon ops. Outboxes that
             // cannot be read are set aside or skipped.
-            foreach (var path2 in Directory.GetFiles(SyncDir(ownerUid), "*.json"))
-                if (!IsSyncSideFile(Path.GetFileName(path2)))
+            foreach (var outboxPath in Directory.GetFiles(SyncDir(ownerUid), "*.json"))
+                if (!IsSyncSideFile(Path.GetFileName(outboxPath)))
                 {
-                    var box = ReadOutbox(path2, ownerUid);
+                    var box = ReadOutbox(outboxPath, ownerUid);
                     if (box != null)
                         rebuilt.AddRange(box.Ops.Where(e => e.OpName == "start"
                             || e.OpName == "abandon")

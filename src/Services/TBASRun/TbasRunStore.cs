@@ -61,18 +61,18 @@ public static class TbasRunLeakGuard
     public static bool IsRunLeg(string id)
     {
         if (string.IsNullOrWhiteSpace(id)) return false;
-        var ownerFast = Owner;
+        var owner = Owner;
         // The in-memory fallback is checked before the store. It holds ids only in upper-case "D"
         // form, so the id is normalized first. For example,
         // "{3f2504e0-4f89-11d3-9a0c-0305e82c3301}" matches "3F2504E0-4F89-11D3-9A0C-0305E82C3301".
-        if (!string.IsNullOrWhiteSpace(ownerFast) &&
-            UnlistedPulledRows.ContainsKey(Key(ownerFast, Normalize(id)))) return true;
+        if (!string.IsNullOrWhiteSpace(owner) &&
+            UnlistedPulledRows.ContainsKey(Key(owner, Normalize(id)))) return true;
         try
         {
-            if (!string.IsNullOrWhiteSpace(ownerFast) && TbasRunHost.Store.IsRunLeg(ownerFast, id)) return true;
+            if (!string.IsNullOrWhiteSpace(owner) && TbasRunHost.Store.IsRunLeg(owner, id)) return true;
             // This runs even when no owner is known, so rows owned by other accounts are still
             // classified.
-            return TbasRunHost.Store.IsRunLegOfOtherOwner(ownerFast, id);
+            return TbasRunHost.Store.IsRunLegOfOtherOwner(owner, id);
         }
         catch (Exception)
         {
@@ -192,7 +192,7 @@ public sealed class TbasRunRecord
         Origin = origin,
         State = "inProgress",
         NextIndex = 0,
-        Legs = Enumerable.Range(0, 3)
+        Legs = Enumerable.Range(0, TbasRunContract.ComponentCount)
             .Select(i => new TbasRunLeg
             {
                 Index = i,
@@ -263,7 +263,7 @@ public sealed class TbasRunRecord
             });
         }
         // Exactly three legs are required, but their indices and codes are taken as stored.
-        if (r.Legs.Count != 3) throw new FormatException("run record legs");
+        if (r.Legs.Count != TbasRunContract.ComponentCount) throw new FormatException("run record legs");
         return r;
     }
 }

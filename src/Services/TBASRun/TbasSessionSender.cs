@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace AFOQTTBASPrep.Services.TBASRun;
 
-/// The top-level TBAS run service (plan 13.2): it sends the queued ops of each run in order,
+/// The top-level TBAS run service: it sends the queued ops of each run in order,
 /// rechecks the drain owner after every await, and keeps blocked runs for one ordered retry.
 ///
 /// The store is injected (ITbasSenderStore), so every persisted state goes through it.
@@ -13,7 +13,7 @@ public sealed partial class TbasSessionSender
 {
     /// Block/rejection kinds. http: every op of a run refuses together (one HTTP request = all ops).
     /// rejected: one op is malformed or mismatched; the HTTP 200 rest of the run stays syncable.
-    /// paused: none — the switch is answered and not dropped (plan 3.1 divergence 8).
+    /// paused: none — the switch is answered and not dropped.
     public const string BlockKindHttp = "http", BlockKindRejected = "rejected";
 
     static readonly TimeSpan MaxBackoff = TimeSpan.FromMinutes(15);
@@ -55,7 +55,7 @@ public sealed partial class TbasSessionSender
         string appVersion,
         string deviceId,
         /// Server truth beats pushed truth: responses carry the full session (terms/pending/
-        /// choiceBBoost) and this callback merges it into the UID store (plan 11.5).
+        /// choiceBBoost) and this callback merges it into the UID store.
         Func<string, JsonObject, bool>? applySession = null,
         Func<DateTime>? utcNow = null,
         /// The product recomputes the components of a merged run after a server reply applies.
@@ -155,7 +155,7 @@ public sealed partial class TbasSessionSender
     }
 
     /// Runs one serialized drain for the current owner. Returns NotOwner when the owner changes
-    /// between any two awaits — the drain cannot own a store it no longer owns (plan 19.2).
+    /// between any two awaits — the drain cannot own a store it no longer owns.
     public async Task<TbasDrainResult> DrainAsync(string ownerUid, CancellationToken cancellationToken = default)
     {
         // The wait is outside the try because a cancelled wait never holds the semaphore, so it
@@ -272,7 +272,7 @@ public sealed partial class TbasSessionSender
         if (blocked?[runId] is JsonObject mark)
             return !(mark["retrying"]?.GetValue<bool>() ?? false);
         // Reachable when blocked.json was lost with no terminal box flush, or when a second
-        // drainer forks the segment without the map: the box carries its own mark (plan 19.4).
+        // drainer forks the segment without the map: the box carries its own mark.
         return box is not null && TbasRunStore.BlockMark(box) is not null;
     }
 
@@ -359,7 +359,7 @@ public sealed partial class TbasSessionSender
                     Succeeded(ownerUid, runId);
                     continue;
                 case "paused":
-                    // Not dropped, session unchanged: keep the op queued and wait (plan 3.1 record).
+                    // Not dropped, session unchanged: keep the op queued and wait.
                     Fail(ownerUid, runId, reply.RetryAfter);
                     return TbasDrainResult.RetryLater;
                 case BlockKindRejected when reason == "transient":
@@ -435,7 +435,7 @@ public sealed partial class TbasSessionSender
         Log?.Invoke($"{runId} {opName} {outcome}");
     }
 
-    /// Applies the session a reply carried (plan 11.5: server truth for terms/pending/choiceBBoost).
+    /// Applies the session a reply carried (server truth for terms/pending/choiceBBoost).
     /// False only when the UID's store refused this session; the caller then keeps the run
     /// retryable rather than calling it delivered.
     bool ApplyReplySession(string ownerUid, string runId, JsonObject? envelope)
@@ -454,7 +454,7 @@ public sealed partial class TbasSessionSender
                 catch (Exception exception)
                 {
                     // The store refused the session: never overwrite its data — the local run
-                    // stays a local run (plan 11.5).
+                    // stays a local run.
                     Log?.Invoke(runId + " reply session not applied: " + exception.Message);
                     safe = false;
                 }
@@ -521,7 +521,7 @@ public sealed partial class TbasSessionSender
         store.UpdateBlocked(ownerUid, blocked =>
         {
             // A box can carry the mark without the map: sync the map from boxes so stranded
-            // runs still get their one ordered retry (plan 19.4).
+            // runs still get their one ordered retry.
             var map = false;
             // Entries rebuilt from box marks get an empty appVersion. ParseVersion("") yields
             // null, so IsNewerVersion is false and these runs are retried only after a sign-in.
@@ -562,7 +562,7 @@ public sealed partial class TbasSessionSender
                 // again.
                 entry["retrying"] = true;
                 // A newer installed version preempts the one retry consumed by the blocked one;
-                // an unchanged version keeps the one-retry invariant (plan 1.3 divergence 4).
+                // an unchanged version keeps the one-retry invariant.
                 if (newerVersion)
                     entry["retried"] = false;
                 retry.Add(runId);
@@ -582,7 +582,7 @@ public sealed partial class TbasSessionSender
     }
 
     /// A version is newer when its numeric components compare greater; a version with a
-    /// non-numeric component is never newer (plan 13.5 task 2).
+    /// non-numeric component is never newer.
     public static bool IsNewerVersion(string current, string blocked)
     {
         // Missing components count as zero and compare numerically: "1.2" equals "1.2.0", and
@@ -627,7 +627,7 @@ public sealed partial class TbasSessionSender
 
     /// Asks the server for the switch state. Request 0 must succeed before any user-visible change
     /// — the product catches the switch toggles around this and keeps the local free path on any
-    /// failure, so no lifecycle method here can abort a local start (plan 13.2).
+    /// failure, so no lifecycle method here can abort a local start.
     public async Task<TbasSwitchState> RefreshConfigAsync(CancellationToken cancellationToken = default)
     {
         // With no signed-in owner, the cached switch is returned and nothing is sent.
@@ -732,7 +732,7 @@ public sealed partial class TbasSessionSender
                 if (reply.Status == 200 && parse.Kind == TbasEnvelopeKind.ReplayText)
                 {
                     // A fresh build resumes the same home-generated offline account only when
-                    // every unacknowledged op is exactly addressable (13.5 task 1). It never
+                    // every unacknowledged op is exactly addressable. It never
                     // rewrites an identifier and second-generation bodies remain terminal.
                     if (TbasDeviceOfflineOwner.AcknowledgeExactReplayed(store, ownerUid, opIds))
                     {
@@ -784,12 +784,12 @@ public sealed partial class TbasSessionSender
         {
             Log?.Invoke($"send: network error {exception.GetType().Name}");
             // Status 0 with no body stands for a failed transport call.
-            return new TbasHttpReply(0, null); // transport error: retryable (plan 13.2 wire rules)
+            return new TbasHttpReply(0, null); // transport error: retryable
         }
     }
 
     /// The ID token is an ASCII JWT whose sub claim must equal the UID the store is bound to
-    /// (plan 13.5 task 6) — checked before a token is trusted.
+    /// — checked before a token is trusted.
     public static bool TokenSubjectIs(string? token, string uid)
     {
         try

@@ -624,7 +624,7 @@ public class UAVGameScene : IDisposable
                 : buildingTextures[i + 1];
             
             // Apply scale factors from settings
-            int buildingSize = (int)((int)settings.BaseBuildingSize * settings.DiamondBuildingBaseScale * diamondBuildingScale);
+            int buildingSize = (int)(settings.BaseBuildingSize * settings.DiamondBuildingBaseScale * diamondBuildingScale);
             // Do NOT use textures that are already rotated to prevent double rotation
             float finalRotation = diamondBuildingTextures.ContainsKey(diamondBuildingFiles[i]) ? 0f : offsetRotation;
             
