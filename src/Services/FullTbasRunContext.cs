@@ -9,8 +9,8 @@ namespace AFOQTTBASPrep.Services;
 /// result to its run. When inactive (a standalone leg run), nothing changes.
 ///
 /// <para>Park/resume: a run is driven in up to 3 launches. The run's <see cref="RunId"/>
-/// is stamped on every leg's study-log entry and attempt marker, so resume (step 2,
-/// <see cref="TBASRunLedger"/>) can rediscover which legs already finished. The UAV
+/// is stamped on every leg's study-log entry and attempt marker, so resume
+/// (<see cref="TBASRunLedger"/>) can rediscover which legs already finished. The UAV
 /// per-question attempt id is persisted on the run and re-seeded through
 /// <see cref="SetLeg"/> so it is stable across a close/reopen mid-UAV.</para>
 ///
