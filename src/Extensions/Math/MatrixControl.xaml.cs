@@ -321,7 +321,7 @@ public sealed partial class MatrixControl : UserControl
 
         // Keep legible scale-one presentation when possible. The shared producer
         // clamps only the renderer's legal minimum font, never the input scale.
-        RenderedFontSize = System.Math.Max(System.Math.Min(fullFontSize, 6.0), fullFontSize * RequiredFitScale);
+        RenderedFontSize = System.Math.Max(System.Math.Min(fullFontSize, 6.0), fullFontSize * System.Math.Min(1.0, RequiredFitScale));
         // Cell margins and brackets shrink with the raw fit scale, while the font may stop at its
         // floor; any width still left over is reported through ContentScale.
         ApplyCellPresentation(RenderedFontSize, RequiredFitScale);
