@@ -459,6 +459,7 @@ namespace AFOQTTBASPrep.Services
 
                 // Strip alignment tags from text before parsing
                 string processedParagraphText = StripAlignmentTags(paragraphText);
+                bool hasAlignmentTag = processedParagraphText != paragraphText;
 
                 // Detect explicit first-line indent marker at beginning of a paragraph ("\t" or "**\t")
                 bool hasFirstLineIndent = Regex.IsMatch(processedParagraphText, @"^\s*(\*\*|_)?\t");
@@ -477,7 +478,7 @@ namespace AFOQTTBASPrep.Services
                     processedParagraphText.Trim(),
                     baseFontSize,
                     textScaleFactor,
-                    textAlignment,
+                    hasAlignmentTag ? textAlignment : Microsoft.UI.Xaml.TextAlignment.Center,
                     matrixPreparation))
                 {
                     paragraph.Margin = new Thickness(0, 0, 0, baseFontSize * textScaleFactor * 0.5);
@@ -489,7 +490,7 @@ namespace AFOQTTBASPrep.Services
                     processedParagraphText.Trim(),
                     baseFontSize,
                     textScaleFactor,
-                    textAlignment,
+                    hasAlignmentTag ? textAlignment : Microsoft.UI.Xaml.TextAlignment.Center,
                     matrixPreparation);
 
                 // Only treat as image context if there are actual Image controls or image-related elements.
@@ -1478,8 +1479,8 @@ namespace AFOQTTBASPrep.Services
                 return Microsoft.UI.Xaml.TextAlignment.Center;
             }
 
-            // If no explicit left/right tag, images are centered
-            return Microsoft.UI.Xaml.TextAlignment.Center; // iOS default
+            // With no tag in the text, the image follows the alignment passed in
+            return paragraphAlignment;
         }
 
         /// <summary>
