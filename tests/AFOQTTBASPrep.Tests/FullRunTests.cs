@@ -191,19 +191,68 @@ public class FullRunTests
         var record = store.StartRun(Owner, "acad", FullAfoqtRunContract.OriginTests, true);
         var token = "x." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"" + Owner + "\"}")).TrimEnd('=') + ".y";
         var reply = new TbasHttpReply(0, null!);
-        var sender = new TbasSessionSender(store, (_, _, _, _) => Task.FromResult(reply),
-            _ => Task.FromResult<string?>(token), () => Owner, "1.0.0", "device-1");
+        var sends = 0;
+        var now = DateTime.UtcNow;
+        var sender = new TbasSessionSender(store, (_, _, _, _) => { sends++; return Task.FromResult(reply); },
+            _ => Task.FromResult<string?>(token), () => Owner, "1.0.0", "device-1", utcNow: () => now);
 
         Assert.Equal(TbasDrainResult.RetryLater, await sender.DrainAsync(Owner));
         Assert.True(sender.RetryDelayRemainingFor(Owner) > TimeSpan.Zero);
         Assert.True(sender.HasSendableOps(Owner));
 
+        // A drain inside the backoff sends nothing and asks to be run again later.
         reply = new TbasHttpReply(500, null!);
         Assert.Equal(TbasDrainResult.RetryLater, await sender.DrainAsync(Owner));
+        Assert.Equal(1, sends);
+        now += sender.RetryDelayRemainingFor(Owner);
+        Assert.Equal(TbasDrainResult.RetryLater, await sender.DrainAsync(Owner));
+        Assert.Equal(2, sends);
 
+        now += sender.RetryDelayRemainingFor(Owner);
         reply = new TbasHttpReply(200, "<html>");
         Assert.Equal(TbasDrainResult.Idle, await sender.DrainAsync(Owner));
         Assert.False(sender.HasSendableOps(Owner));
         Assert.Equal("http_200", store.LoadOutbox(Owner, record.RunId)!.Ops[0].Outcome);
+        // The blocked run is not sent again by later drains.
+        Assert.Equal(TbasDrainResult.Idle, await sender.DrainAsync(Owner));
+        Assert.Equal(3, sends);
+    }
+
+    [Fact]
+    public async Task RepeatedAuthRefusalsEndTheSendAfterOneTokenRefresh()
+    {
+        var store = new FullAfoqtRunStore(NewRoot(), "1.0.0");
+        store.StartRun(Owner, "acad", FullAfoqtRunContract.OriginTests, true);
+        var token = "x." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"" + Owner + "\"}")).TrimEnd('=') + ".y";
+
+        foreach (var status in new[] { 401, 403 })
+        {
+            // The server keeps refusing the owner's token (a revoked session); an end to the refusals
+            // only keeps an unbounded send loop from hanging the test.
+            var sends = 0;
+            var sender = new TbasSessionSender(store,
+                (_, _, _, _) => Task.FromResult(++sends < 10 ? new TbasHttpReply(status, null!) : new TbasHttpReply(0, null!)),
+                _ => Task.FromResult<string?>(token), () => Owner, "1.0.0", "device-1");
+
+            Assert.Equal(TbasDrainResult.RetryLater, await sender.DrainAsync(Owner));
+            Assert.Equal(2, sends);
+        }
+    }
+
+    [Fact]
+    public async Task AReplySessionThatAppliesReconcilesTheOwnersComponents()
+    {
+        var store = new FullAfoqtRunStore(NewRoot(), "1.0.0");
+        var record = store.StartRun(Owner, "acad", FullAfoqtRunContract.OriginTests, true);
+        var token = "x." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"" + Owner + "\"}")).TrimEnd('=') + ".y";
+        var body = "{\"results\":[{\"outcome\":\"applied\",\"revision\":1}],\"sessions\":[{\"sessionId\":\"" + record.RunId + "\"}]}";
+        var reconciled = new List<string>();
+        var sender = new TbasSessionSender(store, (_, _, _, _) => Task.FromResult(new TbasHttpReply(200, body)),
+            _ => Task.FromResult<string?>(token), () => Owner, "1.0.0", "device-1",
+            (_, _) => true, reconcileComponents: owner => reconciled.Add(owner));
+
+        Assert.Equal(TbasDrainResult.Idle, await sender.DrainAsync(Owner));
+        Assert.True(sender.AllAcknowledged(Owner));
+        Assert.Equal(new[] { Owner }, reconciled);
     }
 }

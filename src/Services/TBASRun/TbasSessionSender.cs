@@ -166,12 +166,20 @@ public sealed partial class TbasSessionSender
             // Run ids are read once, before the loop. Runs queued during this drain wait for the
             // next one.
             var runIds = store.LoadOutboxes(ownerUid).Select(o => o.RunId).ToList();
+            var deferred = false;
             foreach (var runId in runIds)
             {
                 if (!IsOwner(ownerUid))
                     return TbasDrainResult.NotOwner;
                 try
                 {
+                    // A run still in backoff waits for its retry, and the pass then asks the
+                    // caller to come back.
+                    if (RemainingFor(ownerUid, runId) > TimeSpan.Zero) { deferred = true; continue; }
+                    var box = store.LoadOutboxStrict(ownerUid, runId);
+                    var blocked = false;
+                    store.UpdateBlocked(ownerUid, map => { blocked = IsBlocked(map, box, runId); return false; });
+                    if (blocked) continue;
                     var result = await DrainRunAsync(ownerUid, runId, cancellationToken).ConfigureAwait(false);
                     // The first non-Idle run ends the whole pass. Blocked and finished runs both
                     // return Idle, so they never stop the other runs.
@@ -185,7 +193,7 @@ public sealed partial class TbasSessionSender
                     return TbasDrainResult.RetryLater;
                 }
             }
-            return TbasDrainResult.Idle;
+            return deferred ? TbasDrainResult.RetryLater : TbasDrainResult.Idle;
         }
         finally
         {
@@ -449,7 +457,7 @@ public sealed partial class TbasSessionSender
             {
                 try
                 {
-                    applySession(ownerUid, session);
+                    if (applySession(ownerUid, session)) reconcileComponents?.Invoke(ownerUid);
                 }
                 catch (Exception exception)
                 {
@@ -701,12 +709,15 @@ public sealed partial class TbasSessionSender
         // Replay. A stale token force-refreshes; Grace parks unposted work until the owner
         // returns; the second replay-required is final (the server fences its own lease).
         var replay = false;
+        var refreshed = false;
         while (true)
         {
             var reply = await SafeSend(body, token!, ownerUid, cancellationToken).ConfigureAwait(false);
             // After a forced refresh the new token's subject is checked again before resending.
             if (reply.Status == 401)
             {
+                if (refreshed) return SendReply.Retry;
+                refreshed = true;
                 token = await SafeToken(force: true).ConfigureAwait(false);
                 if (!IsOwner(ownerUid)
                     || !TokenSubjectIs(token, ownerUid)
@@ -718,8 +729,13 @@ public sealed partial class TbasSessionSender
             if (reply.Status == 403)
             {
                 if (!IsOwner(ownerUid)) return SendReply.Foreign;
+                if (refreshed) return SendReply.Retry;
+                refreshed = true;
                 token = await SafeToken(force: true).ConfigureAwait(false);
-                if (!IsOwner(ownerUid)) return SendReply.Foreign;
+                if (!IsOwner(ownerUid)
+                    || !TokenSubjectIs(token, ownerUid)
+                    || !IsOwner(ownerUid))
+                    return SendReply.Foreign;
                 replay = true;
                 continue;
             }
