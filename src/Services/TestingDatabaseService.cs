@@ -63,7 +63,7 @@ namespace AFOQTTBASPrep.Services
         }
 
         /// <summary>
-        /// Reports true when the versions are equal as well as when the testing one is newer.
+        /// Reports true only when the testing version is newer; equal versions report false.
         /// </summary>
         public bool IsTestingVersionDifferent(string testingVersion, string currentVersion)
         {
@@ -71,7 +71,7 @@ namespace AFOQTTBASPrep.Services
                 return false;
 
             if (DatabaseVersionConfig.AreEqual(testingVersion, currentVersion))
-                return true;
+                return false;
 
             return DatabaseVersionConfig.IsNewer(testingVersion, currentVersion);
         }

@@ -92,6 +92,14 @@ public class ContentTests
         }
     }
 
+    [Fact]
+    public void TheTestingDatabaseIsOfferedOnlyWhenNewerThanTheInstalledOne()
+    {
+        var testing = TestingDatabaseService.Instance;
+        Assert.True(testing.IsTestingVersionDifferent("testing2026_08_01_001", "testing2026_07_22_001"));
+        Assert.False(testing.IsTestingVersionDifferent("testing2026_08_01_001", "testing2026_08_01_001"));
+    }
+
     private static async Task WriteDownloadedAsync(string path, string json)
     {
         await SecureContentManager.EncryptJsonAsync(path, json);
