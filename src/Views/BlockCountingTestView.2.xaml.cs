@@ -39,6 +39,7 @@ public sealed partial class BlockCountingTestView : UserControl
     private DateTime questionStartUtc;
     private bool _showCorrectAnswer = true;
     private bool processingAnswer;
+    private int runVersion;
 
     public event EventHandler? NavigateBackRequested;
     public event EventHandler<CompletedTestData>? TestCompleted;
@@ -91,6 +92,7 @@ public sealed partial class BlockCountingTestView : UserControl
     public void StopTest()
     {
         timer.Stop();
+        runVersion++;
         processingAnswer = false;
         SetButtonsEnabled(true);
         _ = ResetNumpadSpritesAsync();
@@ -124,6 +126,7 @@ public sealed partial class BlockCountingTestView : UserControl
         // This is set before the first await, so any tap that arrives while feedback is showing
         // hits the guard above.
         processingAnswer = true;
+        var version = runVersion;
         RecordElapsed();
         // The answer is stored zero-based (tap 1 is stored as 0) so it lines up with the
         // SelectedAnswerIndex and CorrectAnswerIndex built in BuildCompletedTest.
@@ -153,6 +156,10 @@ public sealed partial class BlockCountingTestView : UserControl
         }
 
         await Task.Delay(_showCorrectAnswer ? FeedbackDelayShowCorrectMs : FeedbackDelayNoShowCorrectMs);
+        if (version != runVersion)
+        {
+            return;
+        }
         // On the last question the test finishes instead of advancing. processingAnswer stays true
         // here and is cleared by StopTest inside FinishTest.
         if (questionIndex >= questions.Count - 1)
