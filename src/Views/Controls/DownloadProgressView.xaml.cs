@@ -63,6 +63,10 @@ namespace AFOQTTBASPrep.Views.Controls
         
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            // Subscribe again after an unload; removing first avoids a double subscription
+            progressTracker.PropertyChanged -= OnProgressTrackerPropertyChanged;
+            progressTracker.PropertyChanged += OnProgressTrackerPropertyChanged;
+            
             // Start animations
             PulseAnimation?.Begin();
             GlowAnimation?.Begin();
@@ -292,6 +296,7 @@ namespace AFOQTTBASPrep.Views.Controls
             
             var progressAnimation = new DoubleAnimation
             {
+                EnableDependentAnimation = true,
                 From = currentWidth,
                 To = targetWidth,
                 Duration = TimeSpan.FromMilliseconds(300),
@@ -300,6 +305,7 @@ namespace AFOQTTBASPrep.Views.Controls
             
             var glowAnimation = new DoubleAnimation
             {
+                EnableDependentAnimation = true,
                 From = currentWidth,
                 To = targetWidth,
                 Duration = TimeSpan.FromMilliseconds(300),
