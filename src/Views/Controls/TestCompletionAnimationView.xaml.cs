@@ -347,6 +347,7 @@ namespace AFOQTTBASPrep.Views.Controls
                 var storyboard = new Storyboard();
                 var flashAnimation = new DoubleAnimation
                 {
+                    From = 0.9,
                     To = 0.0,
                     Duration = TimeSpan.FromSeconds(LightningFlashDuration)
                 };
