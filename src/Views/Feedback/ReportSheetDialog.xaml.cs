@@ -1068,6 +1068,11 @@ public sealed partial class ReportSheetDialog : ContentDialog
 
     private void OnUserInteraction(object sender, object e)
     {
+        if (!_resultShown || _isFailureResult)
+        {
+            return;
+        }
+
         _userInteracted = true;
         _autoDismissCts.Cancel();
     }
