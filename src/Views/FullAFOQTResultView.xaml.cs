@@ -262,6 +262,8 @@ public sealed partial class FullAFOQTResultView : UserControl
         // reconstruction. If reconstruction yields nothing or fails, it runs again on the next
         // bind.
         await EnsureQuestionResultsAsync(attempt);
+        // A later subject selection may have started its own bind while this one was pending.
+        if (!ReferenceEquals(_activeAcademicAttempt, attempt)) return;
 
         // Correct rows come first within the attempt's order, and each question lands in exactly
         // one of the two lists.
