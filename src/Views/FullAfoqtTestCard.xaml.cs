@@ -66,8 +66,8 @@ public sealed partial class FullAfoqtTestCard : UserControl
         SubtestsHeader.Visibility = showSubtests ? Visibility.Visible : Visibility.Collapsed;
         SpecialTestsHeader.Visibility = showSpecialTests ? Visibility.Visible : Visibility.Collapsed;
 
-        BuildSubtestsPanel(RunData.SubtestCells);
-        BuildCellGrid(SpecialTestsPanel, RunData.SpecialTestCells, 3);
+        BuildSubtestsPanel(showSubtests ? RunData.SubtestCells : Array.Empty<FullAfoqtComponentCellData>());
+        BuildCellGrid(SpecialTestsPanel, showSpecialTests ? RunData.SpecialTestCells : Array.Empty<FullAfoqtComponentCellData>(), 3);
 
         // x:Bind defaults to one-time binding, and these text properties raise no change
         // notification. Without this refresh, the title and date would keep their initial values.
