@@ -40,6 +40,7 @@ namespace AFOQTTBASPrep.Views
         private DateTime testStartUtc;
         private DateTime questionStartUtc;
         private bool processingAnswer;
+        private int runVersion;
 
         public event EventHandler NavigateBackRequested;
         public event EventHandler<CompletedTestData> TestCompleted;
@@ -86,9 +87,10 @@ namespace AFOQTTBASPrep.Views
 
         public void StopTest()
         {
-            // Clearing this re-opens answering. It does not cancel a feedback delay already in
-            // progress in OnAircraftClick.
+            // Clearing this re-opens answering. Bumping the run version makes a feedback delay
+            // already in progress in OnAircraftClick end without acting on the current run.
             this.processingAnswer = false;
+            this.runVersion++;
         }
 
         private void OnBackClick(object sender, RoutedEventArgs e)
@@ -156,7 +158,12 @@ namespace AFOQTTBASPrep.Views
 
             // A wrong answer stays on screen twice as long (2 s against 1 s) so the correct
             // option, shown in green, can be seen.
+            int version = this.runVersion;
             await Task.Delay(isCorrect ? 1000 : 2000);
+            if (version != this.runVersion)
+            {
+                return;
+            }
 
             // After the last question the test finishes without re-enabling answering;
             // processingAnswer is cleared by StopTest inside FinishTest.
