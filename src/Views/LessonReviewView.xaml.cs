@@ -148,6 +148,7 @@ namespace AFOQTTBASPrep.Views
             if (!vm.HasReviewQuestions)
             {
                 ClearAnswerCells();
+                AnswersGrid?.Children.Clear();
                 if (QuestionRichTextBlock != null)
                 {
                     QuestionRichTextBlock.Blocks.Clear();
@@ -721,7 +722,14 @@ namespace AFOQTTBASPrep.Views
 
             // The finished view is shown only after the review completes. If CompleteReviewAsync
             // throws, the user stays on the last question.
-            await ViewModel.CompleteReviewAsync();
+            try
+            {
+                await ViewModel.CompleteReviewAsync();
+            }
+            catch (Exception)
+            {
+                return;
+            }
             ShowReviewFinishedView();
         }
 
