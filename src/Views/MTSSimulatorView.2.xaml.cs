@@ -168,6 +168,10 @@ namespace AFOQTTBASPrep.Views
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            if (this.ScenePresenter.Content == null)
+            {
+                this.ShowMenuScene();
+            }
             this.ApplyTbasSimulatorMode();
         }
 
