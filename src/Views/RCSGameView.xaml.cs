@@ -636,13 +636,14 @@ namespace AFOQTTBASPrep.Views
 
         private void ConfigureBounds()
         {
-            // Bounds are sent only once the engine exists and the playfield and rudder canvas both
-            // have a positive size. SizeChanged can fire before the engine is created, and the
+            // Bounds are sent only once the engine exists and each area used by the training mode
+            // has a positive size. SizeChanged can fire before the engine is created, and the
             // call after creation covers sizes that were already known.
+            var usesPlayfield = settings.TrainingMode != RCTrainingMode.HTT;
+            var usesRudder = settings.TrainingMode != RCTrainingMode.ATT;
             if (engine is null
-                || PlayfieldCanvas.ActualWidth <= 0
-                || PlayfieldCanvas.ActualHeight <= 0
-                || RudderCanvas.ActualWidth <= 0)
+                || (usesPlayfield && (PlayfieldCanvas.ActualWidth <= 0 || PlayfieldCanvas.ActualHeight <= 0))
+                || (usesRudder && RudderCanvas.ActualWidth <= 0))
             {
                 return;
             }
