@@ -18,6 +18,7 @@ namespace AFOQTTBASPrep.Views
         /// later changes size keeps the first height.
         /// </summary>
         private double contentHeight;
+        private bool isMeasuring;
         private Storyboard expandStoryboard;
         private Storyboard collapseStoryboard;
 
@@ -188,6 +189,8 @@ namespace AFOQTTBASPrep.Views
                 // Height set to NaN, meaning auto size.
                 if (contentHeight == 0)
                 {
+                    if (isMeasuring) return;
+                    isMeasuring = true;
                     // First time expansion - temporarily set height to auto to measure
                     ContentContainer.Height = double.NaN;
                     ContentContainer.UpdateLayout();
@@ -198,6 +201,7 @@ namespace AFOQTTBASPrep.Views
                     // Restored to 0 so the expand animation starts from closed instead of jumping
                     // to full height first.
                     ContentContainer.Height = 0;
+                    isMeasuring = false;
                 }
 
                 // Relies on the height animation being the first child added in
@@ -207,8 +211,8 @@ namespace AFOQTTBASPrep.Views
                 expandHeight.To = contentHeight;
 
                 expandStoryboard.Begin();
-                // Set after Begin, but the await above lets a second click run before this line
-                // during the first expansion.
+                // Set after Begin; a click that arrives while the first measurement is pending
+                // is ignored.
                 isExpanded = true;
             }
             else
