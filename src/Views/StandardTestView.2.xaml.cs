@@ -1300,7 +1300,7 @@ namespace AFOQTTBASPrep.Views
         private static string CleanMarkupText(string value)
         {
             string result = MarkdownBoldRx.Replace(value, "$1");
-            result = MarkdownItalicRx.Replace(result, "$1");
+            result = MarkdownItalicRx.Replace(result, "$1$2");
 
             result = AnyHtmlTagRx.Replace(result, string.Empty);
             result = MultiBlankLineRx.Replace(result, "\n\n");
