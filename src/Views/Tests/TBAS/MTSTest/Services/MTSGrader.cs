@@ -256,7 +256,9 @@ public static class MTSGrader
         int lengthSec = round.GetProperty("lengthSec").GetInt32();
         string mode = round.GetProperty("mode").GetString() ?? "practice";
         var enabled = round.GetProperty("windows").EnumerateArray()
-            .Select(x => x.GetString()!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            .Select(x => x.GetString()!)
+            .Select(s => ShortToWindow.TryGetValue(s, out var full) ? full : s)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var windows = RunEvents(round, lengthSec, enabled);
 
         var ordered = new List<(string key, MTSWindowCounts counts, (long attempted, string shown, bool passed) grade)>();
