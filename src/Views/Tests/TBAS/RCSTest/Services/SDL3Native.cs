@@ -40,7 +40,8 @@ internal struct SDL_JoyDeviceEvent
     /// The enum is uint-backed, so this field is 4 bytes like the native field.
     /// </summary>
     public SDL_EventType type;
-    public uint timestamp;
+    public uint reserved;
+    public ulong timestamp;
     public int which; // joystick instance ID
 }
 
