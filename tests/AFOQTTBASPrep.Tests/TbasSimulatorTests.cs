@@ -350,6 +350,28 @@ public class TbasSimulatorTests
     }
 
     [Fact]
+    public void UnreadableControllerFileIsKeptWhenProfilesAreSavedAgain()
+    {
+        var manager = RCSControllerManager.Instance;
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AFOQTTBASPrep", "rcs_controller_data.json");
+        const string partial = "{\"Profiles\":[{\"Name\":\"Pad A\"";
+        File.WriteAllText(path, partial);
+        try
+        {
+            manager.LoadProfiles();
+            manager.CreateProfile("Pad B");
+            Assert.Equal(partial, File.ReadAllText(path + ".bak"));
+            manager.LoadProfiles();
+            Assert.Equal(new[] { "Pad B" }, manager.Profiles.Select(p => p.Name));
+        }
+        finally
+        {
+            foreach (var profile in manager.Profiles.ToList()) manager.DeleteProfile(profile);
+            File.Delete(path + ".bak");
+        }
+    }
+
+    [Fact]
     public async Task RcsResultIsSavedAndReadBack()
     {
         await DatabaseService.Instance.InitializeAsync();

@@ -22,6 +22,7 @@ public sealed class RCSControllerManager
     private DispatcherQueue? _dispatcherQueue;
     private DispatcherTimer? _inputTimer;
     private bool _sdlReady;
+    private bool _storageUnreadable;
 
     public List<RCSControllerProfile> Profiles { get; private set; } = new();
     public RCSControllerProfile? ActiveProfile { get; set; }
@@ -417,12 +418,19 @@ public sealed class RCSControllerManager
                 var data = JsonSerializer.Deserialize<RCSStorageData>(json);
                 Profiles = data?.Profiles ?? new List<RCSControllerProfile>();
             }
+            _storageUnreadable = false;
         }
-        catch { Profiles = new List<RCSControllerProfile>(); }
+        catch
+        {
+            Profiles = new List<RCSControllerProfile>();
+            try { File.Copy(DataFilePath, DataFilePath + ".bak", true); }
+            catch { _storageUnreadable = true; }
+        }
     }
 
     public void SaveProfiles()
     {
+        if (_storageUnreadable) return;
         try
         {
             // Every save reads the whole file and rewrites one section, keeping the profile,
@@ -567,6 +575,7 @@ public sealed class RCSControllerManager
 
     private void SaveActiveProfile()
     {
+        if (_storageUnreadable) return;
         try
         {
             var data = ReadStorageData();
@@ -610,6 +619,7 @@ public sealed class RCSControllerManager
 
     private void SaveExpandedStates()
     {
+        if (_storageUnreadable) return;
         try
         {
             var data = ReadStorageData();
