@@ -306,7 +306,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.RCSTest.Services
                 {
                     var mainSpeed = KeyboardMainPointerSpeedRatio * playfieldWidth;
                     var dx = ((rightPressed ? 1.0 : 0.0) - (leftPressed ? 1.0 : 0.0)) * mainSpeed * dt;
-                    var dy = ((upPressed ? 1.0 : 0.0) - (downPressed ? 1.0 : 0.0)) * mainSpeed * dt;
+                    var dy = ((downPressed ? 1.0 : 0.0) - (upPressed ? 1.0 : 0.0)) * mainSpeed * dt;
                     mainPointer = ClampPoint(new Point(mainPointer.X + dx, mainPointer.Y + dy));
                 }
                 var rudderSpeed = RudderPointerSpeedRatio * rudderRailWidth;
