@@ -350,6 +350,25 @@ public class TbasSimulatorTests
     }
 
     [Fact]
+    public void KeyboardUpMovesThePointerUpTheScreen()
+    {
+        // The view draws the pointer at Canvas.Top = MainPointer.Y, so up on the screen is a smaller Y.
+        var engine = new RCSGameEngine(new RCSGameSettings { TrainingMode = RCTrainingMode.ATT, ControllerType = RCSControllerType.Keyboard });
+        var step = typeof(RCSGameEngine).GetMethod("UpdatePointerFromKeys", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        double PointerYAfter(string key)
+        {
+            engine.SetKeyState(key, true);
+            step.Invoke(engine, new object[] { 0.02 });
+            engine.SetKeyState(key, false);
+            engine.ConfigureBounds(1440, 700, 1440); // publishes the state
+            return engine.State.MainPointer.Y;
+        }
+        var down = PointerYAfter("Down");
+        Assert.True(down > 0);
+        Assert.True(PointerYAfter("Up") < down);
+    }
+
+    [Fact]
     public void UnreadableControllerFileIsKeptWhenProfilesAreSavedAgain()
     {
         var manager = RCSControllerManager.Instance;

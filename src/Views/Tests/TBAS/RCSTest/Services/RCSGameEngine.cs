@@ -331,7 +331,7 @@ public sealed class RCSGameEngine : IDisposable
             // height.
             var keyboardSpeed = KeyboardMainPointerSpeedRatio * playfieldWidth;
             var horizontal = ((rightPressed ? 1 : 0) - (leftPressed ? 1 : 0)) * keyboardSpeed * clampedDelta;
-            var vertical = ((upPressed ? 1 : 0) - (downPressed ? 1 : 0)) * keyboardSpeed * clampedDelta;
+            var vertical = ((downPressed ? 1 : 0) - (upPressed ? 1 : 0)) * keyboardSpeed * clampedDelta;
             mainPointer = ClampPoint(new Point(mainPointer.X + horizontal, mainPointer.Y + vertical));
         }
         // Rudder stays keyboard A/D even for mouse, since the mouse velocity only feeds the main pointer.
