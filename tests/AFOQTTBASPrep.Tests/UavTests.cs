@@ -1,3 +1,4 @@
+using AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Animation;
 using AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Models;
 using AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Services;
 
@@ -81,6 +82,21 @@ public class UavTests
         Assert.Equal((48, 39, true), (back.TotalTargets, back.CorrectTargets, back.Passed));
         Assert.False(UAVFullModeData.IsFullSession(null));
         Assert.Null(UAVFullModeData.FromJson("{\"totalTargets\":48}"));
+    }
+
+    [Fact]
+    public void MissileWithoutParticlesReachesItsTargetAndFinishes()
+    {
+        var impacts = 0;
+        var missile = new HellfireAnimation();
+        missile.Initialize(new Microsoft.Xna.Framework.Vector2(0, 0), new Microsoft.Xna.Framework.Vector2(100, 0),
+            null, null, () => impacts++);
+
+        for (int i = 0; i < 20; i++)
+            missile.Update(0.1f);
+
+        Assert.True(missile.IsComplete);
+        Assert.Equal(1, impacts);
     }
 
     [Fact]

@@ -47,7 +47,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Animation
             this.rotation = (float)Math.Atan2(dy, dx);
 
             // Create trail emitter
-            trailEmitter = particleSystem!.CreateMissileTrail(start);
+            trailEmitter = particleSystem?.CreateMissileTrail(start);
         }
 
         public void Update(float deltaTime)
@@ -57,11 +57,11 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Animation
             // Progress based on duration
             progress += deltaTime / ANIMATION_DURATION;
             
-            // Progress is clamped to 1 below, so the 1.1 check further down can never pass and
-            // IsComplete stays false here.
+            // Progress is capped at 1.1 below; the missile holds at the target between 1 and 1.1
+            // and IsComplete is set once 1.1 is reached.
             if (progress >= 1f)
             {
-                progress = 1f;
+                progress = Math.Min(progress, 1.1f);
                 
                 // Trigger impact
                 if (!hasImpacted)
@@ -85,10 +85,10 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Animation
             }
 
             // Lerp position towards target
-            position = Vector2.Lerp(startPosition, targetPosition, progress);
+            position = Vector2.Lerp(startPosition, targetPosition, Math.Min(progress, 1f));
             
             // Subtle shrink as it approaches (perspective effect)
-            currentScale = MathHelper.Lerp(1.0f, 0.15f, progress);
+            currentScale = MathHelper.Lerp(1.0f, 0.15f, Math.Min(progress, 1f));
             
             // Update trail emitter
             if (trailEmitter != null && progress < 1f)
