@@ -60,6 +60,7 @@ public class UAVGameScene : IDisposable
     private int totalQuestions;
     private GameTime? startTime;
     private TimeSpan reactionStartTime;
+    private TimeSpan pauseStartedAt;
     private bool isReactionTimerPending;
     private bool isCalloutPending;
     private static readonly TimeSpan BackKeyDebounceInterval = TimeSpan.FromMilliseconds(120);
@@ -2422,6 +2423,11 @@ public class UAVGameScene : IDisposable
             return;
         }
 
+        if (!isQuitDialogShown)
+        {
+            pauseStartedAt = gameTime?.TotalGameTime ?? TimeSpan.Zero;
+        }
+
         isQuitDialogShown = true;
         // Pausing stops Update after input handling, so the reaction timer start, the feedback
         // countdown and the animations all freeze while the dialog is open.
@@ -2433,6 +2439,12 @@ public class UAVGameScene : IDisposable
     /// </summary>
     private void HideQuitDialog()
     {
+        if (isQuitDialogShown && gameTime != null)
+        {
+            // Time spent with the dialog open is excluded from the current reaction time.
+            reactionStartTime += gameTime.TotalGameTime - pauseStartedAt;
+        }
+
         isQuitDialogShown = false;
         isPaused = false;
         // After the dialog is hidden, ShowQuitDialog refuses to reopen for 180 ms. This stops the
