@@ -121,6 +121,7 @@ public class MonoGameHost : Grid
     /// </summary>
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        isDisposed = false;
         await InitializeGraphicsAsync();
         StartGameLoop();
         Focus(FocusState.Programmatic);
