@@ -36,6 +36,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.ResultScene
         private Texture2D buttonTexture;
         private Texture2D starTexture;
         private Dictionary<string, Texture2D> iconTextures;
+        private Dictionary<XnaColor, Texture2D> solidColorTextures = new Dictionary<XnaColor, Texture2D>();
 
         // Fonts
         private SpriteFont titleFont;
@@ -209,8 +210,11 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.ResultScene
 
         private Texture2D CreateSolidColorTexture(XnaColor color)
         {
+            if (solidColorTextures.TryGetValue(color, out Texture2D cached))
+                return cached;
             Texture2D texture = new Texture2D(graphicsDevice, 1, 1);
             texture.SetData(new[] { color });
+            solidColorTextures[color] = texture;
             return texture;
         }
 
@@ -903,6 +907,12 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.ResultScene
                     texture?.Dispose();
                 }
             }
+
+            foreach (var texture in solidColorTextures.Values)
+            {
+                texture?.Dispose();
+            }
+            solidColorTextures.Clear();
         }
     }
 }
