@@ -118,4 +118,25 @@ public class UavTests
 
         Assert.Equal(2, calls);
     }
+
+    [Fact]
+    public async Task OverlappingSavesOfOneRunSaveItOnce()
+    {
+        var targets = Run(3, 2);
+        var gate = new TaskCompletionSource<bool>();
+        var calls = 0;
+        Task<bool> Save(UAVTestResult r, List<TargetData> t, string mode, string json)
+        {
+            calls++;
+            return gate.Task;
+        }
+
+        var first = UAVRunSaver.SaveCompletedRunAsync(targets, false, Save);
+        var second = UAVRunSaver.SaveCompletedRunAsync(targets, false, Save);
+        gate.SetResult(true);
+
+        Assert.True(await first);
+        Assert.False(await second);
+        Assert.Equal(1, calls);
+    }
 }

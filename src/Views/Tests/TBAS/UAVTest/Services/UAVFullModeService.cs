@@ -31,7 +31,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Services
             // A zero or negative gap leaves every clock unchanged.
             if (dialogOpen <= TimeSpan.Zero) return clocks;
             return new UAVRunClocks(
-                reactionClockPending ? clocks.ReactionStart : clocks.ReactionStart + dialogOpen,
+                reactionClockPending ? clocks.ReactionStart + dialogOpen : clocks.ReactionStart,
                 showingReaction ? clocks.ReactionDisplay + dialogOpen : clocks.ReactionDisplay,
                 animating ? clocks.AnimationStart + dialogOpen : clocks.AnimationStart);
         }
@@ -42,7 +42,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Services
     /// session GUID, not on reference equality of the queue (reset paths replace it).</summary>
     public static class UAVRunSaver
     {
-        // Sessions already saved — membership guards against double-save; competing
+        // Sessions saved or being saved — membership guards against double-save; competing
         // resets make reference checks unreliable.
         static readonly HashSet<Guid> Saved = new();
 
@@ -73,7 +73,7 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Services
             // HashSet is not thread-safe. Every read and write goes through this lock.
             lock (Saved)
             {
-                if (Saved.Contains(sessionId)) return false;
+                if (!Saved.Add(sessionId)) return false;
             }
 
             try
@@ -89,16 +89,17 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.Services
                     targets,
                     isFullRun ? "full" : "practice",
                     fullModeJson);
-                if (ok)
+                if (!ok)
                 {
-                    // Mark only on success, so a failed save can retry.
-                    lock (Saved) { Saved.Add(sessionId); }
+                    // Unmark on failure, so a failed save can retry.
+                    lock (Saved) { Saved.Remove(sessionId); }
                 }
                 return ok;
             }
             catch (Exception ex)
             {
-                // A failure leaves the session unmarked, so a later call can save it.
+                // A failure unmarks the session, so a later call can save it.
+                lock (Saved) { Saved.Remove(sessionId); }
                 Debug.WriteLine($"UAV: run save failed — {ex.Message}");
                 return false;
             }
