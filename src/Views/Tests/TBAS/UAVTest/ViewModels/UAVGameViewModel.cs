@@ -178,10 +178,8 @@ namespace AFOQTTBASPrep.Views.Tests.TBAS.UAVTest.ViewModels
         [RelayCommand]
         private async void SelectTarget(int targetIndex)
         {
-            // Only cells 0..8 are accepted, but the answer key only ever yields 1..9. A click on
-            // index 0 can never score, and cell 9 can never be chosen, so both ranges must change
-            // together.
-            if (!IsGameActive || IsShowingResult || targetIndex < 0 || targetIndex > 8)
+            // Only cells 1..9 are accepted, matching the range the answer key yields.
+            if (!IsGameActive || IsShowingResult || targetIndex < 1 || targetIndex > 9)
                 return;
 
             SelectedTargetIndex = targetIndex;
