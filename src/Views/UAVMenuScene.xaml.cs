@@ -341,7 +341,7 @@ namespace AFOQTTBASPrep.Views
 
             // Keyboard Up and Down call this handler directly, bypassing the button's IsEnabled.
             // This check is what blocks them in full mode.
-            if (UAVSessionModes.IsFull)
+            if (UAVSessionModes.IsFull || FullTbasRunContext.UsesCompositeUavProfile)
                 return;
 
             // The count stays within 1 to 48 inclusive. At either bound the press is ignored
@@ -361,7 +361,7 @@ namespace AFOQTTBASPrep.Views
                 (reportPopup?.Visibility == Visibility.Visible))
                 return;
 
-            if (UAVSessionModes.IsFull)
+            if (UAVSessionModes.IsFull || FullTbasRunContext.UsesCompositeUavProfile)
                 return;
 
             if (settings.TotalTestQuestions > 1)
