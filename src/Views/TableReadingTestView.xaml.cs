@@ -40,6 +40,7 @@ namespace AFOQTTBASPrep.Views
         private DateTime questionStartUtc;
         private TimeSpan remaining = TimeSpan.FromMinutes(7);
         private bool processingAnswer;
+        private int runVersion;
         private bool showCorrectAnswer = true;
         private bool showingCorrectAnswerGuides;
         private int highlightedDisplayRow = -1;
@@ -147,8 +148,9 @@ namespace AFOQTTBASPrep.Views
             // already stopped.
             _deferredStart = null;
             timer.Stop();
-            // Clearing processingAnswer makes any in-flight OnAnswerClick return after its delay
-            // without advancing or finishing a second time.
+            // Bumping runVersion makes any in-flight OnAnswerClick return after its delay without
+            // advancing or finishing, even if a new run has started meanwhile.
+            runVersion++;
             processingAnswer = false;
             showingCorrectAnswerGuides = false;
             highlightedDisplayRow = -1;
@@ -168,7 +170,7 @@ namespace AFOQTTBASPrep.Views
         /// <summary>
         /// Handles all four answer buttons. The processingAnswer flag blocks a second click while
         /// feedback is shown. It is cleared only after the next question loads or when StopTest
-        /// runs, so its state after the delay tells whether the test is still going.
+        /// runs; runVersion, bumped by StopTest, tells after the delay whether this run is still going.
         /// </summary>
         private async void OnAnswerClick(object sender, RoutedEventArgs e)
         {
@@ -218,10 +220,11 @@ namespace AFOQTTBASPrep.Views
             Bindings.Update();
             // The delay is 3 seconds when guides may be shown and 1 second otherwise. During the
             // await, the timer or the Back button can end the test.
+            var version = runVersion;
             await Task.Delay(showCorrectAnswer ? 3000 : 1000);
 
-            // The test may have been stopped or finished while the feedback was shown.
-            if (!processingAnswer)
+            // The test may have been stopped, finished or restarted while the feedback was shown.
+            if (version != runVersion)
                 return;
 
             // The last question ends the test here instead of advancing. For 40 questions,
