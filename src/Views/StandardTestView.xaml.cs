@@ -967,7 +967,7 @@ public sealed partial class StandardTestView : UserControl
         // Bold is stripped before italic, so double asterisks are never read as italic markers.
         // The italic pattern's lookarounds also refuse doubled markers.
         var cleaned = MarkdownBoldRx.Replace(value, "$1");
-        cleaned = MarkdownItalicRx.Replace(cleaned, "$1");
+        cleaned = MarkdownItalicRx.Replace(cleaned, "$1$2");
         cleaned = AnyHtmlTagRx.Replace(cleaned, string.Empty);
         // Three or more newlines collapse to a single blank line.
         cleaned = MultiBlankLineRx.Replace(cleaned, "\n\n");
