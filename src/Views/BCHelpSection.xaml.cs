@@ -113,6 +113,7 @@ public sealed partial class BCHelpSection : UserControl
 
     private bool isExpanded = false;
     private double contentHeight = 0;
+    private bool isMeasuring;
     private Storyboard expandStoryboard;
     private Storyboard collapseStoryboard;
 
@@ -226,6 +227,8 @@ public sealed partial class BCHelpSection : UserControl
             // Calculate content height on first expansion
             if (contentHeight == 0)
             {
+                if (isMeasuring) return;
+                isMeasuring = true;
                 // Force layout update
                 ContentContainer.Height = double.NaN;
                 ContentContainer.UpdateLayout();
@@ -239,6 +242,7 @@ public sealed partial class BCHelpSection : UserControl
                 // The height goes back to 0 so the container stays closed until the storyboard
                 // grows it.
                 ContentContainer.Height = 0;
+                isMeasuring = false;
             }
 
             // Update animation values

@@ -20,6 +20,7 @@ namespace AFOQTTBASPrep.Views
         /// yet measured.
         /// </summary>
         private double contentHeight = 0;
+        private bool isMeasuring;
         private Storyboard expandStoryboard;
         private Storyboard collapseStoryboard;
 
@@ -188,6 +189,8 @@ namespace AFOQTTBASPrep.Views
                 // Calculate the content height before expanding
                 if (contentHeight == 0)
                 {
+                    if (isMeasuring) return;
+                    isMeasuring = true;
                     // NaN means Auto, so the container sizes to its content long enough to read
                     // ActualHeight.
                     ContentContainer.Height = double.NaN;
@@ -198,6 +201,7 @@ namespace AFOQTTBASPrep.Views
                     // Reset to 0 before the storyboard starts, so the measured height does not
                     // flash on screen.
                     ContentContainer.Height = 0;
+                    isMeasuring = false;
                 }
                 
                 // Update animation target value
