@@ -459,7 +459,10 @@ namespace AFOQTTBASPrep.Services
 
                 // Strip alignment tags from text before parsing
                 string processedParagraphText = StripAlignmentTags(paragraphText);
-                bool hasAlignmentTag = processedParagraphText != paragraphText;
+                // Images follow an explicit alignment tag; without one they are centred.
+                var imageAlignment = processedParagraphText != paragraphText
+                    ? textAlignment
+                    : Microsoft.UI.Xaml.TextAlignment.Center;
 
                 // Detect explicit first-line indent marker at beginning of a paragraph ("\t" or "**\t")
                 bool hasFirstLineIndent = Regex.IsMatch(processedParagraphText, @"^\s*(\*\*|_)?\t");
@@ -478,7 +481,7 @@ namespace AFOQTTBASPrep.Services
                     processedParagraphText.Trim(),
                     baseFontSize,
                     textScaleFactor,
-                    hasAlignmentTag ? textAlignment : Microsoft.UI.Xaml.TextAlignment.Center,
+                    imageAlignment,
                     matrixPreparation))
                 {
                     paragraph.Margin = new Thickness(0, 0, 0, baseFontSize * textScaleFactor * 0.5);
@@ -490,7 +493,7 @@ namespace AFOQTTBASPrep.Services
                     processedParagraphText.Trim(),
                     baseFontSize,
                     textScaleFactor,
-                    hasAlignmentTag ? textAlignment : Microsoft.UI.Xaml.TextAlignment.Center,
+                    imageAlignment,
                     matrixPreparation);
 
                 // Only treat as image context if there are actual Image controls or image-related elements.
