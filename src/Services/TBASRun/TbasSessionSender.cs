@@ -176,10 +176,9 @@ public sealed partial class TbasSessionSender
                     // A run still in backoff waits for its retry, and the pass then asks the
                     // caller to come back.
                     if (RemainingFor(ownerUid, runId) > TimeSpan.Zero) { deferred = true; continue; }
-                    var box = store.LoadOutboxStrict(ownerUid, runId);
-                    var blocked = false;
-                    store.UpdateBlocked(ownerUid, map => { blocked = IsBlocked(map, box, runId); return false; });
-                    if (blocked) continue;
+                    // A blocked run is skipped, as HasSendableOps counts it.
+                    var blocked = store.UpdateBlocked(ownerUid, _ => false);
+                    if (IsBlocked(blocked, store.LoadOutboxStrict(ownerUid, runId), runId)) continue;
                     var result = await DrainRunAsync(ownerUid, runId, cancellationToken).ConfigureAwait(false);
                     // The first non-Idle run ends the whole pass. Blocked and finished runs both
                     // return Idle, so they never stop the other runs.
@@ -714,21 +713,10 @@ public sealed partial class TbasSessionSender
         {
             var reply = await SafeSend(body, token!, ownerUid, cancellationToken).ConfigureAwait(false);
             // After a forced refresh the new token's subject is checked again before resending.
-            if (reply.Status == 401)
+            // A send refreshes the token once; a second 401 or 403 leaves it to a later retry.
+            if (reply.Status is 401 or 403)
             {
-                if (refreshed) return SendReply.Retry;
-                refreshed = true;
-                token = await SafeToken(force: true).ConfigureAwait(false);
-                if (!IsOwner(ownerUid)
-                    || !TokenSubjectIs(token, ownerUid)
-                    || !IsOwner(ownerUid))
-                    return SendReply.Foreign;
-                replay = true;
-                continue;
-            }
-            if (reply.Status == 403)
-            {
-                if (!IsOwner(ownerUid)) return SendReply.Foreign;
+                if (reply.Status == 403 && !IsOwner(ownerUid)) return SendReply.Foreign;
                 if (refreshed) return SendReply.Retry;
                 refreshed = true;
                 token = await SafeToken(force: true).ConfigureAwait(false);
