@@ -270,6 +270,9 @@ public static class MatrixImageRenderer
     /// </summary>
     private static async void RenderCanvasToImageSync(Canvas canvas, MatrixLayoutInfo layoutInfo, TaskCompletionSource<ImageSource> tcs)
     {
+        // RenderTargetBitmap captures only content in the live visual tree, so the canvas is put
+        // beneath the window's content for the render and taken out again afterwards.
+        var host = App.CurrentWindow?.Content as Panel;
         try
         {
             if (layoutInfo.TotalWidth <= 0 || layoutInfo.TotalHeight <= 0)
@@ -286,8 +289,8 @@ public static class MatrixImageRenderer
 
             canvas.Width = width;
             canvas.Height = height;
-            // The canvas is not in the visual tree, so it is measured and arranged by hand before
-            // rendering.
+            host?.Children.Insert(0, canvas);
+            // The canvas is measured and arranged by hand at its own size before rendering.
             canvas.Measure(new Windows.Foundation.Size(width, height));
             canvas.Arrange(new Windows.Foundation.Rect(0, 0, width, height));
             canvas.UpdateLayout();
@@ -298,6 +301,10 @@ public static class MatrixImageRenderer
         catch (Exception)
         {
             tcs.SetResult(CreateSimpleFallbackImage());
+        }
+        finally
+        {
+            host?.Children.Remove(canvas);
         }
     }
 
